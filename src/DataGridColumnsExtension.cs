@@ -1,0 +1,68 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Collections.ObjectModel;
+using System.Windows.Controls;
+using Zensaro.AnalysisApplication.Infrastructure;
+
+namespace Zensaro.AnalysisApplication.QCResults
+{
+  internal static class DataGridColumnsExtension
+  {
+    public static readonly DependencyProperty ColumnsProperty =
+        DependencyProperty.RegisterAttached("Columns",
+        typeof(ObservableCollection<DataGridColumn>),
+        typeof(DataGridColumnsExtension),
+        new UIPropertyMetadata(new ObservableCollection<DataGridColumn>(), OnDataGridColumnsPropertyChanged));
+    public static ObservableCollection<DataGridColumn> GetColumns(DependencyObject obj)
+    {
+      return (ObservableCollection<DataGridColumn>)obj.GetValue(ColumnsProperty);
+    }
+
+    public static void SetColumns(DependencyObject obj, ObservableCollection<DataGridColumn> value)
+    {
+      obj.SetValue(ColumnsProperty, value);
+    }
+
+    private static void OnDataGridColumnsPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    {
+      // Uses an exact type check, so classes derived from DataGrid are skipped.
+      if (d.GetType() == typeof(DataGrid))
+      {
+        DataGrid myGrid = d as DataGrid;
+        ObservableCollection<DataGridColumn> newColumns = (ObservableCollection<DataGridColumn>)e.NewValue;
+        if (newColumns != null)
+        {
+          //remove existing columns.
+          myGrid.Columns.Clear();
+          //add columns currently in vm.
+          if (newColumns != null && newColumns.Count > 0)
+          {
+            foreach (DataGridColumn current in newColumns)
+            {
+              myGrid.Columns.Add(current);
+            }
+          }
+          //listen for changes in vm.
+          newColumns.CollectionChanged += (sender, args) =>
+          {
+            if (args.NewItems != null)
+            {
+              foreach (var current in args.NewItems.Cast<DataGridColumn>())
+              {
+                myGrid.Columns.Add(current);
+              }
+            }
+            if (args.OldItems != null)
+            {
+              foreach (var current in args.OldItems.Cast<DataGridColumn>())
+              {
+                myGrid.Columns.Remove(current);
+              }
+            }
+          };
+        }
+      }
+    }
+  }
+}
