@@ -1,6 +1,5 @@
 using System.Windows.Media;
 using Zensaro.AnalysisApplication.Infrastructure;
-using Zensaro.AnalysisApplication.OutputSetupLib.Threshold;
 
 namespace Zensaro.AnalysisApplication.QCResults
 {
@@ -65,7 +64,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                     // The header reads "name operator threshold". The converter also reports
                     // whether the operator is invalid for the metric's type, and the field is
                     // written directly, so no InvalidOperator change event is raised.
-                    Name = QC.Operator != ThresholdOperator.NONE ? string.Format("{0} {1} {2}", QC.Name, 
+                    Name = QC.Operator != ThresholdOperator.None ? string.Format("{0} {1} {2}", QC.Name, 
                         ThresholdOperatorConverter.ConvertToDisplayString(QC.Operator, QC.Type, out _invalidOperator), 
                         QC.Threshold) : QC.Name;
                     // Invalid operators are shown in dark red.

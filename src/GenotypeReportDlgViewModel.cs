@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using AffxUtils;
+using IxmelorUtils;
 using Zensaro.AnalysisApplication.Infrastructure;
 using Zensaro.WorkflowFramework;
-using Zensaro.WorkflowFramework.LoggingLib;
 using Zensaro.Data.Calvin;
 
 
@@ -27,8 +26,8 @@ namespace Zensaro.AnalysisApplication.QCResults
 
         readonly string _libraryPath;
         private readonly IMessageBoxService _messageService;
-        private readonly IAffxAnalysisOpenFileServiceAddSourceDialog _openFileDialog;
-        private readonly IAffxAnalysisSelectLocationService _saveFolderDialog;
+        private readonly IIxmelorAnalysisOpenFileServiceAddSourceDialog _openFileDialog;
+        private readonly IIxmelorAnalysisSelectLocationService _saveFolderDialog;
 
         readonly string _annotationFile;
         /// <summary>
@@ -261,7 +260,7 @@ namespace Zensaro.AnalysisApplication.QCResults
         /// simply stays empty and no error is raised.
         /// </summary>
         public GenotypeReportDlgViewModel(string arrayType, string annotationFile, string libraryPath, string outputPath,
-            IMessageBoxService messageService,  IAffxAnalysisOpenFileServiceAddSourceDialog openFileDialog, IAffxAnalysisSelectLocationService saveFolderDialog, Dictionary<string, List<KeyValuePair<string, string>>> paramValues, int rowCount)
+            IMessageBoxService messageService,  IIxmelorAnalysisOpenFileServiceAddSourceDialog openFileDialog, IIxmelorAnalysisSelectLocationService saveFolderDialog, Dictionary<string, List<KeyValuePair<string, string>>> paramValues, int rowCount)
         {
             _arrayType = arrayType;
             _libraryPath = libraryPath;
@@ -290,7 +289,7 @@ namespace Zensaro.AnalysisApplication.QCResults
         /// </summary>
         public bool SelectOutputPath()
         {
-            IAffxAnalysisSelectLocationService folderDialog = _saveFolderDialog.New();
+            IIxmelorAnalysisSelectLocationService folderDialog = _saveFolderDialog.New();
 
             folderDialog.InitialDirectory = _outputPath;
             folderDialog.SpecialFolders = new List<string> { _outputPath };
@@ -321,7 +320,7 @@ namespace Zensaro.AnalysisApplication.QCResults
         {
             string ext = "Text File (*.txt)";
 
-            IAffxAnalysisOpenFileServiceAddSourceDialog dlg = _openFileDialog.New();
+            IIxmelorAnalysisOpenFileServiceAddSourceDialog dlg = _openFileDialog.New();
             dlg.AddExtension("Text File (*.txt)", new string[] { ".txt" });
             dlg.Multiselect = false;
             dlg.DefaultFilter = ext;
@@ -470,7 +469,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                 }
             }
 
-            AffxValidCharCheck affxValidCharCheck = new AffxValidCharCheck();
+            IxmelorValidCharCheck affxValidCharCheck = new IxmelorValidCharCheck();
             if (!affxValidCharCheck.CheckValidAndWideCharacters(_fileName))
             {
                 errorList.Add(string.Format("The file {0} includes characters that are not valid for analysis.  Please select a different name. See {1}", _fileName,

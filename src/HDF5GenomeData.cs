@@ -167,7 +167,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                                 // of values.
                                 if (col.Index > -1)
                                 {
-                                    TableColumn dataColumn = fileTable.Columns[col.Index];
+                                    string dataColumn = fileTable.Columns[col.Index];
                                     stateValues.Add(ConvertToString(rowValues[col.Index]));
                                     if (!genomeData.propertyDetail.ContainsKey(col.Column.ColumnName))
                                         genomeData.propertyDetail.Add(col.Column.ColumnName,

@@ -11,7 +11,7 @@ using System.Diagnostics;
 using Zensaro.AnalysisApplication.Infrastructure;
 using Zensaro.WorkflowFramework;
 using Zensaro.Core.Common;
-using Microsoft.Practices.Unity;
+using Unity;
 using Utilities;
 
 namespace Zensaro.AnalysisApplication.QCResults

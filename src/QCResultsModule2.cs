@@ -1,10 +1,10 @@
 using Microsoft.Practices.Prism.Events;
 using Microsoft.Practices.Prism.Modularity;
 using Microsoft.Practices.Prism.Regions;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 using Zensaro.AnalysisApplication.Infrastructure;
 using System.Windows;
-using Zensaro.AnalysisApplication.DialogLib;
 using System.Data.SQLite;
 
 namespace Zensaro.AnalysisApplication.QCResults

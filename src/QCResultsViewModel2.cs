@@ -8,7 +8,7 @@ using System.Windows.Input;
 using Zensaro.AnalysisApplication.Infrastructure;
 using Zensaro.Common.Data.Configurations;
 using Microsoft.Practices.Prism.Events;
-using Microsoft.Practices.Unity;
+using Unity;
 using Utilities;
 
 using Zensaro.WorkflowFramework;

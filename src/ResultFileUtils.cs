@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Zensaro.Data.Calvin.Util;
 
 namespace Zensaro.AnalysisApplication.QCResults
 {

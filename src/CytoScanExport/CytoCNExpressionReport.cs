@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Xml.XPath;
 using Zensaro.AnalysisApplication.QCResults.Properties;
-using PrototypeQCResults.V2.DAO.Reader;
-using Zensaro.Calvin.Data;
 using Utilities;
 
 namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport

@@ -1,11 +1,9 @@
-using PrototypeQCResults.V2.DAO.Reader;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Xml.XPath;
-using Zensaro.Calvin.Data;
 using Utilities;
 
 namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport

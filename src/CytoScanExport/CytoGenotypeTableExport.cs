@@ -1,4 +1,3 @@
-using QCResults.Helper;
 using System;
 
 using Zensaro.Data.Calvin;

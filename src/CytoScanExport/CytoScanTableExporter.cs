@@ -1,15 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Zensaro.Calvin.Data;
-using Zensaro.Calvin.Parameter;
-using Zensaro.Data.External;
-using Zensaro.Fusion.Data;
-using Zensaro.Fusion.GenomeAnnotation;
-using Zensaro.Fusion.Data.OldGenoCalls;
-using Zensaro.Fusion.Data.MsgPack;
 using Zensaro.WorkflowFramework;
 using System.Linq;
-using Zensaro.WorkflowFramework.LoggingLib;
 
 namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
 {

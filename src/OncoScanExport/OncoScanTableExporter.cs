@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Xml.XPath;
 using Zensaro.Data.Hdf5;
-using Zensaro.PowerTools.Reports;
 using Zensaro.WorkflowFramework;
 
 namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
