@@ -4,6 +4,9 @@ using Microsoft.Practices.Prism.Regions;
 using Unity;
 using Unity.Lifetime;
 using Zensaro.AnalysisApplication.Infrastructure;
+using Zensaro.AnalysisApplication.QCResults.CytoScanExport;
+using Zensaro.AnalysisApplication.QCResults.OncoScanExport;
+using Zensaro.WorkflowFramework;
 using System.Windows;
 using System.Data.SQLite;
 
@@ -30,6 +33,9 @@ namespace Zensaro.AnalysisApplication.QCResults
         {
             // Register the QC result files as a container controlled singleton
             _container.RegisterType<IResultsFiles, ResultsFiles>(new ContainerControlledLifetimeManager());
+            // Report generators are resolved by the reportType of a report script.
+            _container.RegisterType<IReportGenerator, CytoScanTableExporter>("CytoScanTableExporter");
+            _container.RegisterType<IReportGenerator, OncoScanTableExporter>("OncoScanTableExporter");
 
             IRegion mainRegion = _regionManager.Regions["MainRegion"];
             // The view name guards against adding a second QC view if Initialize runs again.
