@@ -193,12 +193,12 @@ namespace Zensaro.AnalysisApplication.QCResults
 		
       //Build up a object to write to disk.
       var thresholds = Collection.Select(vm => new QCThreshold(
-        vm.CurrentThreshold.Key,
+        vm.CurrentThreshold.IxmelorKey,
         vm.CurrentThreshold.PropertyURI,
         vm.CurrentThreshold.TypeURI,
         ThresholdOperatorConverter.ConvertToString(vm.CurrentOperator.Value),
         vm.Value,
-        vm.CurrentThreshold.ColumnName, vm.CurrentAction.ToString()));
+        vm.CurrentThreshold.ColumnName, vm.CurrentThreshold.Action.ToString()));
         
       QCConfigFile.Save(configFilePath, qcMetric.ContentVersion, qcMetric.SchemaVersion, qcMetric.ArrayType, qcMetric.Extension, qcMetric.FileFormat, false, true, thresholds);
       // The saved path is removed from the "InvalidThreshold" list kept beside the user settings

@@ -20,7 +20,7 @@ namespace Zensaro.AnalysisApplication.QCResults
         /// </summary>
         public const string awThresholdPrefix = "aw_";
 
-        private readonly Predicate<string> _predicate;
+        private Predicate<string> _predicate;
 
         public string Key { get; private set; }
         public string IxmelorKey { get; private set; }
@@ -116,9 +116,9 @@ namespace Zensaro.AnalysisApplication.QCResults
             else if (!string.IsNullOrWhiteSpace(propertyURI)) Name = propertyURI.Substring(propertyURI.LastIndexOf('/') + 1, (propertyURI.Length - propertyURI.LastIndexOf('/')) - 1);
             if (string.IsNullOrWhiteSpace(Name) && !string.IsNullOrWhiteSpace(key))
             {
-                // If the marker is absent, LastIndexOf returns -1 and the substring begins at the
-                // marker's length minus one.
-                Name = key.Substring(key.LastIndexOf("zensaro-chipsummary-", StringComparison.OrdinalIgnoreCase) + "zensaro-chipsummary-".Length);
+                // Without the marker the name is the whole key.
+                int marker = key.LastIndexOf("zensaro-chipsummary-", StringComparison.OrdinalIgnoreCase);
+                Name = marker < 0 ? key : key.Substring(marker + "zensaro-chipsummary-".Length);
             }
 
             Type = ThresholdType.Unknown;
@@ -144,20 +144,19 @@ namespace Zensaro.AnalysisApplication.QCResults
                 Threshold = string.Empty;
             }
 
-            // The predicate is built once; later changes through SetInvalidThresholdToNoOp do not
-            // rebuild it.
+            // The predicate is built once; SetInvalidThresholdToNoOp replaces it with a no-op.
             _predicate = CreatePredicate(Operator, Threshold, Type, Action);
         }
 
         /// <summary>
-        /// Only clears the operator and threshold fields; Pass keeps using the predicate built in
-        /// the constructor.
+        /// Clears the operator and threshold fields, and Pass then passes every value.
         /// </summary>
         public static void SetInvalidThresholdToNoOp(ref QCThreshold threshold)
         {
             threshold.OperatorString = string.Empty;
             threshold.Operator = ThresholdOperator.None;
             threshold.Threshold = string.Empty;
+            threshold._predicate = value => true;
         }
 
         /// <summary>

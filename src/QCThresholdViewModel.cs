@@ -39,6 +39,12 @@ namespace Zensaro.AnalysisApplication.QCResults
     public string ColumnName { get; private set; }
 
     /// <summary>
+    /// Gets the tag and the action as they were read in; Save writes these back.
+    /// </summary>
+    public string IxmelorKey { get; private set; }
+    public ActionType Action { get; private set; }
+
+    /// <summary>
     /// Constructor.
     /// </summary>
     /// <param name="qc"></param>
@@ -52,6 +58,8 @@ namespace Zensaro.AnalysisApplication.QCResults
       PropertyURI = qc.PropertyURI;
       TypeURI = qc.TypeURI;
       ColumnName = qc.ColumnName;
+      IxmelorKey = qc.IxmelorKey;
+      Action = qc.Action;
     }
    }
 }
