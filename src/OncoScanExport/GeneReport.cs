@@ -9,7 +9,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
 {
     /// <summary>
     /// Writes one tab-separated row per region of the region file for each input file, with the
-    /// first QC threshold value as the "Threshold Test" column.
+    /// file's QC threshold result as the "Threshold Test" column.
     /// </summary>
     public class GeneReport:TableExport
     {
@@ -87,9 +87,8 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                             }
 
                             geneReportBase.GetData(region, genomeDataForAllChroms[0].GetGenomeDataForChromosome(region.Chr), genomeDataForAllChroms[1].GetGenomeDataForChromosome(region.Chr));
-                            // Only the first threshold's value is written, and the list must not
-                            // be empty.
-                            PostValues(region, files[fileIndex], qcThresholds[0].Value, ref values);
+                            // Each file gets its own threshold result, keyed by its file name.
+                            PostValues(region, files[fileIndex], qcThresholds.FirstOrDefault(q => q.Key == Path.GetFileName(files[fileIndex])).Value, ref values);
                             streamWriter.WriteLine(string.Join("\t", values));
 
                         }
