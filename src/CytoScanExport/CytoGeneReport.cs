@@ -54,8 +54,8 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                 throw new Exception("There must be at least one valid table column");
             }
 
-            // paramValues must not be null. The "qc-threshold" list must have at least one entry,
-            // because only its first Value is written.
+            // paramValues must not be null. The "qc-threshold" list holds one (file name, result)
+            // entry per result file.
             if (!paramValues.ContainsKey("qc-threshold"))
                 throw new Exception("The qc threshold value was not provided");
             #endregion
@@ -111,9 +111,8 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
 
                             geneReportBase.GetData(geneRegion, genomeCnData[0].GetGenomeDataForChromosome(geneRegion.Chr),
                                 genomeCnData[1].GetGenomeDataForChromosome(geneRegion.Chr));
-                            // Every row carries the first threshold's Value. Any further
-                            // thresholds are not written.
-                            PostValues(geneRegion, files[i], qcThresholds[0].Value, ref values);
+                            // Every row carries the threshold result of its own file.
+                            PostValues(geneRegion, files[i], qcThresholds.FirstOrDefault(q => q.Key == Path.GetFileName(files[i])).Value, ref values);
                             resultsWriter.WriteLine(String.Join("\t", values));
 
                         }//end.  foreach( geneRegion... ) 

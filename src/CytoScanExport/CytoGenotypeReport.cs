@@ -170,7 +170,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
             if (_selectedPerResultFile)
                 this.OneFilePerChp(baseOutputFilePath, out errorMessage);
             else
-                WriteChpOutput(_genotypeFileData, baseOutputFilePath, out errorMessage);
+                WriteChpOutput(_genotypeFileData, outputFilePath, out errorMessage);
 
             if (onProgressUpdated != null)
                 onProgressUpdated((double)++progressCount / (double)progressSteps);

@@ -1,0 +1,114 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace QCResults.Tests
+{
+    // Gene and copy-number overlap reports of Calvin segment files against a BED gene list (0-based, half-open)
+    // and an AED expression file.
+    public class CytoRegionReportTests
+    {
+        private const string Bed = "#genome-version=hg19\nchr1\t1199\t1800\tGENEA\nchr1\t1899\t2100\tGENEB\nchr2\t9\t20\tGENEC\nchrX\t99\t200\tGENED\n";
+        private const string AedHeader = "bio:sequence(aed:String)\tbio:start(aed:Integer)\tbio:end(aed:Integer)\taed:name(aed:String)\t";
+
+        private static string Segments(string folder, string name, string genome)
+        {
+            var columns = new[] { ("SegmentID", CalvinWriter.Ascii), ("Chromosome", CalvinWriter.U8), ("StartPosition", CalvinWriter.U32),
+                ("StopPosition", CalvinWriter.U32), ("State", CalvinWriter.F32) };
+            string path = Path.Combine(folder, name);
+            new CalvinWriter().Param("zensaro-algorithm-param-genome-version", genome)
+                .Table("Segments", "CN", columns, new object[] { "S1", 1, 1000, 1999, 3f }, new object[] { "S2", 1, 2000, 2999, 1f },
+                    new object[] { "S3", 24, 1, 500, 2f })
+                .Table("Segments", "LOH", columns, new object[] { "L1", 1, 1500, 2500, 1f })
+                .Save(path);
+            return path;
+        }
+
+        private static string Write(string folder, string name, string text)
+        {
+            string path = Path.Combine(folder, name);
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        private static string[] Lines(string path) => File.ReadAllText(path).Replace("\r\n", "\n").TrimEnd('\n').Split('\n');
+
+        [Fact]
+        public void GeneReportGivesEachFileItsOwnThresholdResultAndTheOverlappingStates()
+        {
+            string folder = TestFiles.NewFolder();
+            string bed = Write(folder, "genes.bed", Bed);
+            string[] files = { Segments(folder, "a.cychp", "hg19"), Segments(folder, "b.cychp", "hg38") };
+            string output = Path.Combine(folder, "genes.txt");
+            // As the UI builds it: one entry per row of the table, keyed by file name.
+            var paramValues = new Dictionary<string, List<KeyValuePair<string, string>>>
+            {
+                ["qc-threshold"] = new List<KeyValuePair<string, string>> { new("c.cychp", "Pass"), new("b.cychp", "Fail"), new("a.cychp", "Pass") }
+            };
+
+            Assert.True(ScriptRunner.Run("ArrayA.GeneReport.ReportScript", "GeneReport", files, new[] { output }, paramValues,
+                out string error, out _, new Dictionary<string, string> { ["genome-file"] = bed }), error);
+
+            Assert.Equal(new[]
+            {
+                "# Region File Used: " + bed,
+                "Filename\tChromosome\tStart Position\tEnd Position\tGenes\tThreshold Test\tGenome Version\tState\tLOH",
+                "a.cychp\t1\t1200\t1800\tGENEA\tPass\thg19\t3\tLOH",
+                "a.cychp\t1\t1900\t2100\tGENEB\tPass\thg19\t3,1\tLOH",
+                "a.cychp\t2\t10\t20\tGENEC\tPass\thg19\t-\t-",
+                "a.cychp\tX\t100\t200\tGENED\tPass\thg19\t2\t-",
+                "b.cychp\t1\t1200\t1800\tGENEA\tFail\thg38\t3\tLOH",
+                "b.cychp\t1\t1900\t2100\tGENEB\tFail\thg38\t3,1\tLOH",
+                "b.cychp\t2\t10\t20\tGENEC\tFail\thg38\t-\t-",
+                "b.cychp\tX\t100\t200\tGENED\tFail\thg38\t2\t-",
+            }, Lines(output));
+        }
+
+        [Fact]
+        public void CopyNumberOverlapReportListsSegmentsAndExpressionRegionsOfEachGene()
+        {
+            string folder = TestFiles.NewFolder();
+            string bed = Write(folder, "genes.bed", Bed);
+            string aed = Write(folder, "tc.aed", "#genome-version=hg19\n" + AedHeader
+                + "tac:foldChange(aed:Rational)\ttac:pValue(aed:Rational)\ttac:geneSymbol(aed:String)\n"
+                + "chr1\t1300\t1400\tTC1\t2.5\t0.01\tGA\nchr1\t1950\t2050\tTC2\t-1.5\t0.02\tGB\nchr1\t2060\t2070\tTC3\t4\t\tGB\n");
+            string output = Path.Combine(folder, "overlap.txt");
+
+            Assert.True(ScriptRunner.Run("ArrayA.CopyNumberOverlap.ReportScript", "CopyNumberOverlapReport", new[] { Segments(folder, "a.cychp", "hg19") },
+                new[] { output }, null, out string error, out _, new Dictionary<string, string> { ["genome-file"] = bed, ["aed-file"] = aed }), error);
+
+            string[] lines = Lines(output);
+            Assert.Equal(new[] { "# Region File Used: " + bed, "# AED File Used: " + aed }, lines.Take(2));
+            Assert.StartsWith("Filename\tGene\tChromosome\t", lines[2]);
+            Assert.EndsWith("\tPercent Gene Overlap\tGenome Version\tLOH\tTCID\tFold Change\tTCID Start Position\tTCID End Position\tTCID P-Value\tTCID Gene Symbol", lines[2]);
+            Assert.All(lines.Skip(2), l => Assert.Equal(20, l.Split('\t').Length));
+            Assert.Equal(new[]
+            {
+                "a.cychp\tGENEA\t1\t1200\t1800\t601\t3\tS1\t1000\t1999\t1000\t60.1\thg19\tLOH\tTC1\t2.5\t1300\t1400\t0.01\tGA",
+                "a.cychp\tGENEB\t1\t1900\t2100\t201\t3//1\tS1//S2\t1000//2000\t1999//2999\t1000//1000\t20.1//20.1\thg19\tLOH\tTC2//TC3\t-1.5//4\t1950//2060\t2050//2070\t0.02//-\tGB//GB",
+                "a.cychp\tGENEC\t2\t10\t20\t11\t-\t-\t-\t-\t-\t-\thg19\t-\t-\t-\t-\t-\t-\t-",
+                "a.cychp\tGENED\tX\t100\t200\t101\t2\tS3\t1\t500\t500\t20.2\thg19\t-\t-\t-\t-\t-\t-\t-",
+            }, lines.Skip(3));
+        }
+
+        [Fact]
+        public void CopyNumberOverlapReportNeedsTheFoldChangeColumnButNotThePValueColumn()
+        {
+            string folder = TestFiles.NewFolder();
+            string bed = Write(folder, "genes.bed", Bed);
+            string[] files = { Segments(folder, "a.cychp", "hg19") };
+            string output = Path.Combine(folder, "overlap.txt");
+            string noPValue = Write(folder, "nop.aed", AedHeader + "tac:foldChange(aed:Rational)\ttac:geneSymbol(aed:String)\nchr1\t1300\t1400\tTC1\t2.5\tGA\n");
+            string noFoldChange = Write(folder, "nofc.aed", AedHeader + "tac:pValue(aed:Rational)\nchr1\t1300\t1400\tTC1\t0.01\n");
+
+            Assert.True(ScriptRunner.Run("ArrayA.CopyNumberOverlap.ReportScript", "CopyNumberOverlapReport", files, new[] { output }, null,
+                out string error, out _, new Dictionary<string, string> { ["genome-file"] = bed, ["aed-file"] = noPValue }), error);
+            Assert.EndsWith("\tLOH\tTC1\t2.5\t1300\t1400\t-\tGA", Lines(output)[3]);
+
+            Assert.False(ScriptRunner.Run("ArrayA.CopyNumberOverlap.ReportScript", "CopyNumberOverlapReport", files, new[] { output }, null,
+                out error, out _, new Dictionary<string, string> { ["genome-file"] = bed, ["aed-file"] = noFoldChange }));
+            Assert.StartsWith("One or more of the required columns could not be found in the AED file " + noFoldChange, error);
+        }
+    }
+}
