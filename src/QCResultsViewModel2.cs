@@ -91,6 +91,9 @@ namespace Zensaro.AnalysisApplication.QCResults
                 qcExt = "awqcConfig";
             }
 
+            // The flags are set before the reload, which reads the report scripts only when shown.
+            SetVisibilityOfControls();
+
             // This runs before Table is created, so the reload sees Table as null and skips
             // restoring table rows. It is also the first reload, so the invalid-threshold warning
             // is not shown here.
@@ -125,8 +128,6 @@ namespace Zensaro.AnalysisApplication.QCResults
 
             _transmiss = _container.Resolve<IIxmelorTransmiss>();
             #endregion
-
-            SetVisibilityOfControls();
         }
 
         #endregion
