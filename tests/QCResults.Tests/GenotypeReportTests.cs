@@ -87,7 +87,7 @@ namespace QCResults.Tests
         {
             string folder = TestFiles.NewFolder();
             string db = AnnotationDb(folder);
-            var messages = new Messages();
+            var messages = new FakeMessageBox();
             var paramValues = new Dictionary<string, List<KeyValuePair<string, string>>>();
             var dialog = new GenotypeReportDlgViewModel("ArrayA", db, folder, folder, messages, null, null, paramValues, 1);
             Assert.Equal(new[] { "1", "X" }, dialog.ChrList);
@@ -98,7 +98,7 @@ namespace QCResults.Tests
             dialog.RegionStart = "400";
             dialog.RegionEnd = "250";
             Assert.False(dialog.Save());
-            string shown = Assert.Single(messages.Errors);
+            string shown = Assert.Single(messages.Shown);
             Assert.Contains("Please select a name for the Genotype Export report.", shown);
             Assert.Contains("Please select a chromosome to export", shown);
             Assert.Contains("the value of the start position must be less than that of the stop position", shown);
@@ -118,18 +118,6 @@ namespace QCResults.Tests
                 new[] { dialog.GenotypeOutputFolder }, paramValues, out string error, out _), error);
             string[] lines = Lines(Path.Combine(folder, "geno_a.txt"));
             Assert.Equal("S-3\tAB\t0.125\t3\t6\tAC\trs3\tX\t300", Assert.Single(lines, l => !l.StartsWith("#") && !l.StartsWith("Probe Set ID")));
-        }
-
-        private sealed class Messages : IMessageBoxService
-        {
-            public List<string> Errors { get; } = new List<string>();
-            public DialogState DialogState => DialogState.Yes;
-            public IMessageBoxService New() => this;
-            public void ShowError(string message) => Errors.Add(message);
-            public void ShowInformation(string message) { }
-            public void ShowSuccess(string message) { }
-            public void ShowWarning(string message) { }
-            public void ShowYesNo(string message, CustomDialogIcons icon) { }
         }
     }
 }
