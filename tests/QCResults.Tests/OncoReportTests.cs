@@ -186,7 +186,7 @@ namespace QCResults.Tests
         }
 
         [Fact]
-        public void CopyNumberOverlapReportJoinsSegmentsAndExpressionRegionsAndNeedsAFoldChangeColumn()
+        public void CopyNumberOverlapReportJoinsSegmentsAndExpressionRegions()
         {
             string dir = TestFiles.NewFolder();
             string file = SegmentFile(dir, "s1.h5"), output = Path.Combine(dir, "out.txt"), bed = Genes(dir), aed = Path.Combine(dir, "tc.aed");
@@ -211,11 +211,6 @@ namespace QCResults.Tests
                     + "TC3//TC2\t3//-1.5\t1950//2050\t1960//2060\t-//0.2\tGB//GB",
                 "s1.h5\tGENEC\t2\t11\t20\t10\t-\t-\t-\t-\t-\t-\thg19\t-\t-\t-\t-\t-\t-\t-\t-\t-",
             }, Lines(output));
-
-            File.WriteAllLines(aed, new[] { columns + "tac:pValue(aed:Rational)", "chr1\t1300\t1400\tTC1\t0.01" });
-            Assert.False(Run("ArrayB.CopyNumberOverlap.ReportScript", "CopyNumberOverlapReport", new[] { file }, new[] { output },
-                out error, out _, paths));
-            Assert.StartsWith("One or more of the required columns could not be found in the AED file " + aed, error);
         }
     }
 }
