@@ -39,9 +39,13 @@ namespace Zensaro.AnalysisApplication.QCResults
     public string ColumnName { get; private set; }
 
     /// <summary>
-    /// Gets the tag and the action as they were read in; Save writes these back.
+    /// Gets the tag as it was read in; Save writes it back.
     /// </summary>
     public string IxmelorKey { get; private set; }
+
+    /// <summary>
+    /// Gets the action as it was read in; Save writes it back.
+    /// </summary>
     public ActionType Action { get; private set; }
 
     /// <summary>

@@ -369,8 +369,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                                     // example "MT" names, which are skipped). The catch turns that
                                     // into an error for this file.
                                     outputChromosome = _chrList[currentPsChromosome.ToString()];
-                                    // "report_a.txt" becomes "report_a_Y.txt", while a base path
-                                    // such as "report_" becomes "report_Y.txt". Replace changes
+                                    // "report_a.txt" becomes "report_a_Y.txt". Replace changes
                                     // every ".txt" in the path, not only the last one.
                                     if (outputFile.EndsWith(".txt"))
                                         currentFile = outputFile.Replace(".txt", "_" + outputChromosome + ".txt"); // save legacy formatting

@@ -203,36 +203,64 @@ namespace Zensaro.Data.Calvin
         // Numbers sit big-endian in the first 1, 2 or 4 bytes of the value, as the MIME type's width says.
         private static string DecodeValue(byte[] v, string mimeType)
         {
-            object value = mimeType switch
+            object value;
+            switch (mimeType)
             {
-                "text/x-calvin-float" => BinaryPrimitives.ReadSingleBigEndian(v),
-                "text/x-calvin-integer-8" => (sbyte)v[0],
-                "text/x-calvin-unsigned-integer-8" => v[0],
-                "text/x-calvin-integer-16" => BinaryPrimitives.ReadInt16BigEndian(v),
-                "text/x-calvin-unsigned-integer-16" => BinaryPrimitives.ReadUInt16BigEndian(v),
-                "text/x-calvin-integer-32" => BinaryPrimitives.ReadInt32BigEndian(v),
-                "text/x-calvin-unsigned-integer-32" => BinaryPrimitives.ReadUInt32BigEndian(v),
-                "text/plain" => Encoding.BigEndianUnicode.GetString(v).TrimEnd('\0'),
-                _ => Encoding.Latin1.GetString(v).TrimEnd('\0'),
-            };
+                case "text/x-calvin-float":
+                    value = BinaryPrimitives.ReadSingleBigEndian(v);
+                    break;
+                case "text/x-calvin-integer-8":
+                    value = (sbyte)v[0];
+                    break;
+                case "text/x-calvin-unsigned-integer-8":
+                    value = v[0];
+                    break;
+                case "text/x-calvin-integer-16":
+                    value = BinaryPrimitives.ReadInt16BigEndian(v);
+                    break;
+                case "text/x-calvin-unsigned-integer-16":
+                    value = BinaryPrimitives.ReadUInt16BigEndian(v);
+                    break;
+                case "text/x-calvin-integer-32":
+                    value = BinaryPrimitives.ReadInt32BigEndian(v);
+                    break;
+                case "text/x-calvin-unsigned-integer-32":
+                    value = BinaryPrimitives.ReadUInt32BigEndian(v);
+                    break;
+                case "text/plain":
+                    value = Encoding.BigEndianUnicode.GetString(v).TrimEnd('\0');
+                    break;
+                default:
+                    value = Encoding.Latin1.GetString(v).TrimEnd('\0');
+                    break;
+            }
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         private static object Cell(byte[] row, Column column)
         {
             var b = row.AsSpan(column.Offset);
-            return column.Type switch
+            switch (column.Type)
             {
-                0 => (sbyte)b[0],
-                1 => b[0],
-                2 => BinaryPrimitives.ReadInt16BigEndian(b),
-                3 => BinaryPrimitives.ReadUInt16BigEndian(b),
-                4 => BinaryPrimitives.ReadInt32BigEndian(b),
-                5 => BinaryPrimitives.ReadUInt32BigEndian(b),
-                6 => BinaryPrimitives.ReadSingleBigEndian(b),
-                7 => Encoding.Latin1.GetString(b.Slice(4, BinaryPrimitives.ReadInt32BigEndian(b))),
-                _ => (object)Encoding.BigEndianUnicode.GetString(b.Slice(4, 2 * BinaryPrimitives.ReadInt32BigEndian(b))),
-            };
+                case 0:
+                    return (sbyte)b[0];
+                case 1:
+                    return b[0];
+                case 2:
+                    return BinaryPrimitives.ReadInt16BigEndian(b);
+                case 3:
+                    return BinaryPrimitives.ReadUInt16BigEndian(b);
+                case 4:
+                    return BinaryPrimitives.ReadInt32BigEndian(b);
+                case 5:
+                    return BinaryPrimitives.ReadUInt32BigEndian(b);
+                case 6:
+                    return BinaryPrimitives.ReadSingleBigEndian(b);
+                case 7:
+                    return Encoding.Latin1.GetString(b.Slice(4, BinaryPrimitives.ReadInt32BigEndian(b)));
+                default:
+                    return Encoding.BigEndianUnicode.GetString(b.Slice(4, 2 * BinaryPrimitives.ReadInt32BigEndian(b)));
+            }
         }
 
         private DataSet Find(string dataGroupName, string dataSetName)

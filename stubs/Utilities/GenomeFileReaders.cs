@@ -64,15 +64,15 @@ namespace Utilities
 
         protected virtual bool IsHeader(string line) => false;
 
-        protected Exception Invalid(string problem) => new InvalidDataException($"{FileName} is not a valid {Format} file: {problem}.");
+        protected Exception Invalid(string problem) => new InvalidDataException(string.Format("{0} is not a valid {1} file: {2}.", FileName, Format, problem));
 
         protected void Add(GenomeData data, int line, string chr, string start, string end, int offset, string desc, List<string> values)
         {
             if (!int.TryParse(start, NumberStyles.Integer, CultureInfo.InvariantCulture, out int s)
                 || !int.TryParse(end, NumberStyles.Integer, CultureInfo.InvariantCulture, out int e))
-                throw Invalid($"line {line} has a start or end position that is not an integer");
+                throw Invalid(string.Format("line {0} has a start or end position that is not an integer", line));
             if (s + offset > e || chr.Length == 0)
-                throw Invalid($"line {line} has no chromosome or an end before its start");
+                throw Invalid(string.Format("line {0} has no chromosome or an end before its start", line));
             data.AddRegion(chr, s + offset, e, desc, values);
         }
     }
@@ -90,7 +90,7 @@ namespace Utilities
             {
                 string[] f = text.Contains('\t') ? text.Split('\t') : text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (f.Length < 3)
-                    throw Invalid($"line {number} has fewer than the 3 columns chrom, start, end");
+                    throw Invalid(string.Format("line {0} has fewer than the 3 columns chrom, start, end", number));
                 Add(data, number, f[0].Trim(), f[1].Trim(), f[2].Trim(), 1, f.Length > 3 ? f[3].Trim() : string.Empty, new List<string>());
             }
             if (data.GenomeList.Count == 0)
@@ -111,7 +111,7 @@ namespace Utilities
             int Column(string name)
             {
                 int index = Array.FindIndex(tokens, t => t.StartsWith(name + "("));
-                return index >= 0 ? index : throw Invalid($"the column {name} is missing from the header row");
+                return index >= 0 ? index : throw Invalid(string.Format("the column {0} is missing from the header row", name));
             }
             int chr = Column("bio:sequence"), start = Column("bio:start"), end = Column("bio:end"), name = Column("aed:name");
             List<int> others = Enumerable.Range(0, tokens.Length).Except(new[] { chr, start, end, name }).ToList();

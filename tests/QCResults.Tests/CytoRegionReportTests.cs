@@ -10,7 +10,6 @@ namespace QCResults.Tests
     public class CytoRegionReportTests
     {
         private const string Bed = "#genome-version=hg19\nchr1\t1199\t1800\tGENEA\nchr1\t1899\t2100\tGENEB\nchr2\t9\t20\tGENEC\nchrX\t99\t200\tGENED\n";
-        private const string AedHeader = "bio:sequence(aed:String)\tbio:start(aed:Integer)\tbio:end(aed:Integer)\taed:name(aed:String)\t";
 
         private static string Segments(string folder, string name, string genome)
         {
@@ -31,8 +30,6 @@ namespace QCResults.Tests
             File.WriteAllText(path, text);
             return path;
         }
-
-        private static string[] Lines(string path) => File.ReadAllText(path).Replace("\r\n", "\n").TrimEnd('\n').Split('\n');
 
         [Fact]
         public void GeneReportGivesEachFileItsOwnThresholdResultAndTheOverlappingStates()
@@ -62,7 +59,7 @@ namespace QCResults.Tests
                 "b.cychp\t1\t1900\t2100\tGENEB\tFail\thg38\t3,1\tLOH",
                 "b.cychp\t2\t10\t20\tGENEC\tFail\thg38\t-\t-",
                 "b.cychp\tX\t100\t200\tGENED\tFail\thg38\t2\t-",
-            }, Lines(output));
+            }, TestFiles.Lines(output));
         }
 
         [Fact]
@@ -70,7 +67,7 @@ namespace QCResults.Tests
         {
             string folder = TestFiles.NewFolder();
             string bed = Write(folder, "genes.bed", Bed);
-            string aed = Write(folder, "tc.aed", "#genome-version=hg19\n" + AedHeader
+            string aed = Write(folder, "tc.aed", "#genome-version=hg19\n" + TestFiles.AedHeader
                 + "tac:foldChange(aed:Rational)\ttac:pValue(aed:Rational)\ttac:geneSymbol(aed:String)\n"
                 + "chr1\t1300\t1400\tTC1\t2.5\t0.01\tGA\nchr1\t1950\t2050\tTC2\t-1.5\t0.02\tGB\nchr1\t2060\t2070\tTC3\t4\t\tGB\n");
             string output = Path.Combine(folder, "overlap.txt");
@@ -78,7 +75,7 @@ namespace QCResults.Tests
             Assert.True(ScriptRunner.Run("ArrayA.CopyNumberOverlap.ReportScript", "CopyNumberOverlapReport", new[] { Segments(folder, "a.cychp", "hg19") },
                 new[] { output }, null, out string error, out _, new Dictionary<string, string> { ["genome-file"] = bed, ["aed-file"] = aed }), error);
 
-            string[] lines = Lines(output);
+            string[] lines = TestFiles.Lines(output);
             Assert.Equal(new[] { "# Region File Used: " + bed, "# AED File Used: " + aed }, lines.Take(2));
             Assert.StartsWith("Filename\tGene\tChromosome\t", lines[2]);
             Assert.EndsWith("\tPercent Gene Overlap\tGenome Version\tLOH\tTCID\tFold Change\tTCID Start Position\tTCID End Position\tTCID P-Value\tTCID Gene Symbol", lines[2]);
@@ -99,12 +96,12 @@ namespace QCResults.Tests
             string bed = Write(folder, "genes.bed", Bed);
             string[] files = { Segments(folder, "a.cychp", "hg19") };
             string output = Path.Combine(folder, "overlap.txt");
-            string noPValue = Write(folder, "nop.aed", AedHeader + "tac:foldChange(aed:Rational)\ttac:geneSymbol(aed:String)\nchr1\t1300\t1400\tTC1\t2.5\tGA\n");
-            string noFoldChange = Write(folder, "nofc.aed", AedHeader + "tac:pValue(aed:Rational)\nchr1\t1300\t1400\tTC1\t0.01\n");
+            string noPValue = Write(folder, "nop.aed", TestFiles.AedHeader + "tac:foldChange(aed:Rational)\ttac:geneSymbol(aed:String)\nchr1\t1300\t1400\tTC1\t2.5\tGA\n");
+            string noFoldChange = Write(folder, "nofc.aed", TestFiles.AedHeader + "tac:pValue(aed:Rational)\nchr1\t1300\t1400\tTC1\t0.01\n");
 
             Assert.True(ScriptRunner.Run("ArrayA.CopyNumberOverlap.ReportScript", "CopyNumberOverlapReport", files, new[] { output }, null,
                 out string error, out _, new Dictionary<string, string> { ["genome-file"] = bed, ["aed-file"] = noPValue }), error);
-            Assert.EndsWith("\tLOH\tTC1\t2.5\t1300\t1400\t-\tGA", Lines(output)[3]);
+            Assert.EndsWith("\tLOH\tTC1\t2.5\t1300\t1400\t-\tGA", TestFiles.Lines(output)[3]);
 
             Assert.False(ScriptRunner.Run("ArrayA.CopyNumberOverlap.ReportScript", "CopyNumberOverlapReport", files, new[] { output }, null,
                 out error, out _, new Dictionary<string, string> { ["genome-file"] = bed, ["aed-file"] = noFoldChange }));

@@ -19,11 +19,15 @@ namespace QCResults.Tests
             connection.Open();
             using var command = connection.CreateCommand();
             command.CommandText = "create table Information(key text, value text); insert into Information values "
-                + $"('{AffxResource.AnnotNetAffxAnnotBuild}','36'),('{AffxResource.AnnotArrayType}','ArrayA'),('{AffxResource.AnnotNCBIGenomeVersion}','37'),"
-                + $"('{AffxResource.AnnotUSCSGenomeVersion}','hg19'),('{AffxResource.AnnotDbSnpVersion}','138');"
+                + "(@build,'36'),(@arrayType,'ArrayA'),(@ncbi,'37'),(@ucsc,'hg19'),(@dbSnp,'138');"
                 + "create table Annotations(ProbeSet_ID text, dbSNP_RS_ID text, Allele_A text, Allele_B text, Strand text);"
                 + "insert into Annotations values ('S-1','rs1','A','G','+'),('S-2','rs2','C','T','-'),('S-3','rs3','A','C','+');"
                 + "create table Chromosome(key integer, shortname text); insert into Chromosome values (1,'1'),(24,'X'),(26,'MT'),(27,' ');";
+            command.Parameters.AddWithValue("@build", AffxResource.AnnotNetAffxAnnotBuild);
+            command.Parameters.AddWithValue("@arrayType", AffxResource.AnnotArrayType);
+            command.Parameters.AddWithValue("@ncbi", AffxResource.AnnotNCBIGenomeVersion);
+            command.Parameters.AddWithValue("@ucsc", AffxResource.AnnotUSCSGenomeVersion);
+            command.Parameters.AddWithValue("@dbSnp", AffxResource.AnnotDbSnpVersion);
             command.ExecuteNonQuery();
             return path;
         }
@@ -46,8 +50,6 @@ namespace QCResults.Tests
             ScriptRunner.Run("ArrayA.Genotype.ReportScript", "GenotypeRpt", files, new[] { output },
                 new Dictionary<string, List<KeyValuePair<string, string>>> { ["GenotypeReport"] = choices }, out error, out _);
 
-        private static string[] Lines(string path) => File.ReadAllText(path).Replace("\r\n", "\n").TrimEnd('\n').Split('\n');
-
         [Fact]
         public void GenotypeReportWritesAllFilesToTheChosenPathOrOneReportPerFile()
         {
@@ -59,7 +61,7 @@ namespace QCResults.Tests
             string output = Path.Combine(TestFiles.NewFolder(), "geno.txt");
             Assert.True(Run(files, output, choices, out string error), error);
             Assert.Equal(new[] { output }, Directory.GetFiles(Path.GetDirectoryName(output)));
-            string[] lines = Lines(output);
+            string[] lines = TestFiles.Lines(output);
             Assert.Contains("# Array Annotation Database NetAffx Build: 36", lines);
             Assert.Contains($"# CHP File 2 {files[1]} (NA36)", lines);
             Assert.Equal(new[]
@@ -76,7 +78,7 @@ namespace QCResults.Tests
             output = Path.Combine(TestFiles.NewFolder(), "geno.txt");
             Assert.True(Run(files, output, choices, out error), error);
             Assert.Equal(new[] { "geno_a.txt", "geno_b.txt" }, Directory.GetFiles(Path.GetDirectoryName(output)).Select(Path.GetFileName).OrderBy(n => n));
-            lines = Lines(output.Replace("geno.txt", "geno_b.txt"));
+            lines = TestFiles.Lines(output.Replace("geno.txt", "geno_b.txt"));
             Assert.Equal(new[] { "Probe Set ID\tCall Codes\tConfidence\tSignal A\tSignal B\tForward Strand Base Calls\tdbSNP RS ID\tChromosome\tChromosomal Position",
                 "S-1\tAB\t0.5\t1.2346\t4\tAG\trs1\t1\t100", "S-2\tAA\t0.25\t2\t5\tGG\trs2\t1\t200", "S-3\tNoCall\t0.125\t3\t6\t\trs3\tX\t300" },
                 lines.SkipWhile(l => l.StartsWith("#")));
@@ -116,7 +118,7 @@ namespace QCResults.Tests
             // The report run with these choices, as the UI does after the dialog.
             Assert.True(ScriptRunner.Run("ArrayA.Genotype.ReportScript", "GenotypeRpt", new[] { Chp(folder, "a.cychp", new[] { 6, 7, 8 }) },
                 new[] { dialog.GenotypeOutputFolder }, paramValues, out string error, out _), error);
-            string[] lines = Lines(Path.Combine(folder, "geno_a.txt"));
+            string[] lines = TestFiles.Lines(Path.Combine(folder, "geno_a.txt"));
             Assert.Equal("S-3\tAB\t0.125\t3\t6\tAC\trs3\tX\t300", Assert.Single(lines, l => !l.StartsWith("#") && !l.StartsWith("Probe Set ID")));
         }
     }

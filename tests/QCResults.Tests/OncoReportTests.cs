@@ -21,7 +21,6 @@ namespace QCResults.Tests
             tables.ToDictionary(t => t.Name, t => (t.Columns, t.Rows));
 
         private static object[] Row(params object[] cells) => cells;
-        private static string[] Lines(string path) => File.ReadAllLines(path);
 
         private static bool Run(string script, string type, string[] files, string[] outputs, out string error, out List<string> warnings,
             Dictionary<string, string> attributes = null, Dictionary<string, List<KeyValuePair<string, string>>> paramValues = null) =>
@@ -75,11 +74,11 @@ namespace QCResults.Tests
             string a = Path.Combine(dir, "a.h5"), b = Path.Combine(dir, "b.h5"), c = Path.Combine(dir, "c.h5"), output = Path.Combine(dir, "out.txt");
             string[] columns = { "ProbeSetName", "ProbeSetName_&size", "Log2Ratio" };
             Hdf5Writer.Write(a, Header, new() { ["ProbeSets"] = Group(("CopyNumber", columns, new[] { Row("P1", 2, 0.5f), Row("P2", 2, -1f) })) });
-            Hdf5Writer.Write(b, Header, new() { ["ProbeSets"] = Group(("CopyNumber", columns, new[] { Row("P3", 2, 1.5f) })) }, 8);
+            Hdf5Writer.Write(b, Header, new() { ["ProbeSets"] = Group(("CopyNumber", columns, new[] { Row("P3", 2, 1.5f) })) });
             Hdf5Writer.Write(c, Header, new() { ["ProbeSets"] = Group(("CopyNumber", new[] { "ProbeSetName", "Log2" }, new[] { Row("P4", 2f) })) });
 
             Assert.True(Run("ArrayB.NormalTable.ReportScript", "NormalTable", new[] { a, b }, new[] { output }, out string error, out _), error);
-            Assert.Equal(new[] { "ProbeSetName\tLog2Ratio", "P1\t0.5", "P2\t-1", "P3\t1.5" }, Lines(output));
+            Assert.Equal(new[] { "ProbeSetName\tLog2Ratio", "P1\t0.5", "P2\t-1", "P3\t1.5" }, TestFiles.Lines(output));
             Assert.False(Run("ArrayB.NormalTable.ReportScript", "NormalTable", new[] { a, c }, new[] { output }, out error, out _));
             Assert.Equal("The columns are not the same across all files.", error);
         }
@@ -100,7 +99,7 @@ namespace QCResults.Tests
                 ("AllelicData", new[] { "ProbeSetName", "Chromosome", "BAF" }, new[] { Row("P1", (byte)1, 0.5f) })) });
 
             Assert.True(Run("ArrayB.ProbesetTable.ReportScript", "ProbesetTable", new[] { a, b }, new[] { output }, out string error, out _), error);
-            string[] lines = Lines(output);
+            string[] lines = TestFiles.Lines(output);
             Assert.Equal("ProbeSetName\tChromosome\tPosition\tLog2Ratio (a.h5)\tBAF (a.h5)\tLog2Ratio (b.h5)\tBAF (b.h5)", lines[0]);
             Assert.Equal(new[] { "P1\t1\t100\t0.5\t0.25\t0.75\t0.5", "P2\t24\t200\t-1.25\t0.125\t---\t---", "P3\t2\t300\t---\t---\t1\t---" },
                 lines.Skip(1).OrderBy(l => l));
@@ -121,7 +120,7 @@ namespace QCResults.Tests
                 "1\t1000\t1999\tCN\t3\t0.457\t0.25\t0.2\thg19\tseg.h5",
                 "1\t2000\t2999\tCN\t1\t-1.125\t0.5\t0.2\thg19\tseg.h5",
                 "1\t1500\t2500\tLOH\t1\t-\t-\t0.2\thg19\tseg.h5",
-            }, Lines(output));
+            }, TestFiles.Lines(output));
             Assert.False(Run("ArrayB.SegmentTable.ReportScript", "SegmentTable", new[] { noLoh }, new[] { output }, out error, out _));
             Assert.Equal("There was no table entry with the name 'TuscanLOH'.", error);
         }
@@ -139,7 +138,10 @@ namespace QCResults.Tests
                 connection.Open();
                 using SQLiteCommand command = connection.CreateCommand();
                 command.CommandText = "create table SomaticMutations(ProbeSet_ID text, Gene text, Note text);"
-                    + "insert into SomaticMutations values ('M2', 'TP53', 'hotspot'), ('M3', 'EGFR', 'x'), ('M1', 'KRAS', null);";
+                    + "insert into SomaticMutations values (@p0, @p1, @p2), (@p3, @p4, @p5), (@p6, @p7, null);";
+                string[] values = { "M2", "TP53", "hotspot", "M3", "EGFR", "x", "M1", "KRAS" };
+                for (int i = 0; i < values.Length; i++)
+                    command.Parameters.AddWithValue("@p" + i, values[i]);
                 command.ExecuteNonQuery();
             }
             var annotation = new Dictionary<string, string> { ["annotation-file"] = db };
@@ -147,8 +149,8 @@ namespace QCResults.Tests
             Assert.True(Run("ArrayB.SomaticTable.ReportScript", "SomaticTable", new[] { som, none }, outputs, out string error,
                 out List<string> warnings, annotation), error);
             Assert.Equal(new[] { "FileName\tProbeSetName\tGene\tAAChange", "som.h5\tM1\tKRAS\tG12D", "som.h5\tM2\tTP53\tR175H", "som.h5\tM1\tKRAS\tG12V" },
-                Lines(outputs[0]));
-            Assert.Equal(new[] { "ProbeSetName\tGene\tNote", "M2\tTP53\thotspot", "M1\tKRAS\t---" }, Lines(outputs[1]));
+                TestFiles.Lines(outputs[0]));
+            Assert.Equal(new[] { "ProbeSetName\tGene\tNote", "M2\tTP53\thotspot", "M1\tKRAS\t---" }, TestFiles.Lines(outputs[1]));
             Assert.EndsWith("because no somatic mutation table found:\nnone.h5", Assert.Single(warnings));
 
             Assert.True(Run("ArrayB.SomaticTable.ReportScript", "SomaticTable", new[] { none }, outputs, out error, out warnings, annotation));
@@ -176,8 +178,8 @@ namespace QCResults.Tests
                 "s1.h5\t1\t1201\t1800\tGENEA\tPass\thg19\t0.457\t0.25\t3\tLOH",
                 "s1.h5\t1\t1901\t2100\tGENEB\tPass\thg19\t0.457,-1.125\t0.25,0.5\t3,1\tLOH",
                 "s1.h5\t2\t11\t20\tGENEC\tPass\thg19\t-\t-\t-\t-",
-            }, Lines(output).Take(5));
-            Assert.Equal("s2.h5\t1\t1201\t1800\tGENEA\tFail\thg19\t0.457\t0.25\t3\tLOH", Lines(output)[5]);
+            }, TestFiles.Lines(output).Take(5));
+            Assert.Equal("s2.h5\t1\t1201\t1800\tGENEA\tFail\thg19\t0.457\t0.25\t3\tLOH", TestFiles.Lines(output)[5]);
 
             File.WriteAllText(bed, "chr1\tx\t10\tBAD\n");
             Assert.False(Run("ArrayB.GeneReport.ReportScript", "GeneReport", files, new[] { output }, out error, out _,
@@ -190,10 +192,9 @@ namespace QCResults.Tests
         {
             string dir = TestFiles.NewFolder();
             string file = SegmentFile(dir, "s1.h5"), output = Path.Combine(dir, "out.txt"), bed = Genes(dir), aed = Path.Combine(dir, "tc.aed");
-            string columns = "bio:sequence(aed:String)\tbio:start(aed:Integer)\tbio:end(aed:Integer)\taed:name(aed:String)\t";
             File.WriteAllLines(aed, new[]
             {
-                columns + "tac:foldChange(aed:Rational)\ttac:pValue(aed:Rational)\ttac:geneSymbol(aed:String)",
+                TestFiles.AedHeader + "tac:foldChange(aed:Rational)\ttac:pValue(aed:Rational)\ttac:geneSymbol(aed:String)",
                 "chr1\t1300\t1400\tTC1\t2.5\t0.01\tGA", "chr1\t2050\t2060\tTC2\t-1.5\t0.2\tGB", "chr1\t1950\t1960\tTC3\t3\t\tGB",
             });
             var paths = new Dictionary<string, string> { ["genome-file"] = bed, ["aed-file"] = aed };
@@ -210,7 +211,7 @@ namespace QCResults.Tests
                 "s1.h5\tGENEB\t1\t1901\t2100\t200\t3//1\tS1//S2\t1000//2000\t1999//2999\t1000//1000\t20//20\thg19\tLOH\t0.457//-1.125\t0.25//0.5\t"
                     + "TC3//TC2\t3//-1.5\t1950//2050\t1960//2060\t-//0.2\tGB//GB",
                 "s1.h5\tGENEC\t2\t11\t20\t10\t-\t-\t-\t-\t-\t-\thg19\t-\t-\t-\t-\t-\t-\t-\t-\t-",
-            }, Lines(output));
+            }, TestFiles.Lines(output));
         }
     }
 }

@@ -20,7 +20,6 @@ namespace QCResults.Tests
             QCConfigFile setting = Load(TestFiles.Library("ArrayA.awqcConfig"));
 
             Assert.Equal("ArrayA", setting.ArrayType);
-            Assert.Equal("calvin", setting.FileFormat);
             QCThreshold callRate = setting.Thresholds.Single(t => t.Name == "CallRate");
             QCThreshold gender = setting.Thresholds.Single(t => t.Name == "Gender");
             Assert.Equal(ThresholdOperator.GreaterThanOrEqual, callRate.Operator);

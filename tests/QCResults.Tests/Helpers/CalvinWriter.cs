@@ -10,24 +10,16 @@ namespace QCResults.Tests
 {
     internal sealed class CalvinWriter
     {
-        public const byte I8 = 0, U8 = 1, I16 = 2, U16 = 3, I32 = 4, U32 = 5, F32 = 6, Ascii = 7, Wide = 8;
+        public const byte U8 = 1, I32 = 4, U32 = 5, F32 = 6, Ascii = 7;
 
         private readonly List<(string Name, object Value)> parameters = new List<(string, object)>();
-        private readonly List<(string Name, object Value)> parentParameters = new List<(string, object)>();
         private readonly List<(string Group, string Set, (string Name, byte Type)[] Columns, object[][] Rows)> sets =
             new List<(string, string, (string, byte)[], object[][])>();
 
-        // A string value is written as text/plain, a float as text/x-calvin-float, an int as text/x-calvin-integer-32.
+        // A string value is written as text/plain, a float as text/x-calvin-float.
         public CalvinWriter Param(string name, object value)
         {
             parameters.Add((name, value));
-            return this;
-        }
-
-        // Parameters of one parent header (written only when at least one is given).
-        public CalvinWriter ParentParam(string name, object value)
-        {
-            parentParameters.Add((name, value));
             return this;
         }
 
@@ -48,7 +40,7 @@ namespace QCResults.Tests
             Num(s, groups.Count, 4);
             long groupSlot = s.Position;
             Num(s, 0, 4);
-            Header(s, parameters, parentParameters);
+            Header(s, parameters);
             foreach (var group in groups)
             {
                 var groupSets = sets.Where(t => t.Group == group).ToList();
@@ -88,9 +80,9 @@ namespace QCResults.Tests
         }
 
         private static int Size(byte type, int maxLength) =>
-            type <= U8 ? 1 : type <= U16 ? 2 : type <= F32 ? 4 : type == Ascii ? 4 + maxLength : 4 + 2 * maxLength;
+            type == U8 ? 1 : type <= F32 ? 4 : 4 + maxLength;
 
-        private static void Header(Stream s, List<(string Name, object Value)> own, List<(string Name, object Value)> parent)
+        private static void Header(Stream s, List<(string Name, object Value)> own)
         {
             Num(s, 4, 4);
             s.Write(Encoding.ASCII.GetBytes("test"));
@@ -109,11 +101,6 @@ namespace QCResults.Tests
                         Num(s, BitConverter.SingleToInt32Bits(f), 4);
                         WStr(s, "text/x-calvin-float");
                         break;
-                    case int i:
-                        Num(s, 4, 4);
-                        Num(s, i, 4);
-                        WStr(s, "text/x-calvin-integer-32");
-                        break;
                     default:
                         var bytes = Encoding.BigEndianUnicode.GetBytes((string)value);
                         Num(s, bytes.Length, 4);
@@ -122,9 +109,7 @@ namespace QCResults.Tests
                         break;
                 }
             }
-            Num(s, parent != null && parent.Count > 0 ? 1 : 0, 4);
-            if (parent != null && parent.Count > 0)
-                Header(s, parent, null);
+            Num(s, 0, 4); // no parent headers
         }
 
         private static void Cell(Stream s, byte type, int size, object value)
@@ -132,20 +117,13 @@ namespace QCResults.Tests
             long end = s.Position + size;
             switch (type)
             {
-                case I8: Num(s, Convert.ToSByte(value), 1); break;
                 case U8: Num(s, Convert.ToByte(value), 1); break;
-                case I16: Num(s, Convert.ToInt16(value), 2); break;
-                case U16: Num(s, Convert.ToUInt16(value), 2); break;
                 case I32: Num(s, Convert.ToInt32(value), 4); break;
                 case U32: Num(s, Convert.ToUInt32(value), 4); break;
                 case F32: Num(s, BitConverter.SingleToInt32Bits(Convert.ToSingle(value)), 4); break;
-                case Ascii:
-                    Num(s, value.ToString().Length, 4);
-                    s.Write(Encoding.ASCII.GetBytes(value.ToString()));
-                    break;
                 default:
                     Num(s, value.ToString().Length, 4);
-                    s.Write(Encoding.BigEndianUnicode.GetBytes(value.ToString()));
+                    s.Write(Encoding.ASCII.GetBytes(value.ToString()));
                     break;
             }
             while (s.Position < end)

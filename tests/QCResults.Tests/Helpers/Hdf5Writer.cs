@@ -2,7 +2,7 @@
 // Root string attributes = header parameters; groups: group name -> table name -> (column names, rows), each table
 // becoming a compound dataset whose members are the columns in order.
 // Each column's type is the CLR type of its value in the first row (int, float, double, string, ...); a table needs
-// at least one row. stringLength 0 writes variable-length strings, a positive value fixed-length strings of that size.
+// at least one row. Strings are variable-length.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -18,7 +18,7 @@ namespace QCResults.Tests
         private static int typeCount;
 
         public static void Write(string path, Dictionary<string, string> parameters,
-            Dictionary<string, Dictionary<string, (string[] Columns, object[][] Rows)>> groups, int stringLength = 0)
+            Dictionary<string, Dictionary<string, (string[] Columns, object[][] Rows)>> groups)
         {
             H5File file = new H5File();
             foreach (KeyValuePair<string, string> p in parameters ?? new Dictionary<string, string>())
@@ -30,7 +30,7 @@ namespace QCResults.Tests
                     group[t.Key] = ToCompoundArray(t.Value);
                 file[g.Key] = group;
             }
-            file.Write(path, new H5WriteOptions(DefaultStringLength: stringLength));
+            file.Write(path);
         }
 
         // PureHDF writes an array of structs as a compound dataset (public fields = members, in declaration order),
