@@ -75,13 +75,14 @@ namespace Zensaro.AnalysisApplication.QCResults
 
         /// <summary>
         /// If a parameter name appears more than once, the last match wins; columns with no match
-        /// keep their earlier HeaderValue.
+        /// are empty.
         /// </summary>
         protected void GetHeaderColumnValues(CalvinData calvinData)
         {
             ParameterCollection parameters = calvinData.DataHeader.Parameters;
             foreach (HeaderParamColumn hdrParam in exportParams.HeaderParamColumns)
             {
+                hdrParam.HeaderValue = String.Empty;
                 foreach (Parameter param in parameters)
                 {
                     if (param.Name == hdrParam.ParameterName)

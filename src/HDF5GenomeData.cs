@@ -325,7 +325,7 @@ namespace Zensaro.AnalysisApplication.QCResults
 
         /// <summary>
         /// Copies each configured header parameter's value from the file, taking the first
-        /// parameter with a matching name. A parameter not found keeps its earlier value.
+        /// parameter with a matching name. A parameter not found gives an empty value.
         /// </summary>
         public void GetHeaderColumnValues(Hdf5ResultFileReader reader)
         {
@@ -334,6 +334,7 @@ namespace Zensaro.AnalysisApplication.QCResults
 
             foreach (HeaderParamColumn headerParam in this.exportParams.HeaderParamColumns)
             {
+                headerParam.HeaderValue = String.Empty;
                 foreach (KeyValuePair<string, string> parameter in parameters)
                 {
                     if (headerParam.ParameterName == parameter.Key)

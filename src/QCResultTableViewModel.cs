@@ -473,7 +473,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                                         case ColumnType.QCMetric:
                                             // An empty value is written as "---". A numeric value
                                             // is reformatted before it is written. The pass test
-                                            // is then run on the reformatted text.
+                                            // is the row's own, on the value as it was read.
                                             string value = row[column.QC.Key];
                                             if (string.IsNullOrEmpty(value))
                                             {
@@ -490,7 +490,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                                                 // Pass/Fail result.
                                                 if (row.Exist)
                                                 {
-                                                    values.Add(column.QC.Pass(value) ? "Pass" : "Fail");
+                                                    values.Add(row.Pass(column.QC) ? "Pass" : "Fail");
                                                 }
                                                 else
                                                 {
@@ -844,7 +844,7 @@ namespace Zensaro.AnalysisApplication.QCResults
         }
 
         /// <summary>
-        /// This adds a (file name, threshold summary) pair for every row in Rows, selected or not,
+        /// This adds a (file path, threshold summary) pair for every row in Rows, selected or not,
         /// and always returns true.
         /// </summary>
         private bool GetQCThresholdTestResults(ref List<KeyValuePair<string, string>> qcresults)
@@ -854,7 +854,7 @@ namespace Zensaro.AnalysisApplication.QCResults
             IEnumerable<QCThreshold> qcs = columns.Where(cvm => cvm.QC != null).Select(cvm => cvm.QC);
             foreach (QCResultRowViewModel row in Rows)
             {
-                qcresults.Add(new KeyValuePair<string, string>(row.FileName, ThresholdTestConverter.Convert(row, qcs)));
+                qcresults.Add(new KeyValuePair<string, string>(row.FilePath, ThresholdTestConverter.Convert(row, qcs)));
             }
             return true;
         }

@@ -54,7 +54,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                 throw new Exception("There must be at least one valid table column");
             }
 
-            // paramValues must not be null. The "qc-threshold" list holds one (file name, result)
+            // paramValues must not be null. The "qc-threshold" list holds one (file path, result)
             // entry per result file.
             if (!paramValues.ContainsKey("qc-threshold"))
                 throw new Exception("The qc threshold value was not provided");
@@ -112,7 +112,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                             geneReportBase.GetData(geneRegion, genomeCnData[0].GetGenomeDataForChromosome(geneRegion.Chr),
                                 genomeCnData[1].GetGenomeDataForChromosome(geneRegion.Chr));
                             // Every row carries the threshold result of its own file.
-                            PostValues(geneRegion, files[i], qcThresholds.FirstOrDefault(q => q.Key == Path.GetFileName(files[i])).Value, ref values);
+                            PostValues(geneRegion, files[i], qcThresholds.FirstOrDefault(q => q.Key == files[i]).Value, ref values);
                             resultsWriter.WriteLine(String.Join("\t", values));
 
                         }//end.  foreach( geneRegion... ) 

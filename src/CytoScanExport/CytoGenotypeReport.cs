@@ -482,7 +482,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
             if (!string.IsNullOrEmpty(_selectedSNPList))
             {
                 writer.WriteLine("#SNP List File: " + _selectedSNPList);
-                writer.WriteLine("SNP List MD5: " + _snpListCheckSum);
+                writer.WriteLine("#SNP List MD5: " + _snpListCheckSum);
             }
 
             int j = 1;

@@ -87,8 +87,8 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                             }
 
                             geneReportBase.GetData(region, genomeDataForAllChroms[0].GetGenomeDataForChromosome(region.Chr), genomeDataForAllChroms[1].GetGenomeDataForChromosome(region.Chr));
-                            // Each file gets its own threshold result, keyed by its file name.
-                            PostValues(region, files[fileIndex], qcThresholds.FirstOrDefault(q => q.Key == Path.GetFileName(files[fileIndex])).Value, ref values);
+                            // Each file gets its own threshold result, keyed by its path.
+                            PostValues(region, files[fileIndex], qcThresholds.FirstOrDefault(q => q.Key == files[fileIndex]).Value, ref values);
                             streamWriter.WriteLine(string.Join("\t", values));
 
                         }

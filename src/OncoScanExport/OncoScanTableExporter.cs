@@ -562,14 +562,15 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
 
         /// <summary>
         /// Copies into each HeaderParamColumn the value of the first file parameter whose name
-        /// matches exactly (case-sensitive). If no parameter matches, HeaderValue keeps whatever
-        /// value it already held. The objects are shared across files.
+        /// matches exactly (case-sensitive). If no parameter matches, HeaderValue is empty. The
+        /// objects are shared across files.
         /// </summary>
         public void GetHeaderColumnValues(Hdf5ResultFileReader reader, List<HeaderParamColumn> headerParams)
         {
             List<KeyValuePair<string, string>> ret = reader.GetAllParameters(String.Empty);
             foreach (HeaderParamColumn hpc in headerParams)
             {
+                hpc.HeaderValue = String.Empty;
                 foreach (KeyValuePair<string, string> kv in ret)
                 {
                     if (hpc.ParameterName == kv.Key)

@@ -200,7 +200,7 @@ namespace Zensaro.Data.Calvin
             return parameters;
         }
 
-        // Numbers sit big-endian in the first 1, 2 or 4 bytes of the value, as the MIME type's width says.
+        // Every integer parameter is stored as a 4-byte big-endian integer and narrowed to its MIME type's width.
         private static string DecodeValue(byte[] v, string mimeType)
         {
             object value;
@@ -210,16 +210,16 @@ namespace Zensaro.Data.Calvin
                     value = BinaryPrimitives.ReadSingleBigEndian(v);
                     break;
                 case "text/x-calvin-integer-8":
-                    value = (sbyte)v[0];
+                    value = (sbyte)BinaryPrimitives.ReadInt32BigEndian(v);
                     break;
                 case "text/x-calvin-unsigned-integer-8":
-                    value = v[0];
+                    value = (byte)BinaryPrimitives.ReadUInt32BigEndian(v);
                     break;
                 case "text/x-calvin-integer-16":
-                    value = BinaryPrimitives.ReadInt16BigEndian(v);
+                    value = (short)BinaryPrimitives.ReadInt32BigEndian(v);
                     break;
                 case "text/x-calvin-unsigned-integer-16":
-                    value = BinaryPrimitives.ReadUInt16BigEndian(v);
+                    value = (ushort)BinaryPrimitives.ReadUInt32BigEndian(v);
                     break;
                 case "text/x-calvin-integer-32":
                     value = BinaryPrimitives.ReadInt32BigEndian(v);

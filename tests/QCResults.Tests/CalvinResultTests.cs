@@ -23,7 +23,7 @@ namespace QCResults.Tests
             string dir = TestFiles.NewFolder();
             string good = Path.Combine(dir, "good.cychp"), bad = Path.Combine(dir, "bad.cychp"), noType = Path.Combine(dir, "none.cychp");
             new CalvinWriter().Param("zensaro-array-type", "ArrayA").Param("zensaro-chipsummary-CallRate", 98.5f)
-                .Param("zensaro-chipsummary-Gender", "female").Save(good);
+                .Param("zensaro-chipsummary-Gender", "female").Param("zensaro-chipsummary-SegmentCount", (short)12).Save(good);
             new CalvinWriter().Param("zensaro-array-type", "ArrayA").Param("zensaro-chipsummary-CallRate", 90.25f)
                 .Param("zensaro-chipsummary-Gender", "female").Save(bad);
             new CalvinWriter().Param("zensaro-chipsummary-CallRate", 98.5f).Save(noType);
@@ -34,6 +34,7 @@ namespace QCResults.Tests
             Assert.Null(message);
             Assert.Equal("ArrayA", row.ArrayType);
             Assert.Equal("98.5", row["zensaro-chipsummary-CallRate"]);
+            Assert.Equal("12", row["zensaro-chipsummary-SegmentCount"]);
             Assert.True(row.AllPass(setting.Thresholds));
             Assert.True(QCResultRowViewModel.ReadFile(bad, "calvin", out QCResultRowViewModel badRow, out message));
             Assert.False(badRow.Pass(setting.Thresholds.Single(t => t.Name == "CallRate")));

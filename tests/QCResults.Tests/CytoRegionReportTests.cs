@@ -11,15 +11,16 @@ namespace QCResults.Tests
     {
         private const string Bed = "#genome-version=hg19\nchr1\t1199\t1800\tGENEA\nchr1\t1899\t2100\tGENEB\nchr2\t9\t20\tGENEC\nchrX\t99\t200\tGENED\n";
 
+        // A null genome leaves the genome-version parameter out.
         private static string Segments(string folder, string name, string genome)
         {
-            var columns = new[] { ("SegmentID", CalvinWriter.Ascii), ("Chromosome", CalvinWriter.U8), ("StartPosition", CalvinWriter.U32),
-                ("StopPosition", CalvinWriter.U32), ("State", CalvinWriter.F32) };
+            var columns = new[] { ("Chromosome", CalvinWriter.U8), ("StartPosition", CalvinWriter.U32),
+                ("StopPosition", CalvinWriter.U32), ("State", CalvinWriter.F32), ("SegmentID", CalvinWriter.Ascii) };
             string path = Path.Combine(folder, name);
-            new CalvinWriter().Param("zensaro-algorithm-param-genome-version", genome)
-                .Table("Segments", "CN", columns, new object[] { "S1", 1, 1000, 1999, 3f }, new object[] { "S2", 1, 2000, 2999, 1f },
-                    new object[] { "S3", 24, 1, 500, 2f })
-                .Table("Segments", "LOH", columns, new object[] { "L1", 1, 1500, 2500, 1f })
+            CalvinWriter writer = genome == null ? new CalvinWriter() : new CalvinWriter().Param("zensaro-algorithm-param-genome-version", genome);
+            writer.Table("Segments", "CN", columns, new object[] { 1, 1000, 1999, 3f, "S1" }, new object[] { 1, 2000, 2999, 1f, "S2" },
+                    new object[] { 24, 1, 500, 2f, "S3" })
+                .Table("Segments", "LOH", columns, new object[] { 1, 1500, 2500, 1f, "L1" })
                 .Save(path);
             return path;
         }
@@ -36,12 +37,13 @@ namespace QCResults.Tests
         {
             string folder = TestFiles.NewFolder();
             string bed = Write(folder, "genes.bed", Bed);
-            string[] files = { Segments(folder, "a.cychp", "hg19"), Segments(folder, "b.cychp", "hg38") };
+            // Two files of one name in two folders, as the table accepts them; the second has no genome version.
+            string[] files = { Segments(folder, "a.cychp", "hg19"), Segments(Directory.CreateDirectory(Path.Combine(folder, "b")).FullName, "a.cychp", null) };
             string output = Path.Combine(folder, "genes.txt");
-            // As the UI builds it: one entry per row of the table, keyed by file name.
+            // As the UI builds it: one entry per row of the table, keyed by file path.
             var paramValues = new Dictionary<string, List<KeyValuePair<string, string>>>
             {
-                ["qc-threshold"] = new List<KeyValuePair<string, string>> { new("c.cychp", "Pass"), new("b.cychp", "Fail"), new("a.cychp", "Pass") }
+                ["qc-threshold"] = new List<KeyValuePair<string, string>> { new(Path.Combine(folder, "c.cychp"), "Pass"), new(files[1], "Fail"), new(files[0], "Pass") }
             };
 
             Assert.True(ScriptRunner.Run("ArrayA.GeneReport.ReportScript", "GeneReport", files, new[] { output }, paramValues,
@@ -55,10 +57,10 @@ namespace QCResults.Tests
                 "a.cychp\t1\t1900\t2100\tGENEB\tPass\thg19\t3,1\tLOH",
                 "a.cychp\t2\t10\t20\tGENEC\tPass\thg19\t-\t-",
                 "a.cychp\tX\t100\t200\tGENED\tPass\thg19\t2\t-",
-                "b.cychp\t1\t1200\t1800\tGENEA\tFail\thg38\t3\tLOH",
-                "b.cychp\t1\t1900\t2100\tGENEB\tFail\thg38\t3,1\tLOH",
-                "b.cychp\t2\t10\t20\tGENEC\tFail\thg38\t-\t-",
-                "b.cychp\tX\t100\t200\tGENED\tFail\thg38\t2\t-",
+                "a.cychp\t1\t1200\t1800\tGENEA\tFail\t\t3\tLOH",
+                "a.cychp\t1\t1900\t2100\tGENEB\tFail\t\t3,1\tLOH",
+                "a.cychp\t2\t10\t20\tGENEC\tFail\t\t-\t-",
+                "a.cychp\tX\t100\t200\tGENED\tFail\t\t2\t-",
             }, TestFiles.Lines(output));
         }
 

@@ -56,14 +56,16 @@ namespace QCResults.Tests
             string folder = TestFiles.NewFolder();
             string db = AnnotationDb(folder);
             string[] files = { Chp(folder, "a.cychp", new[] { 6, 7, 8 }), Chp(folder, "b.cychp", new[] { 8, 6, 2 }) };
-            var choices = new List<KeyValuePair<string, string>> { new("AnnotationFile", db), new("Chromosome", "All") };
+            string snpList = Path.Combine(folder, "snps.txt");
+            File.WriteAllLines(snpList, new[] { "probeset_id", "S-1", "S-2", "S-3" });
+            var choices = new List<KeyValuePair<string, string>> { new("AnnotationFile", db), new("Chromosome", "All"), new("SnpList", snpList) };
 
             string output = Path.Combine(TestFiles.NewFolder(), "geno.txt");
             Assert.True(Run(files, output, choices, out string error), error);
             Assert.Equal(new[] { output }, Directory.GetFiles(Path.GetDirectoryName(output)));
             string[] lines = TestFiles.Lines(output);
             Assert.Contains("# Array Annotation Database NetAffx Build: 36", lines);
-            Assert.Contains($"# CHP File 2 {files[1]} (NA36)", lines);
+            Assert.Contains(string.Format("# CHP File 2 {0} (NA36)", files[1]), lines);
             Assert.Equal(new[]
             {
                 "Probe Set ID\ta.cychp Call Codes\ta.cychp Confidence\ta.cychp Signal A\ta.cychp Signal B\ta.cychp Forward Strand Base Calls\t"

@@ -26,20 +26,20 @@ namespace QCResults.Tests
             Dictionary<string, string> attributes = null, Dictionary<string, List<KeyValuePair<string, string>>> paramValues = null) =>
             ScriptRunner.Run(script, type, files, outputs, paramValues, out error, out warnings, attributes);
 
-        // Segments/TuscanCN (S1 1000-1999, S2 2000-2999 on chr 1) and Segments/TuscanLOH (L1 1500-2500, LOH 1).
-        private static string SegmentFile(string dir, string name, bool withLoh = true)
+        // Segments/TuscanCN (S1 1000-1999, S2 2000-2999 on chr 1; SegmentID last) and Segments/TuscanLOH (L1 1500-2500, LOH 1).
+        private static string SegmentFile(string dir, string name, bool withLoh = true, Dictionary<string, string> header = null)
         {
             string path = Path.Combine(dir, name);
             var tables = new List<(string, string[], object[][])>
             {
-                ("TuscanCN", SegmentColumns.Concat(new[] { "CNState", "MedianLog2", "MedianBAF" }).ToArray(), new[]
+                ("TuscanCN", SegmentColumns.Skip(1).Concat(new[] { "CNState", "MedianLog2", "MedianBAF", "SegmentID" }).ToArray(), new[]
                 {
-                    Row("S1", (byte)1, 1000, 1999, 3f, 0.4567f, 0.25f), Row("S2", (byte)1, 2000, 2999, 1f, -1.125f, 0.5f),
+                    Row((byte)1, 1000, 1999, 3f, 0.4567f, 0.25f, "S1"), Row((byte)1, 2000, 2999, 1f, -1.125f, 0.5f, "S2"),
                 }),
             };
             if (withLoh)
                 tables.Add(("TuscanLOH", SegmentColumns.Append("LOH").ToArray(), new[] { Row("L1", (byte)1, 1500, 2500, 1) }));
-            Hdf5Writer.Write(path, Header, new() { ["Segments"] = Group(tables.ToArray()) });
+            Hdf5Writer.Write(path, header ?? Header, new() { ["Segments"] = Group(tables.ToArray()) });
             return path;
         }
 
@@ -112,14 +112,18 @@ namespace QCResults.Tests
         {
             string dir = TestFiles.NewFolder();
             string seg = SegmentFile(dir, "seg.h5"), noLoh = SegmentFile(dir, "noloh.h5", false), output = Path.Combine(dir, "out.txt");
+            string bare = SegmentFile(dir, "bare.h5", true, new() { ["zensaro-array-type"] = "ArrayB" });
 
-            Assert.True(Run("ArrayB.SegmentTable.ReportScript", "SegmentTable", new[] { seg }, new[] { output }, out string error, out _), error);
+            Assert.True(Run("ArrayB.SegmentTable.ReportScript", "SegmentTable", new[] { seg, bare }, new[] { output }, out string error, out _), error);
             Assert.Equal(new[]
             {
                 "Chromosome\tStartPosition\tStopPosition\tType\tState\tMedian Log2 Ratio\tMedian BAF\tMAPD\tGenome Version\tFileName",
                 "1\t1000\t1999\tCN\t3\t0.457\t0.25\t0.2\thg19\tseg.h5",
                 "1\t2000\t2999\tCN\t1\t-1.125\t0.5\t0.2\thg19\tseg.h5",
                 "1\t1500\t2500\tLOH\t1\t-\t-\t0.2\thg19\tseg.h5",
+                "1\t1000\t1999\tCN\t3\t0.457\t0.25\t\t\tbare.h5",
+                "1\t2000\t2999\tCN\t1\t-1.125\t0.5\t\t\tbare.h5",
+                "1\t1500\t2500\tLOH\t1\t-\t-\t\t\tbare.h5",
             }, TestFiles.Lines(output));
             Assert.False(Run("ArrayB.SegmentTable.ReportScript", "SegmentTable", new[] { noLoh }, new[] { output }, out error, out _));
             Assert.Equal("There was no table entry with the name 'TuscanLOH'.", error);
@@ -162,11 +166,13 @@ namespace QCResults.Tests
         public void GeneReportGivesEachGenesSegmentsAndLOHWithEachFilesOwnThresholdResult()
         {
             string dir = TestFiles.NewFolder();
-            string[] files = { SegmentFile(dir, "s1.h5"), SegmentFile(dir, "s2.h5") };
+            // Two files of one name in two folders, as the table accepts them; the second has no genome version.
+            string[] files = { SegmentFile(dir, "s1.h5"), SegmentFile(Directory.CreateDirectory(Path.Combine(dir, "b")).FullName, "s1.h5", true,
+                new() { ["zensaro-array-type"] = "ArrayB" }) };
             string output = Path.Combine(dir, "out.txt"), bed = Genes(dir);
             var qc = new Dictionary<string, List<KeyValuePair<string, string>>>
             {
-                ["qc-threshold"] = new() { new("s1.h5", "Pass"), new("s2.h5", "Fail") },
+                ["qc-threshold"] = new() { new(files[1], "Fail"), new(files[0], "Pass") },
             };
 
             Assert.True(Run("ArrayB.GeneReport.ReportScript", "GeneReport", files, new[] { output }, out string error, out _,
@@ -179,7 +185,7 @@ namespace QCResults.Tests
                 "s1.h5\t1\t1901\t2100\tGENEB\tPass\thg19\t0.457,-1.125\t0.25,0.5\t3,1\tLOH",
                 "s1.h5\t2\t11\t20\tGENEC\tPass\thg19\t-\t-\t-\t-",
             }, TestFiles.Lines(output).Take(5));
-            Assert.Equal("s2.h5\t1\t1201\t1800\tGENEA\tFail\thg19\t0.457\t0.25\t3\tLOH", TestFiles.Lines(output)[5]);
+            Assert.Equal("s1.h5\t1\t1201\t1800\tGENEA\tFail\t\t0.457\t0.25\t3\tLOH", TestFiles.Lines(output)[5]);
 
             File.WriteAllText(bed, "chr1\tx\t10\tBAD\n");
             Assert.False(Run("ArrayB.GeneReport.ReportScript", "GeneReport", files, new[] { output }, out error, out _,

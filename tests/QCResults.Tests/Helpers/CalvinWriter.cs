@@ -16,7 +16,8 @@ namespace QCResults.Tests
         private readonly List<(string Group, string Set, (string Name, byte Type)[] Columns, object[][] Rows)> sets =
             new List<(string, string, (string, byte)[], object[][])>();
 
-        // A string value is written as text/plain, a float as text/x-calvin-float.
+        // A string value is written as text/plain, a float as text/x-calvin-float, a short as text/x-calvin-integer-16
+        // (in 4 bytes, as every integer parameter is).
         public CalvinWriter Param(string name, object value)
         {
             parameters.Add((name, value));
@@ -100,6 +101,11 @@ namespace QCResults.Tests
                         Num(s, 4, 4);
                         Num(s, BitConverter.SingleToInt32Bits(f), 4);
                         WStr(s, "text/x-calvin-float");
+                        break;
+                    case short i:
+                        Num(s, 4, 4);
+                        Num(s, i, 4);
+                        WStr(s, "text/x-calvin-integer-16");
                         break;
                     default:
                         var bytes = Encoding.BigEndianUnicode.GetBytes((string)value);
