@@ -67,10 +67,10 @@ namespace Zensaro.AnalysisApplication.QCResults
         if (_currentThreshold == value)
           return;
         _currentThreshold = value;
+        OnPropertyChanged("Type", "CurrentThreshold", "Operators");
         // A new metric resets the operator to the first one in its list (None), and that setter
         // clears Value.
         CurrentOperator = Operators.FirstOrDefault();
-        OnPropertyChanged("Type", "CurrentThreshold", "Operators");
       }
     }
 

@@ -541,11 +541,11 @@ namespace Zensaro.AnalysisApplication.QCResults
 
                 _currentArrayType.Value = value;
 
+                OnPropertyChanged("CurrentArrayType", "QCMetrics");
+
                 // Every change of array type replaces the selected setting, which in turn records
                 // it as last used.
                 SetToDefaultQCMetric();
-
-                OnPropertyChanged("CurrentArrayType", "QCMetrics");
             }
         }
 

@@ -2,6 +2,7 @@
 // and files, read from its settings file (shell.settings.xml, layout there). Relative paths are taken from the
 // settings file's folder; the results and user settings folders are created. The user settings folder holds the
 // user's QC settings, the last used QC setting per array type (QCSettings.xml) and the analysis configuration.
+// The library path is changed by the window's "Library folder" menu, as the host's settings change it.
 using System.IO;
 using System.Xml.Linq;
 using Zensaro.AnalysisApplication.Infrastructure;
@@ -28,7 +29,7 @@ namespace Shell
 
         public string AWUserSettingFullName { get; }
 
-        public string LibraryPath { get; }
+        public string LibraryPath { get; set; }
 
         public string QCSettingsFilePath { get; }
 

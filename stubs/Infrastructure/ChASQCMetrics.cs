@@ -1,9 +1,10 @@
 // Stand-in for the host application's analysis-configuration reader: finds the result files and the QC setting
 // file name of an analysis by its submit date.
 // Analysis configuration file layout (XML); submitDate is parsed round-trip (e.g. "2024-05-01T10:20:30") and
-// compared with the given date exactly; the first matching Analysis wins:
+// compared with the given date exactly; the first matching Analysis wins (arrayType is read by the example host,
+// which publishes the analysis):
 //   <AnalysisConfiguration>
-//     <Analysis submitDate="2024-05-01T10:20:30" qcConfigFile="Default.qcconfig">
+//     <Analysis submitDate="2024-05-01T10:20:30" qcConfigFile="Default.qcconfig" arrayType="ArrayA">
 //       <ResultFile>C:\data\sample1.chp</ResultFile>
 //       <ResultFile>C:\data\sample2.chp</ResultFile>
 //     </Analysis>
