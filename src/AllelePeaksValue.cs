@@ -68,9 +68,9 @@ namespace Zensaro.AnalysisApplication.QCResults
             foreach (float val in allelePeaks)
             {
                 float num = (float)val;
-                // Uses the current culture's number format, so in some locales the decimal
-                // separator is a comma and collides with the list separator.
-                ret += (num).ToString() + ",";
+                // The invariant culture keeps the decimal separator a point, apart from the list
+                // separator.
+                ret += (num).ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
             }
             return ret.TrimEnd(',');
         }

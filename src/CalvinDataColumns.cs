@@ -74,7 +74,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                 var index = 0;
 
                 // Only the first key column set up for this table is used; if it is missing, the
-                // error message names exportParams.KeyColumn instead.
+                // error message names it and its table.
                 foreach (var keyColumn in exportParams.TableKeyColumns)
                 {
                     if (keyColumn.TableName == tableName)
@@ -82,7 +82,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                         index = columnNames.IndexOf(keyColumn.KeyColumnName);
                         if (index < 0)
                         {
-                            errorMessage = string.Format(Properties.Resources.ColumnNotFoundMessage, exportParams.KeyColumn, dataGroup.Name, file);
+                            errorMessage = string.Format(Properties.Resources.ColumnNotFoundMessage, keyColumn.KeyColumnName, tableName, file);
                             return (false);
                         }
                         var keyTableColumn = new TableColumn(tableName, keyColumn.KeyColumnName);
@@ -91,11 +91,12 @@ namespace Zensaro.AnalysisApplication.QCResults
                     }
                 }
 
-                // With no table-specific key, the default KeyColumn is assumed to be at index 0;
-                // its name is not looked up.
+                // With no table-specific key, the default KeyColumn is looked up by name; a table
+                // without a column of that name uses index 0.
                 if (details.keyColumn == null)
                 {
                     var tableColumn = new TableColumn(tableName, exportParams.KeyColumn);
+                    index = Math.Max(columnNames.IndexOf(exportParams.KeyColumn), 0);
                     details.keyColumn = new IndexedTableColumn(tableColumn, index);
                 }
                 // Every common column must exist in every table handled here; one missing column

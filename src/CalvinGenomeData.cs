@@ -129,10 +129,15 @@ namespace Zensaro.AnalysisApplication.QCResults
                 List<string> columnValues;
                 TableDetails tableDetail = new TableDetails();
                 tableDetail = xTable.Value;
+                // An absent optional table has only notRequiredColumnNames: it gets an empty
+                // GenomeData, so the list stays aligned with tableDetails.
+                if (tableDetail.notRequiredColumnNames != null)
+                {
+                    genomeDataList.Add(new GenomeData(new List<GenomeProperty>()));
+                    continue;
+                }
                 var genomeData = InitializeGenomeData(tableDetail);
                 genomeDataList.Add(genomeData);
-                // An optional-table entry that has only notRequiredColumnNames would fail here:
-                // the lookup or its keyColumn/columns are null.
                 var dataSet = dataGroup.DataSets[xTable.Key];
                 uint rowCount = calvinReader.GetDataSetRowCount(dataGroup.Name, dataSet.Name);
                 //Get the column names

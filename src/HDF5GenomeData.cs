@@ -241,9 +241,11 @@ namespace Zensaro.AnalysisApplication.QCResults
                 }
 
                 //If a specific Tableheader columns not available then use the key column name for this table
+                //(the first column when the table has no column of that name)
                 if (tableDetail.keyColumn == null)
                 {
                     TableColumn tc = new TableColumn(tableName, this.exportParams.KeyColumn);
+                    columnIndex = Math.Max(fileTables[fileTablesIndex].Columns.IndexOf(this.exportParams.KeyColumn), 0);
                     tableDetail.keyColumn = new IndexedTableColumn(tc, columnIndex);
                 }
 

@@ -121,9 +121,12 @@ namespace Zensaro.AnalysisApplication.QCResults
                 string tableName = nav.GetAttribute("tableName", string.Empty);
                 if (!string.IsNullOrWhiteSpace(tableName))
                 {
-                    // The per-table dataGroup is read but never used. The TableAttributes below
-                    // get the whole unsplit group string, commas included.
+                    // A table without a dataGroup of its own belongs to the first data group.
                     string dataGroup = nav.GetAttribute("dataGroup", string.Empty); ;
+                    if (String.IsNullOrEmpty(dataGroup))
+                    {
+                        dataGroup = exportParams.DataGroupNames[0];
+                    }
                     string required = nav.GetAttribute("required", string.Empty);
                     required = required.ToLower();
                     // An empty or unrecognised "required" counts as true. Checking here keeps
@@ -132,7 +135,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                     {
                         required = "true";
                     }
-                    TableAttributes ta = new TableAttributes(dgName, Convert.ToBoolean(required));
+                    TableAttributes ta = new TableAttributes(dataGroup, Convert.ToBoolean(required));
                     // If a table is listed twice, the first entry wins.
                     if (!exportParams.DataTableNames.ContainsKey(tableName))
                     {
@@ -163,7 +166,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                 }
                 // This runs even when the column was skipped as incomplete, so a table named in a
                 // rejected StateColumn is still registered as required. An empty tableName is
-                // registered under the key "".
+                // not registered.
                 AddTableName(tableName, nav.GetAttribute("dataGroupName", string.Empty), true);
             }
 
@@ -200,8 +203,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                     exportParams.TableColumns.Add(new TableColumn(tableName, columnName, required));
                 }
                 // Convert.ToBoolean throws FormatException if "required" is anything other than
-                // true or false. The flag only affects a table not yet registered, and
-                // AddTableName ignores it.
+                // true or false. The flag only affects a table not yet registered.
                 AddTableName(tableName, nav.GetAttribute("dataGroupName", string.Empty), Convert.ToBoolean(required));
             }
 
@@ -221,16 +223,14 @@ namespace Zensaro.AnalysisApplication.QCResults
         public void AddTableName(string tableName, string dataGroup, bool required)
         {
             // Entries added earlier, such as TableAttributes, keep their own group and required
-            // flag.
-            if (!exportParams.DataTableNames.ContainsKey(tableName))
+            // flag. An element without a table name registers nothing.
+            if (!String.IsNullOrWhiteSpace(tableName) && !exportParams.DataTableNames.ContainsKey(tableName))
             {
                 if (String.IsNullOrEmpty(dataGroup))
                 {
                     dataGroup = exportParams.DataGroupNames[0];
                 }
-                // A table registered here is always marked required, whatever the caller passes
-                // in.
-                TableAttributes ta = new TableAttributes(dataGroup, true);
+                TableAttributes ta = new TableAttributes(dataGroup, required);
                 exportParams.DataTableNames.Add(tableName, ta);
             }
         }
@@ -331,10 +331,9 @@ namespace Zensaro.AnalysisApplication.QCResults
 
                 if (parse)
                 {
-                    // The value is always rounded to 3 places, whatever the precision argument
-                    // says. For example, 1.23456 gives "1.235". Text that does not parse becomes
-                    // "-".
-                    return Convert.ToString(Math.Round(result, 3));
+                    // The value is rounded to the given precision. For example, 1.23456 at 3
+                    // gives "1.235". Text that does not parse becomes "-".
+                    return Convert.ToString(Math.Round(result, precision));
                 }
             }
             catch

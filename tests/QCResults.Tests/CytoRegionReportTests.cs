@@ -12,16 +12,17 @@ namespace QCResults.Tests
         private const string Bed = "#genome-version=hg19\nchr1\t1199\t1800\tGENEA\nchr1\t1899\t2100\tGENEB\nchr2\t9\t20\tGENEC\nchrX\t99\t200\tGENED\n";
 
         // A null genome leaves the genome-version parameter out.
-        private static string Segments(string folder, string name, string genome)
+        private static string Segments(string folder, string name, string genome, bool withLoh = true)
         {
             var columns = new[] { ("Chromosome", CalvinWriter.U8), ("StartPosition", CalvinWriter.U32),
                 ("StopPosition", CalvinWriter.U32), ("State", CalvinWriter.F32), ("SegmentID", CalvinWriter.Ascii) };
             string path = Path.Combine(folder, name);
             CalvinWriter writer = genome == null ? new CalvinWriter() : new CalvinWriter().Param("zensaro-algorithm-param-genome-version", genome);
             writer.Table("Segments", "CN", columns, new object[] { 1, 1000, 1999, 3f, "S1" }, new object[] { 1, 2000, 2999, 1f, "S2" },
-                    new object[] { 24, 1, 500, 2f, "S3" })
-                .Table("Segments", "LOH", columns, new object[] { 1, 1500, 2500, 1f, "L1" })
-                .Save(path);
+                    new object[] { 24, 1, 500, 2f, "S3" });
+            if (withLoh)
+                writer.Table("Segments", "LOH", columns, new object[] { 1, 1500, 2500, 1f, "L1" });
+            writer.Save(path);
             return path;
         }
 
@@ -89,6 +90,27 @@ namespace QCResults.Tests
                 "a.cychp\tGENEC\t2\t10\t20\t11\t-\t-\t-\t-\t-\t-\thg19\t-\t-\t-\t-\t-\t-\t-",
                 "a.cychp\tGENED\tX\t100\t200\t101\t2\tS3\t1\t500\t500\t20.2\thg19\t-\t-\t-\t-\t-\t-\t-",
             }, lines.Skip(3));
+        }
+
+        [Fact]
+        public void CopyNumberOverlapReportTakesAnOptionalTableTheFileLacksAsEmptyAndTheKeyColumnByName()
+        {
+            string folder = TestFiles.NewFolder();
+            string bed = Write(folder, "genes.bed", Bed);
+            string aed = Write(folder, "tc.aed", TestFiles.AedHeader + "tac:foldChange(aed:Rational)\nchr1\t1300\t1400\tTC1\t2.5\n");
+            string output = Path.Combine(folder, "overlap.txt");
+            // Two data groups listed, LOH optional and in the first one, and the key named by keyColumnName alone.
+            string script = Write(folder, "optional.ReportScript", File.ReadAllText(TestFiles.Library("ArrayA.CopyNumberOverlap.ReportScript"))
+                .Replace("DataGroupName=\"Segments\"", "DataGroupName=\"Segments,Extra\" keyColumnName=\"SegmentID\"")
+                .Replace("<TableKeyColumn tableName=\"CN\" keyColumnName=\"SegmentID\"/>", "")
+                .Replace("<CommonColumns>", "<TableAttributes><TableAttribute tableName=\"CN\"/><TableAttribute tableName=\"LOH\" required=\"false\"/></TableAttributes>"
+                    + "<CommonColumns>"));
+
+            Assert.True(ScriptRunner.Run(script, "CopyNumberOverlapReport", new[] { Segments(folder, "a.cychp", "hg19", false) },
+                new[] { output }, null, out string error, out _, new Dictionary<string, string> { ["genome-file"] = bed, ["aed-file"] = aed }), error);
+
+            Assert.Equal("a.cychp\tGENEA\t1\t1200\t1800\t601\t3\tS1\t1000\t1999\t1000\t60.1\thg19\t-\tTC1\t2.5\t1300\t1400\t-\t-",
+                TestFiles.Lines(output)[3]);
         }
 
         [Fact]

@@ -218,6 +218,14 @@ namespace QCResults.Tests
                     + "TC3//TC2\t3//-1.5\t1950//2050\t1960//2060\t-//0.2\tGB//GB",
                 "s1.h5\tGENEC\t2\t11\t20\t10\t-\t-\t-\t-\t-\t-\thg19\t-\t-\t-\t-\t-\t-\t-\t-\t-",
             }, TestFiles.Lines(output));
+
+            // The key named by keyColumnName alone, not by a TableKeyColumn, gives the same segment ids.
+            string[] lines = TestFiles.Lines(output);
+            string script = Path.Combine(dir, "key.ReportScript");
+            File.WriteAllText(script, File.ReadAllText(TestFiles.Library("ArrayB.CopyNumberOverlap.ReportScript"))
+                .Replace("SegmentDataGroup=", "keyColumnName=\"SegmentID\" SegmentDataGroup=").Replace("<TableKeyColumn tableName=\"TuscanCN\" keyColumnName=\"SegmentID\"/>", ""));
+            Assert.True(Run(script, "CopyNumberOverlapReport", new[] { file }, new[] { output }, out error, out _, paths), error);
+            Assert.Equal(lines, TestFiles.Lines(output));
         }
     }
 }
