@@ -136,6 +136,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                     _reader.GetValues(values);
                     infoTableValues.Add(values[0].ToString(), values[1].ToString());
                 }
+                _reader.Dispose();
             }
         }
 

@@ -140,6 +140,7 @@ namespace Zensaro.AnalysisApplication.QCResults
 
                 // Files with neither extension skip validation, keep an empty message and are
                 // accepted at once.
+                message = string.Empty;
                 if (Path.GetExtension(userSelection).ToLower() == ".aed")
                 {
                     if (!CheckAEDFile(userSelection, headerDictionary, ref message))

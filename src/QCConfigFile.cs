@@ -325,7 +325,7 @@ namespace Zensaro.AnalysisApplication.QCResults
         {
             if (string.IsNullOrWhiteSpace(filePath))
             {
-                throw new ArgumentException("filePath cannot be null or whitespace.", filePath);
+                throw new ArgumentException("filePath cannot be null or whitespace.", "filePath");
             }
 
             if (!File.Exists(filePath))
@@ -459,13 +459,13 @@ namespace Zensaro.AnalysisApplication.QCResults
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Closes the stream on failure before rethrowing; on success the XmlTextWriter
-                // disposal closes it. "throw ex" resets the stack trace.
+                // disposal closes it.
                 try { stream.Close(); }
                 catch { }
-                throw ex;
+                throw;
             }
         }
     }

@@ -21,9 +21,7 @@ namespace Zensaro.AnalysisApplication.QCResults
         {
             if (reportParameter == null)
             {
-                // The single argument here fills the parameter name slot, so the exception's
-                // ParamName carries this sentence.
-                throw new ArgumentNullException("ReportParameter does not exist.");
+                throw new ArgumentNullException("reportParameter", "ReportParameter does not exist.");
             }
 
             this.SubReportType = subReportType;
@@ -56,7 +54,8 @@ namespace Zensaro.AnalysisApplication.QCResults
 
             double progWeight;
             // An unparsable or missing weight leaves ProgressWeight at 0 rather than failing.
-            if (double.TryParse(progressWeight, out progWeight))
+            // The script's weight is read in the invariant culture, whatever the machine's.
+            if (double.TryParse(progressWeight, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out progWeight))
             {
                 this.ProgressWeight = progWeight;
             }
