@@ -23,8 +23,9 @@ namespace QCResults.Tests
         private static object[] Row(params object[] cells) => cells;
 
         private static bool Run(string script, string type, string[] files, string[] outputs, out string error, out List<string> warnings,
-            Dictionary<string, string> attributes = null, Dictionary<string, List<KeyValuePair<string, string>>> paramValues = null) =>
-            ScriptRunner.Run(script, type, files, outputs, paramValues, out error, out warnings, attributes);
+            Dictionary<string, string> attributes = null, Dictionary<string, List<KeyValuePair<string, string>>> paramValues = null,
+            params string[] removed) =>
+            ScriptRunner.Run(script, type, files, outputs, paramValues, out error, out warnings, attributes, removed);
 
         // Segments/TuscanCN (S1 1000-1999, S2 2000-2999 on chr 1; SegmentID last) and Segments/TuscanLOH (L1 1500-2500, LOH 1).
         private static string SegmentFile(string dir, string name, bool withLoh = true, Dictionary<string, string> header = null)
