@@ -43,10 +43,8 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
 
         private bool GenerateReport(string[] files, string outputFilePath, out string errorMessage, Action<double> onProgressUpdated, List<KeyValuePair<string, string>> qcThresholds)
         {
-            // The three extra slots on top of the configured columns size the array to hold the
-            // fixed columns written by PostValues.
-            int numderOfColumns = exportParams.CommonColumns.Count() + exportParams.TableColumns.Count()
-                + exportParams.HeaderParamColumns.Count() + exportParams.StateColumns.Count()+3;
+            // PostValues writes ten fixed columns and one per header parameter.
+            int numderOfColumns = exportParams.HeaderParamColumns.Count() + 10;
 
             StreamWriter streamWriter = null;
             errorMessage = null;
@@ -166,11 +164,10 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
             string headerValues = string.Empty;
             foreach (HeaderParamColumn headerParamColumn in exportParams.HeaderParamColumns)
             {
-                headerValues = headerValues + headerParamColumn.ColumnName + "\t";
+                headerValues = headerValues + "\t" + headerParamColumn.ColumnName;
             }
-            headerValues = headerValues.TrimEnd(new char[] { '\t' });
             return string.Join("\t", "Filename", "Chromosome", "Start Position", "End Position", "Genes", 
-                "Threshold Test", headerValues, "Median Log2 Ratio", "Median BAF", "State", "LOH");
+                "Threshold Test" + headerValues, "Median Log2 Ratio", "Median BAF", "State", "LOH");
         }
     }
 }

@@ -52,10 +52,8 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
 
         private bool GenerateReport(string[] files, string outputFilePath, out string errorMessage, Action<double> onProgressUpdated)
         {
-            // The 14 extra slots size the array to cover the fixed columns that PostValues writes
-            // beyond the configured ones, so every index it writes stays inside the array.
-            int numderOfColumns = exportParams.CommonColumns.Count() + exportParams.TableColumns.Count()
-                + exportParams.HeaderParamColumns.Count() + exportParams.StateColumns.Count()+14;
+            // PostValues writes 21 fixed columns and one per header parameter.
+            int numderOfColumns = exportParams.HeaderParamColumns.Count() + 21;
 
             List<KeyValuePair<string, TableDetails>> valueColumns = new List<KeyValuePair<string, TableDetails>>(exportParams.DataTableNames.Count);
 
@@ -216,14 +214,12 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
             string headerValues = string.Empty;
             foreach (HeaderParamColumn headerParamColumn in exportParams.HeaderParamColumns)
             {
-                headerValues = headerValues + headerParamColumn.ColumnName + "\t";
+                headerValues = headerValues + "\t" + headerParamColumn.ColumnName;
             }
-            // Removing the trailing tab keeps the outer Join from making an empty column; with no
-            // header columns an empty field is still joined in.
-            headerValues = headerValues.TrimEnd(new char[] { '\t' });
+            // Each header column brings its own leading tab, so with none there is no empty column.
             return string.Join("\t", "Filename", "Gene", "Chromosome", "Gene Start Position", "Gene End Position", "Gene Boundary Size (bp)",
-                 "CN State", "SegmentID", "Segment Start Position", "Segment End Position", "Segment Size (bp)", "Percent Gene Overlap",
-                  headerValues, "LOH", "Median Log2 Ratio", "Median BAF", "TCID", "Fold Change", "TCID Start Position", "TCID End Position",
+                 "CN State", "SegmentID", "Segment Start Position", "Segment End Position", "Segment Size (bp)", "Percent Gene Overlap"
+                  + headerValues, "LOH", "Median Log2 Ratio", "Median BAF", "TCID", "Fold Change", "TCID Start Position", "TCID End Position",
                   "TCID P-Value", "TCID Gene Symbol");
         }
     }

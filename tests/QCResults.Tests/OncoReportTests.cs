@@ -188,6 +188,15 @@ namespace QCResults.Tests
             }, TestFiles.Lines(output).Take(5));
             Assert.Equal("s1.h5\t1\t1201\t1800\tGENEA\tFail\t\t0.457\t0.25\t3\tLOH", TestFiles.Lines(output)[5]);
 
+            // No header columns and one table column: the header keeps to the rows.
+            Assert.True(Run("ArrayB.GeneReport.ReportScript", "GeneReport", files, new[] { output }, out error, out _,
+                new() { ["genome-file"] = bed }, qc, "HeaderColumns", "TableColumns/TableColumn[@columnName='MedianBAF']"), error);
+            Assert.Equal(new[]
+            {
+                "Filename\tChromosome\tStart Position\tEnd Position\tGenes\tThreshold Test\tMedian Log2 Ratio\tMedian BAF\tState\tLOH",
+                "s1.h5\t1\t1201\t1800\tGENEA\tPass\t0.457\t-\t3\tLOH",
+            }, TestFiles.Lines(output).Skip(1).Take(2));
+
             File.WriteAllText(bed, "chr1\tx\t10\tBAD\n");
             Assert.False(Run("ArrayB.GeneReport.ReportScript", "GeneReport", files, new[] { output }, out error, out _,
                 new() { ["genome-file"] = bed }, qc));
@@ -219,6 +228,17 @@ namespace QCResults.Tests
                     + "TC3//TC2\t3//-1.5\t1950//2050\t1960//2060\t-//0.2\tGB//GB",
                 "s1.h5\tGENEC\t2\t11\t20\t10\t-\t-\t-\t-\t-\t-\thg19\t-\t-\t-\t-\t-\t-\t-\t-\t-",
             }, TestFiles.Lines(output));
+
+            // No header columns and one table column: the header keeps to the rows.
+            Assert.True(Run("ArrayB.CopyNumberOverlap.ReportScript", "CopyNumberOverlapReport", new[] { file }, new[] { output },
+                out error, out _, paths, null, "HeaderColumns", "TableColumns/TableColumn[@columnName='MedianBAF']"), error);
+            Assert.Equal(new[]
+            {
+                "Filename\tGene\tChromosome\tGene Start Position\tGene End Position\tGene Boundary Size (bp)\tCN State\tSegmentID\t"
+                    + "Segment Start Position\tSegment End Position\tSegment Size (bp)\tPercent Gene Overlap\tLOH\t"
+                    + "Median Log2 Ratio\tMedian BAF\tTCID\tFold Change\tTCID Start Position\tTCID End Position\tTCID P-Value\tTCID Gene Symbol",
+                "s1.h5\tGENEA\t1\t1201\t1800\t600\t3\tS1\t1000\t1999\t1000\t60\tLOH\t0.457\t-\tTC1\t2.5\t1300\t1400\t0.01\tGA",
+            }, TestFiles.Lines(output).Skip(2).Take(2));
         }
     }
 }
