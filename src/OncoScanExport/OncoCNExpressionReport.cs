@@ -102,9 +102,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                                 errorMessage = "Cancelled";
                                 return false;
                             }
-                            // A failing region is skipped and recorded in errorMessage, but the
-                            // loop goes on and a completed run still sets errorMessage to null and
-                            // returns true.
+                            // A failing region stops the report with errorMessage naming the file.
                             try
                             {
                                 geneReport.GetData(region, 
@@ -117,6 +115,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                             {
                                 
                                 errorMessage = string.Format("A problem was detected with exporting the file {0}", files[fileIndex]);
+                                return false;
                             }
                         }
                     }

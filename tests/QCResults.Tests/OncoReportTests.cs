@@ -239,6 +239,10 @@ namespace QCResults.Tests
                     + "Median Log2 Ratio\tMedian BAF\tTCID\tFold Change\tTCID Start Position\tTCID End Position\tTCID P-Value\tTCID Gene Symbol",
                 "s1.h5\tGENEA\t1\t1201\t1800\t600\t3\tS1\t1000\t1999\t1000\t60\tLOH\t0.457\t-\tTC1\t2.5\t1300\t1400\t0.01\tGA",
             }, TestFiles.Lines(output).Skip(2).Take(2));
+            // Without the LOH state column no region can be filled: the report fails.
+            Assert.False(Run("ArrayB.CopyNumberOverlap.ReportScript", "CopyNumberOverlapReport", new[] { file }, new[] { output },
+                out error, out _, paths, null, "StateColumns/StateColumn[@typeName='LOH']"));
+            Assert.Equal("A problem was detected with exporting the file " + file, error);
         }
     }
 }
