@@ -695,9 +695,14 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                             return false;
                         }
 
-                        // A common column missing from the table gives -1, which this loop does
-                        // not check.
+                        // A common column missing from the table gives -1 and fails the export.
                         int[] indices = commonColumns.Select((c) => table.Columns.IndexOf(c)).ToArray();
+                        int missingIdx = Array.IndexOf(indices, -1);
+                        if (missingIdx >= 0)
+                        {
+                            errorMessage = this.FormatColumnNotFoundMessage(commonColumns[missingIdx], somTableName, file);
+                            return false;
+                        }
 
                         foreach (object[] values in table.Rows)
                         {

@@ -135,9 +135,11 @@ namespace QCResults.Tests
         {
             string dir = TestFiles.NewFolder();
             string som = Path.Combine(dir, "som.h5"), none = SegmentFile(dir, "none.h5"), db = Path.Combine(dir, "annot.db");
+            string noChange = Path.Combine(dir, "nochange.h5");
             string[] outputs = { Path.Combine(dir, "out.somatic.txt"), Path.Combine(dir, "out.annotation.txt") };
             Hdf5Writer.Write(som, Header, new() { ["Somatic"] = Group(("Mutations", new[] { "ProbeSetName", "Gene", "AAChange" },
                 new[] { Row("M1", "KRAS", "G12D"), Row("M2", "TP53", "R175H"), Row("M1", "KRAS", "G12V") })) });
+            Hdf5Writer.Write(noChange, Header, new() { ["Somatic"] = Group(("Mutations", new[] { "ProbeSetName", "Gene" }, new[] { Row("M1", "KRAS") })) });
             using (var connection = new SQLiteConnection("Data Source=" + db))
             {
                 connection.Open();
@@ -161,6 +163,9 @@ namespace QCResults.Tests
             Assert.True(Run("ArrayB.SomaticTable.ReportScript", "SomaticTable", new[] { none }, outputs, out error, out warnings, annotation));
             Assert.StartsWith("Unable to export \"out.somatic.txt\" and \"out.annotation.txt\"", Assert.Single(warnings));
             Assert.False(File.Exists(outputs[0]) || File.Exists(outputs[1]));
+
+            Assert.False(Run("ArrayB.SomaticTable.ReportScript", "SomaticTable", new[] { noChange }, outputs, out error, out warnings, annotation));
+            Assert.Equal("There was no genome annotation data found that matched column 'AAChange.'", error);
         }
 
         [Fact]
