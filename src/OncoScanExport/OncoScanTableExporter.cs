@@ -424,7 +424,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                 writer = new StreamWriter(outputFilePath, false);
                 // headerParams[0] and headerParams[1] are read here, so at least two valid
                 // HeaderColumn entries must be configured or this line throws.
-                writer.WriteLine(string.Join("\t", new string[] { string.Join("\t", commonColumns), "Type", "State", "Median Log2 Ratio", "Median BAF", headerParams[0].ColumnName, headerParams[1].ColumnName, "FileName" }));
+                writer.WriteLine(string.Join("\t", commonColumns.Concat(new string[] { "Type", "State", "Median Log2 Ratio", "Median BAF", headerParams[0].ColumnName, headerParams[1].ColumnName, "FileName" })));
 
                 for (int fileIdx = 0; fileIdx < files.Length; ++fileIdx)
                 {
