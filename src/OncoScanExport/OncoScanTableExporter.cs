@@ -666,6 +666,8 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                         errorMessage = null;
                         return false;
                     }
+                    // Files skipped below count as done too.
+                    count++;
 
                     Hdf5ResultFileReader reader = new Hdf5ResultFileReader();
                     try
@@ -730,7 +732,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                     if (onProgressUpdated != null)
                     {
                         // Example: 3 of 10 files done gives 0.3 * 0.7 = 0.21.
-                        onProgressUpdated((double)(++count) / (double)files.Length * 0.7d);
+                        onProgressUpdated((double)count / (double)files.Length * 0.7d);
                     }
                 }
 
