@@ -424,7 +424,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                 writer = new StreamWriter(outputFilePath, false);
                 // headerParams[0] and headerParams[1] are read here, so at least two valid
                 // HeaderColumn entries must be configured or this line throws.
-                writer.WriteLine(string.Join("\t", new string[] { string.Join("\t", commonColumns), "Type", "State", "Median Log2 Ratio", "Median BAF", headerParams[0].ColumnName, headerParams[1].ColumnName, "FileName" }));
+                writer.WriteLine(string.Join("\t", commonColumns.Concat(new string[] { "Type", "State", "Median Log2 Ratio", "Median BAF", headerParams[0].ColumnName, headerParams[1].ColumnName, "FileName" })));
 
                 for (int fileIdx = 0; fileIdx < files.Length; ++fileIdx)
                 {
@@ -666,6 +666,8 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                         errorMessage = null;
                         return false;
                     }
+                    // Files skipped below count as done too.
+                    count++;
 
                     Hdf5ResultFileReader reader = new Hdf5ResultFileReader();
                     try
@@ -695,9 +697,14 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                             return false;
                         }
 
-                        // A common column missing from the table gives -1, which this loop does
-                        // not check.
+                        // A common column missing from the table gives -1 and fails the export.
                         int[] indices = commonColumns.Select((c) => table.Columns.IndexOf(c)).ToArray();
+                        int missingIdx = Array.IndexOf(indices, -1);
+                        if (missingIdx >= 0)
+                        {
+                            errorMessage = this.FormatColumnNotFoundMessage(commonColumns[missingIdx], somTableName, file);
+                            return false;
+                        }
 
                         foreach (object[] values in table.Rows)
                         {
@@ -725,7 +732,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                     if (onProgressUpdated != null)
                     {
                         // Example: 3 of 10 files done gives 0.3 * 0.7 = 0.21.
-                        onProgressUpdated((double)(++count) / (double)files.Length * 0.7d);
+                        onProgressUpdated((double)count / (double)files.Length * 0.7d);
                     }
                 }
 

@@ -23,8 +23,9 @@ namespace QCResults.Tests
         private static object[] Row(params object[] cells) => cells;
 
         private static bool Run(string script, string type, string[] files, string[] outputs, out string error, out List<string> warnings,
-            Dictionary<string, string> attributes = null, Dictionary<string, List<KeyValuePair<string, string>>> paramValues = null) =>
-            ScriptRunner.Run(script, type, files, outputs, paramValues, out error, out warnings, attributes);
+            Dictionary<string, string> attributes = null, Dictionary<string, List<KeyValuePair<string, string>>> paramValues = null,
+            params string[] removed) =>
+            ScriptRunner.Run(script, type, files, outputs, paramValues, out error, out warnings, attributes, removed);
 
         // Segments/TuscanCN (S1 1000-1999, S2 2000-2999 on chr 1; SegmentID last) and Segments/TuscanLOH (L1 1500-2500, LOH 1).
         private static string SegmentFile(string dir, string name, bool withLoh = true, Dictionary<string, string> header = null)
@@ -134,9 +135,11 @@ namespace QCResults.Tests
         {
             string dir = TestFiles.NewFolder();
             string som = Path.Combine(dir, "som.h5"), none = SegmentFile(dir, "none.h5"), db = Path.Combine(dir, "annot.db");
+            string noChange = Path.Combine(dir, "nochange.h5");
             string[] outputs = { Path.Combine(dir, "out.somatic.txt"), Path.Combine(dir, "out.annotation.txt") };
             Hdf5Writer.Write(som, Header, new() { ["Somatic"] = Group(("Mutations", new[] { "ProbeSetName", "Gene", "AAChange" },
                 new[] { Row("M1", "KRAS", "G12D"), Row("M2", "TP53", "R175H"), Row("M1", "KRAS", "G12V") })) });
+            Hdf5Writer.Write(noChange, Header, new() { ["Somatic"] = Group(("Mutations", new[] { "ProbeSetName", "Gene" }, new[] { Row("M1", "KRAS") })) });
             using (var connection = new SQLiteConnection("Data Source=" + db))
             {
                 connection.Open();
@@ -160,6 +163,9 @@ namespace QCResults.Tests
             Assert.True(Run("ArrayB.SomaticTable.ReportScript", "SomaticTable", new[] { none }, outputs, out error, out warnings, annotation));
             Assert.StartsWith("Unable to export \"out.somatic.txt\" and \"out.annotation.txt\"", Assert.Single(warnings));
             Assert.False(File.Exists(outputs[0]) || File.Exists(outputs[1]));
+
+            Assert.False(Run("ArrayB.SomaticTable.ReportScript", "SomaticTable", new[] { noChange }, outputs, out error, out warnings, annotation));
+            Assert.Equal("There was no genome annotation data found that matched column 'AAChange.'", error);
         }
 
         [Fact]
@@ -186,6 +192,15 @@ namespace QCResults.Tests
                 "s1.h5\t2\t11\t20\tGENEC\tPass\thg19\t-\t-\t-\t-",
             }, TestFiles.Lines(output).Take(5));
             Assert.Equal("s1.h5\t1\t1201\t1800\tGENEA\tFail\t\t0.457\t0.25\t3\tLOH", TestFiles.Lines(output)[5]);
+
+            // No header columns and one table column: the header keeps to the rows.
+            Assert.True(Run("ArrayB.GeneReport.ReportScript", "GeneReport", files, new[] { output }, out error, out _,
+                new() { ["genome-file"] = bed }, qc, "HeaderColumns", "TableColumns/TableColumn[@columnName='MedianBAF']"), error);
+            Assert.Equal(new[]
+            {
+                "Filename\tChromosome\tStart Position\tEnd Position\tGenes\tThreshold Test\tMedian Log2 Ratio\tMedian BAF\tState\tLOH",
+                "s1.h5\t1\t1201\t1800\tGENEA\tPass\t0.457\t-\t3\tLOH",
+            }, TestFiles.Lines(output).Skip(1).Take(2));
 
             File.WriteAllText(bed, "chr1\tx\t10\tBAD\n");
             Assert.False(Run("ArrayB.GeneReport.ReportScript", "GeneReport", files, new[] { output }, out error, out _,
@@ -226,6 +241,21 @@ namespace QCResults.Tests
                 .Replace("SegmentDataGroup=", "keyColumnName=\"SegmentID\" SegmentDataGroup=").Replace("<TableKeyColumn tableName=\"TuscanCN\" keyColumnName=\"SegmentID\"/>", ""));
             Assert.True(Run(script, "CopyNumberOverlapReport", new[] { file }, new[] { output }, out error, out _, paths), error);
             Assert.Equal(lines, TestFiles.Lines(output));
+
+            // No header columns and one table column: the header keeps to the rows.
+            Assert.True(Run("ArrayB.CopyNumberOverlap.ReportScript", "CopyNumberOverlapReport", new[] { file }, new[] { output },
+                out error, out _, paths, null, "HeaderColumns", "TableColumns/TableColumn[@columnName='MedianBAF']"), error);
+            Assert.Equal(new[]
+            {
+                "Filename\tGene\tChromosome\tGene Start Position\tGene End Position\tGene Boundary Size (bp)\tCN State\tSegmentID\t"
+                    + "Segment Start Position\tSegment End Position\tSegment Size (bp)\tPercent Gene Overlap\tLOH\t"
+                    + "Median Log2 Ratio\tMedian BAF\tTCID\tFold Change\tTCID Start Position\tTCID End Position\tTCID P-Value\tTCID Gene Symbol",
+                "s1.h5\tGENEA\t1\t1201\t1800\t600\t3\tS1\t1000\t1999\t1000\t60\tLOH\t0.457\t-\tTC1\t2.5\t1300\t1400\t0.01\tGA",
+            }, TestFiles.Lines(output).Skip(2).Take(2));
+            // Without the LOH state column no region can be filled: the report fails.
+            Assert.False(Run("ArrayB.CopyNumberOverlap.ReportScript", "CopyNumberOverlapReport", new[] { file }, new[] { output },
+                out error, out _, paths, null, "StateColumns/StateColumn[@typeName='LOH']"));
+            Assert.Equal("A problem was detected with exporting the file " + file, error);
         }
     }
 }
