@@ -57,11 +57,10 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
         {
             StreamWriter resultsWriter = null;
             errorMessage = null;
-            // The 14 fixed cells are filename, gene, chromosome, start, end, boundary size, CN
+            // The 19 fixed cells are filename, gene, chromosome, start, end, boundary size, CN
             // state, segment ID, start, end, size, overlap, plus the 7 cells from LOH to gene
-            // symbol. That is 18 cells, which is more than 14. The array must hold every cell
-            // PostValues writes, or it throws IndexOutOfRange.
-            int totalOutputFields = exportParams.CommonColumns.Count() + exportParams.TableColumns.Count() + exportParams.HeaderParamColumns.Count() + 14;
+            // symbol. The array holds exactly the cells PostValues writes, one per header column.
+            int totalOutputFields = exportParams.HeaderParamColumns.Count() + 19;
             int currentFileCount = 0;
 
             try
@@ -197,11 +196,10 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
             string headerParams = string.Empty;
             foreach (HeaderParamColumn item in exportParams.HeaderParamColumns)
             {
-                headerParams += item.ColumnName + "\t";
+                headerParams += "\t" + item.ColumnName;
             }
-            // headerParams is a single string already joined with tabs. When there are no header
-            // columns it is empty, and the header still gets an empty column at that spot.
-            headerParams = headerParams.TrimEnd('\t');
+            // headerParams is a single string, each name led by a tab, so it is appended to the
+            // column before it. When there are no header columns it adds no column.
 
             return String.Join("\t", new string[] { 
                 "Filename" 
@@ -218,8 +216,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                 , "Segment End Position"
                 , "Segment Size (bp)"
 
-                , "Percent Gene Overlap"
-                , headerParams
+                , "Percent Gene Overlap" + headerParams
                 , "LOH" 
                 , "TCID"
                 , "Fold Change"

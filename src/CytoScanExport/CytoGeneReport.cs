@@ -67,8 +67,8 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
         {
             StreamWriter resultsWriter = null;
             errorMessage = null;
-            // 3 from gene name, start id, end id... not including the samples/file number
-            int totalOutputFields = exportParams.CommonColumns.Count() + exportParams.TableColumns.Count() + exportParams.HeaderParamColumns.Count() + 3;
+            // 8 fixed cells: filename, chromosome, start, end, genes, threshold test, state and LOH
+            int totalOutputFields = exportParams.HeaderParamColumns.Count() + 8;
             int currentFileCount = 0;
             
             try
@@ -188,9 +188,9 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
             string headerParams = string.Empty;
             foreach (HeaderParamColumn item in exportParams.HeaderParamColumns)
             {
-                headerParams += item.ColumnName + "\t";
+                headerParams += "\t" + item.ColumnName;
             }
-            headerParams = headerParams.TrimEnd('\t');
+            // Each name is led by a tab, so no header columns add no column.
 
             return String.Join("\t", new string[] { 
                 "Filename" 
@@ -198,8 +198,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                 , "Start Position"
                 , "End Position"
                 , "Genes"
-                , "Threshold Test"
-                , headerParams
+                , "Threshold Test" + headerParams
                 , "State"  //Unlike others, it's a state now.
                 , "LOH"
            });

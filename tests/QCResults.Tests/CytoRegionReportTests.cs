@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Xunit;
 
 namespace QCResults.Tests
@@ -32,6 +33,18 @@ namespace QCResults.Tests
             return path;
         }
 
+        // The library script without header columns and with a second CN table column (CN State stays the first);
+        // ScriptRunner takes its full path as it is.
+        private static string Script(string folder, string name)
+        {
+            XDocument script = XDocument.Load(TestFiles.Library(name));
+            script.Descendants("HeaderColumns").Remove();
+            script.Descendants("TableColumn").First().AddAfterSelf(new XElement("TableColumn", new XAttribute("tableName", "CN"), new XAttribute("columnName", "SegmentID")));
+            string path = Path.Combine(folder, name);
+            script.Save(path);
+            return path;
+        }
+
         [Fact]
         public void GeneReportGivesEachFileItsOwnThresholdResultAndTheOverlappingStates()
         {
@@ -45,9 +58,10 @@ namespace QCResults.Tests
             {
                 ["qc-threshold"] = new List<KeyValuePair<string, string>> { new(Path.Combine(folder, "c.cychp"), "Pass"), new(files[1], "Fail"), new(files[0], "Pass") }
             };
+            var genomeFile = new Dictionary<string, string> { ["genome-file"] = bed };
 
             Assert.True(ScriptRunner.Run("ArrayA.GeneReport.ReportScript", "GeneReport", files, new[] { output }, paramValues,
-                out string error, out _, new Dictionary<string, string> { ["genome-file"] = bed }), error);
+                out string error, out _, genomeFile), error);
 
             Assert.Equal(new[]
             {
@@ -62,6 +76,12 @@ namespace QCResults.Tests
                 "a.cychp\t2\t10\t20\tGENEC\tFail\t\t-\t-",
                 "a.cychp\tX\t100\t200\tGENED\tFail\t\t2\t-",
             }, TestFiles.Lines(output));
+
+            // Without header columns and with a third table column, each title stays over its cell.
+            string script = Script(folder, "ArrayA.GeneReport.ReportScript");
+            Assert.True(ScriptRunner.Run(script, "GeneReport", files, new[] { output }, paramValues, out error, out _, genomeFile), error);
+            Assert.Equal(new[] { "Filename\tChromosome\tStart Position\tEnd Position\tGenes\tThreshold Test\tState\tLOH",
+                "a.cychp\t1\t1200\t1800\tGENEA\tPass\t3\tLOH" }, TestFiles.Lines(output).Skip(1).Take(2));
         }
 
         [Fact]
@@ -73,9 +93,11 @@ namespace QCResults.Tests
                 + "tac:foldChange(aed:Rational)\ttac:pValue(aed:Rational)\ttac:geneSymbol(aed:String)\n"
                 + "chr1\t1300\t1400\tTC1\t2.5\t0.01\tGA\nchr1\t1950\t2050\tTC2\t-1.5\t0.02\tGB\nchr1\t2060\t2070\tTC3\t4\t\tGB\n");
             string output = Path.Combine(folder, "overlap.txt");
+            string[] files = { Segments(folder, "a.cychp", "hg19") };
+            var genomeFiles = new Dictionary<string, string> { ["genome-file"] = bed, ["aed-file"] = aed };
 
-            Assert.True(ScriptRunner.Run("ArrayA.CopyNumberOverlap.ReportScript", "CopyNumberOverlapReport", new[] { Segments(folder, "a.cychp", "hg19") },
-                new[] { output }, null, out string error, out _, new Dictionary<string, string> { ["genome-file"] = bed, ["aed-file"] = aed }), error);
+            Assert.True(ScriptRunner.Run("ArrayA.CopyNumberOverlap.ReportScript", "CopyNumberOverlapReport", files,
+                new[] { output }, null, out string error, out _, genomeFiles), error);
 
             string[] lines = TestFiles.Lines(output);
             Assert.Equal(new[] { "# Region File Used: " + bed, "# AED File Used: " + aed }, lines.Take(2));
@@ -89,6 +111,13 @@ namespace QCResults.Tests
                 "a.cychp\tGENEC\t2\t10\t20\t11\t-\t-\t-\t-\t-\t-\thg19\t-\t-\t-\t-\t-\t-\t-",
                 "a.cychp\tGENED\tX\t100\t200\t101\t2\tS3\t1\t500\t500\t20.2\thg19\t-\t-\t-\t-\t-\t-\t-",
             }, lines.Skip(3));
+
+            // Without header columns and with a third table column, each title stays over its cell.
+            Assert.True(ScriptRunner.Run(Script(folder, "ArrayA.CopyNumberOverlap.ReportScript"), "CopyNumberOverlapReport", files,
+                new[] { output }, null, out error, out _, genomeFiles), error);
+            lines = TestFiles.Lines(output);
+            Assert.EndsWith("\tPercent Gene Overlap\tLOH\tTCID\tFold Change\tTCID Start Position\tTCID End Position\tTCID P-Value\tTCID Gene Symbol", lines[2]);
+            Assert.All(lines.Skip(2), l => Assert.Equal(19, l.Split('\t').Length));
         }
 
         [Fact]
