@@ -129,10 +129,11 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
 
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Every exception ends here as false, and errorMessage may still be null. The
-                // finally block closes the writer, so the partial file is flushed.
+                // Every exception ends here as false with its message. The finally block closes
+                // the writer, so the partial file is flushed.
+                errorMessage = ex.Message;
                 return false;
             }
             finally

@@ -132,8 +132,9 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
 
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                errorMessage = ex.Message;
                 return false;
             }
             finally

@@ -82,6 +82,10 @@ namespace QCResults.Tests
             Assert.True(ScriptRunner.Run(script, "GeneReport", files, new[] { output }, paramValues, out error, out _, genomeFile), error);
             Assert.Equal(new[] { "Filename\tChromosome\tStart Position\tEnd Position\tGenes\tThreshold Test\tState\tLOH",
                 "a.cychp\t1\t1200\t1800\tGENEA\tPass\t3\tLOH" }, TestFiles.Lines(output).Skip(1).Take(2));
+            // An output that cannot be opened fails with its cause.
+            string unwritable = Path.Combine(folder, "none", "genes.txt");
+            Assert.False(ScriptRunner.Run(script, "GeneReport", files, new[] { unwritable }, paramValues, out error, out _, genomeFile));
+            Assert.Contains(unwritable, error);
         }
 
         [Fact]
