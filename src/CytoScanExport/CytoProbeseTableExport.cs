@@ -248,6 +248,8 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
             finally
             {
                 cdata = null;
+                if (stream != null)
+                    stream.Close();
                 stream = null;
             }
         }

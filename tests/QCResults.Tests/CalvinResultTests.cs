@@ -68,6 +68,8 @@ namespace QCResults.Tests
                 "P2\t24\t200\t-1.25\t---\t---\t---",
                 "P3\t2\t300\t---\t---\t1\t---",
             }, lines.Skip(1).OrderBy(l => l));
+            // The export has closed its inputs, so nothing holds them open.
+            File.Open(a, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]
