@@ -167,10 +167,13 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
 
             // Per-result-file mode writes one report for each stored file. Otherwise one report
             // holds all files side by side.
+            bool written;
             if (_selectedPerResultFile)
-                this.OneFilePerChp(baseOutputFilePath, out errorMessage);
+                written = this.OneFilePerChp(baseOutputFilePath, out errorMessage);
             else
-                WriteChpOutput(_genotypeFileData, outputFilePath, out errorMessage);
+                written = WriteChpOutput(_genotypeFileData, outputFilePath, out errorMessage);
+            if (!written)
+                return false;
 
             if (onProgressUpdated != null)
                 onProgressUpdated((double)++progressCount / (double)progressSteps);

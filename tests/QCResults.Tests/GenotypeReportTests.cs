@@ -84,6 +84,9 @@ namespace QCResults.Tests
             Assert.Equal(new[] { "Probe Set ID\tCall Codes\tConfidence\tSignal A\tSignal B\tForward Strand Base Calls\tdbSNP RS ID\tChromosome\tChromosomal Position",
                 "S-1\tAB\t0.5\t1.2346\t4\tAG\trs1\t1\t100", "S-2\tAA\t0.25\t2\t5\tGG\trs2\t1\t200", "S-3\tNoCall\t0.125\t3\t6\t\trs3\tX\t300" },
                 lines.SkipWhile(l => l.StartsWith("#")));
+
+            // An output that cannot be written fails the export.
+            Assert.False(Run(files, Path.Combine(folder, "none", "geno.txt"), choices, out error));
         }
 
         [Fact]
