@@ -132,9 +132,9 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                 return false;
 
             // Each file gives two ticks: one halfway through its genotype rows and one after it is
-            // read. The remaining ticks are fixed steps such as the SNP list, the annotation file
-            // and writing the output.
-            progressSteps = (int)(2 * files.Length + 3);
+            // read. The remaining four ticks are fixed steps: the SNP list, the annotation rows,
+            // the annotation file as a whole and writing the output.
+            progressSteps = (int)(2 * files.Length + 4);
 
             if (!string.IsNullOrEmpty(_selectedSNPList))
             {
@@ -178,7 +178,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
             if (onProgressUpdated != null)
                 onProgressUpdated((double)++progressCount / (double)progressSteps);
             // build an error message for the update
-            if (_filesNotExported.Count > 1)
+            if (_filesNotExported.Count > 0)
             {
                 if (!string.IsNullOrEmpty(errorMessage))
                     errorMessage += "\n\r";
@@ -385,7 +385,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                             // every output file gets its own headers.
                             if (first)
                             {
-                                if (!OpenOutputFile(ref outputFile1, currentFile, errorMessage))
+                                if (!OpenOutputFile(ref outputFile1, currentFile, ref errorMessage))
                                     return false;
                                 WriteHeaders(outputFile1, genotypeData.Keys.ToList(), _selectedChromosome, outputChromosome);
                                 first = false;
@@ -577,7 +577,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
         /// <param name="outputFilePath"></param>
         /// <param name="errorMessage"></param>
         /// <returns></returns>
-        private bool OpenOutputFile(ref StreamWriter writer, string outputFilePath, string errorMessage)
+        private bool OpenOutputFile(ref StreamWriter writer, string outputFilePath, ref string errorMessage)
         {
             // Opening with append set to false truncates any existing file of the same name. The
             // path is recorded only once the open succeeds.
@@ -762,8 +762,9 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
             finally
             {
                 // Runs even when the FileStream constructor threw, in which case str is still
-                // null.
-                str.Close();
+                // null and there is nothing to close.
+                if (str != null)
+                    str.Close();
                 str = null;
                 calvinReader = null;
                 calData = null;
@@ -1008,9 +1009,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
             }
             catch (Exception ex)
             {
-                // The message is built from ex.Message, so a '{' or '}' inside that message makes
-                // string.Format throw.
-                errorMessage = string.Format(ex.Message + " The report cannot be generated.", _selectedSNPList);
+                errorMessage = string.Format("{0} The report cannot be generated.", ex.Message);
                 return false;
             }
         }
@@ -1021,7 +1020,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
         /// <returns></returns>
         private string CheckSumForSNPList()
         {
-            byte[] snpListText = System.Text.Encoding.ASCII.GetBytes(_selectedSNPList.ToCharArray());
+            byte[] snpListText = File.ReadAllBytes(_selectedSNPList);
             int checkSum = 0;
             foreach (byte val in snpListText)
                 checkSum += val;
