@@ -743,8 +743,8 @@ namespace Zensaro.AnalysisApplication.QCResults
                 }
 
                 // Output paths come from the parameter dialog if it supplied them. Otherwise the
-                // user is asked for them from the reports' output extensions. Both can remain null
-                // when no report has outputs.
+                // user is asked for them from the reports' output extensions. When no report has
+                // outputs, each report gets an empty path list.
                 if (outputPaths == null && !CheckOutputExtensions(reports, messageService, out outputPaths))
                 {
                     return;
@@ -1009,8 +1009,8 @@ namespace Zensaro.AnalysisApplication.QCResults
         /// <summary>
         /// Output paths are asked for once, for all extensions across the reports, then given back
         /// to each report by extension. A path is matched when it contains the extension text, and
-        /// the first match wins. Returns true with outputPaths left null when no report has output
-        /// extensions.
+        /// the first match wins. Returns true with an empty path list for each report when no report
+        /// has output extensions.
         /// </summary>
         private bool CheckOutputExtensions(Report[] reports, IMessageBoxService messageService, out string[][] outputPaths)
         {
@@ -1019,6 +1019,7 @@ namespace Zensaro.AnalysisApplication.QCResults
 
             if (!allExts.Any())
             {
+                outputPaths = reports.Select(r => new string[0]).ToArray();
                 return true;
             }
             string[] paths = null;
@@ -1332,8 +1333,7 @@ namespace Zensaro.AnalysisApplication.QCResults
 
                 string errorMessage;
                 List<string> warningMessages;
-                // OutputPaths[i] assumes the output paths were set. A null array throws here, and
-                // Report_Completed receives that as e.Error.
+                // OutputPaths holds one path list per report, empty for a report without outputs.
                 if (!_reportArgs.ReportGenerater.GenerateReport(_reportArgs.Files,
                         report.SubReportType, _reportArgs.OutputPaths[i],
                         report.ReportParameter, OnReportProgressUpdated,
