@@ -1516,6 +1516,12 @@ namespace Zensaro.AnalysisApplication.QCResults
                 _currentQCConfig = null;
             }
 
+            if (_reportScriptCollection != null)
+            {
+                _reportScriptCollection.PropertyChanged -= OnReportScriptCollectionChanged;
+                _reportScriptCollection = null;
+            }
+
             if (Rows != null)
             {
                 Rows.Clear();
