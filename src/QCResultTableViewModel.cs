@@ -984,8 +984,8 @@ namespace Zensaro.AnalysisApplication.QCResults
                         }
                     }
                 }
-                // Each special parameter name is handled once per report. paramValues.Add throws
-                // if an earlier report already added the same name.
+                // Each special parameter name is handled once per report. A later report with the
+                // same name sets the same threshold results again.
                 if (!string.IsNullOrWhiteSpace(paramValue) && paramValue.StartsWith("#") && !resolvedValues.ContainsKey(r.ReportParameter.Name))
                 {
                     resolvedValues[r.ReportParameter.Name] = paramValue.TrimStart(new char[] { '#' }).ToLower();
@@ -993,7 +993,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                     {
                         List<KeyValuePair<string, string>> qcs = new List<KeyValuePair<string, string>>();
                         GetQCThresholdTestResults(ref qcs);
-                        paramValues.Add(r.ReportParameter.Name, qcs);
+                        paramValues[r.ReportParameter.Name] = qcs;
                     }
                     else
                     {
