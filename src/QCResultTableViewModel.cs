@@ -1069,7 +1069,8 @@ namespace Zensaro.AnalysisApplication.QCResults
             IEnumerable<string> files = e.Argument as IEnumerable<string>;
             // The worker thread is set to en-US so that numbers read from the files parse with '.'
             // as the decimal separator, whatever the user's locale.
-            System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture("en-US");
+            System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CreateSpecificCulture("en-US");
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
             _progressBarManager.Progress = 0;
             List<string> exceptionMsgs = new List<string>();
             List<string> duplicateFiles = new List<string>();
@@ -1101,8 +1102,14 @@ namespace Zensaro.AnalysisApplication.QCResults
                             // file reached by a different path form is not caught.
                             if (!Rows.Any(r => r.FilePath.Equals(file, StringComparison.OrdinalIgnoreCase)))
                             {
-                                if (QCResultRowViewModel.ReadFile(file,
-                                    _currentQCConfig.Value.FileFormat, out row, out message))
+                                // ReadFile runs here on the UI thread, so it is given the worker's
+                                // en-US culture, and the UI thread gets its own back after it.
+                                System.Globalization.CultureInfo uiCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                                bool read = QCResultRowViewModel.ReadFile(file,
+                                    _currentQCConfig.Value.FileFormat, out row, out message);
+                                System.Threading.Thread.CurrentThread.CurrentCulture = uiCulture;
+                                if (read)
                                 {
                                     // The derived headers have to be added before the row is kept,
                                     // so that threshold columns keyed on them can find their
