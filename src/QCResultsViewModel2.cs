@@ -186,7 +186,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                     ReloadArrayTypesAndQCMetrics(null);
                     return;
                 }
-                UpdateArrayTypesAndQCMetrics(CurrentArrayType, CurrentQCMetric.FilePath);               
+                UpdateArrayTypesAndQCMetrics(CurrentArrayType, CurrentQCMetric == null ? null : CurrentQCMetric.FilePath);               
             }
         }
 
