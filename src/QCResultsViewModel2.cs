@@ -280,8 +280,15 @@ namespace Zensaro.AnalysisApplication.QCResults
             _transmiss = _container.Resolve<IIxmelorTransmiss>();
             _qcFiles.Clear();
             _invalidQCFiles.Clear();
-            AddQCFiles(_transmiss.LibraryPath);
-            AddQCFiles(Path.GetDirectoryName(_transmiss.AWUserSettingFullName));
+            // A missing or unreadable directory is ignored, as in ReloadArrayTypesAndQCMetrics.
+            try
+            {
+                AddQCFiles(_transmiss.LibraryPath);
+                AddQCFiles(Path.GetDirectoryName(_transmiss.AWUserSettingFullName));
+            }
+            catch
+            {
+            }
             // This may leave _reportScriptsCollection unchanged, because GetReportScriptCollection
             // returns early when reports are hidden.
             GetReportScriptCollection();
@@ -329,6 +336,13 @@ namespace Zensaro.AnalysisApplication.QCResults
                 // If the configured extension cannot be read, the default "*.ReportScript" pattern
                 // is used instead.
                 filterExtn = "*.ReportScript";
+            }
+
+            // A missing library folder gives no scripts, as it gives no QC settings.
+            if (!Directory.Exists(_transmiss.LibraryPath))
+            {
+                _reportScriptsCollection.Value = scripts.ToArray();
+                return;
             }
 
             Directory.GetFiles(_transmiss.LibraryPath, filterExtn);
