@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Windows.Controls;
 using Zensaro.AnalysisApplication.Infrastructure;
 
@@ -14,6 +15,9 @@ namespace Zensaro.AnalysisApplication.QCResults
         typeof(ObservableCollection<DataGridColumn>),
         typeof(DataGridColumnsExtension),
         new UIPropertyMetadata(new ObservableCollection<DataGridColumn>(), OnDataGridColumnsPropertyChanged));
+    // Each grid's handler, so that it can be removed from the collection that is replaced.
+    private static readonly DependencyProperty ColumnsHandlerProperty =
+        DependencyProperty.RegisterAttached("ColumnsHandler", typeof(NotifyCollectionChangedEventHandler), typeof(DataGridColumnsExtension));
     public static ObservableCollection<DataGridColumn> GetColumns(DependencyObject obj)
     {
       return (ObservableCollection<DataGridColumn>)obj.GetValue(ColumnsProperty);
@@ -30,6 +34,11 @@ namespace Zensaro.AnalysisApplication.QCResults
       if (d.GetType() == typeof(DataGrid))
       {
         DataGrid myGrid = d as DataGrid;
+        ObservableCollection<DataGridColumn> oldColumns = (ObservableCollection<DataGridColumn>)e.OldValue;
+        if (oldColumns != null)
+        {
+          oldColumns.CollectionChanged -= (NotifyCollectionChangedEventHandler)myGrid.GetValue(ColumnsHandlerProperty);
+        }
         ObservableCollection<DataGridColumn> newColumns = (ObservableCollection<DataGridColumn>)e.NewValue;
         if (newColumns != null)
         {
@@ -44,8 +53,13 @@ namespace Zensaro.AnalysisApplication.QCResults
             }
           }
           //listen for changes in vm.
-          newColumns.CollectionChanged += (sender, args) =>
+          NotifyCollectionChangedEventHandler handler = (sender, args) =>
           {
+            // A reset (Clear) carries no item lists, so the grid's columns are cleared with it.
+            if (args.Action == NotifyCollectionChangedAction.Reset)
+            {
+              myGrid.Columns.Clear();
+            }
             if (args.NewItems != null)
             {
               foreach (var current in args.NewItems.Cast<DataGridColumn>())
@@ -61,6 +75,8 @@ namespace Zensaro.AnalysisApplication.QCResults
               }
             }
           };
+          myGrid.SetValue(ColumnsHandlerProperty, handler);
+          newColumns.CollectionChanged += handler;
         }
       }
     }
