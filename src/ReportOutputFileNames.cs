@@ -106,9 +106,8 @@ namespace Zensaro.AnalysisApplication.QCResults
         dlg.WindowTitle = " Output File(s) selection";
         dlg.AddExtension(extensionFilter, new string[] { fileTypeExtension });
         dlg.AddExtension("All files (*.*)", new string[] { "." });
-        // Selects the default filter set on the previous call, since DefaultFilter is only
-        // assigned further down.
-        dlg.CurrentSelectedFilter = dlg.DefaultFilter;
+        // Selects the extension's filter, which is also made the default filter further down.
+        dlg.CurrentSelectedFilter = extensionFilter;
       }
       else // Same thing for multiple extensions
       {
