@@ -615,8 +615,9 @@ namespace Zensaro.AnalysisApplication.QCResults
 
             finally
             {
-                // Only the reference is cleared; the reader is never disposed, so its SQLite
-                // connection stays open until it is finalized.
+                // The reader is disposed on every path, which closes its SQLite connection.
+                if (reader != null)
+                    reader.Dispose();
                 reader = null;
             }
         }
