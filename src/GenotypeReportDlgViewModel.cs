@@ -533,11 +533,15 @@ namespace Zensaro.AnalysisApplication.QCResults
             // Save on the same dictionary fails.
             _paramValues.Add("GenotypeReport", reportParams);
 
-            // The ".txt" match is case-sensitive here, unlike in VerifyFileName, so "a.TXT"
-            // becomes "a.TXT.txt".
-            if (Path.GetExtension(_fileName) != ".txt")
+            // The ".txt" match ignores case, as in VerifyFileName, and the extension is written
+            // as ".txt", so "a.TXT" becomes "a.txt" and the report writes the checked "a_" prefix.
+            if (Path.GetExtension(_fileName).ToLower() != ".txt")
             {
                 _fileName += ".txt";
+            }
+            else
+            {
+                _fileName = Path.ChangeExtension(_fileName, ".txt");
             }
             // From here on GenotypeOutputFolder holds the full output file path, not the folder.
             GenotypeOutputFolder = Path.Combine(GenotypeOutputFolder, _fileName);
