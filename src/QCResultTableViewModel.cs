@@ -1241,7 +1241,9 @@ namespace Zensaro.AnalysisApplication.QCResults
                 if (_currentQCConfig.Value != null)
                 {
                     //Clear cached row values
-                    foreach (QCResultRowViewModel row in Rows)
+                    // Rows is copied on the UI thread, where rows are added and removed, so that a
+                    // change meanwhile does not break this loop or the one below.
+                    foreach (QCResultRowViewModel row in System.Windows.Application.Current.Dispatcher.Invoke(() => Rows.ToArray()))
                     {
                         // Cached row values are cleared so that rows recompute their metrics
                         // against the new threshold set.
@@ -1273,7 +1275,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                     Columns = columns;
                 });
 
-                foreach (var row in Rows)
+                foreach (var row in System.Windows.Application.Current.Dispatcher.Invoke(() => Rows.ToArray()))
                 {
                     System.Windows.Application.Current.Dispatcher.Invoke(() => 
                     {
