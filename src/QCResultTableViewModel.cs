@@ -95,6 +95,7 @@ namespace Zensaro.AnalysisApplication.QCResults
         private BackgroundWorker _reportBackgroundWorker;
         private BackgroundWorker _addfilesBackgroundWorker;
         private BackgroundWorker _changeBackgroundWorker;
+        private bool _changePending;
         private ReportDataArgs _reportArgs;
 
         private double _weight;
@@ -232,7 +233,7 @@ namespace Zensaro.AnalysisApplication.QCResults
         /// <summary>
         /// This runs every time the QC config changes, and also once from the constructor, to
         /// rebuild the columns. The bar is shown only when there are more than 30 rows. A change
-        /// that arrives while the worker is still busy starts no new run.
+        /// that arrives while the worker is still busy starts a new run when it completes.
         /// </summary>
         private void OnQCConfigChanged()
         {
@@ -244,11 +245,15 @@ namespace Zensaro.AnalysisApplication.QCResults
             {
                 _progressBarManager.Show();
             }
-            // If the worker is already busy, this change is dropped rather than queued, and the
-            // columns then reflect whatever config the running pass read.
+            // If the worker is already busy, this change is queued, and Change_Completed runs
+            // the worker again for the current config.
             if (!_changeBackgroundWorker.IsBusy)
             {
                 _changeBackgroundWorker.RunWorkerAsync();
+            }
+            else
+            {
+                _changePending = true;
             }
         }
 
@@ -1308,6 +1313,11 @@ namespace Zensaro.AnalysisApplication.QCResults
             if (!string.IsNullOrEmpty(message))
             {
                 _messageBox.New().ShowError(message);
+            }
+            if (_changePending && _changeBackgroundWorker != null)
+            {
+                _changePending = false;
+                OnQCConfigChanged();
             }
         }
 
