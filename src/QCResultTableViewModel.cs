@@ -1013,7 +1013,7 @@ namespace Zensaro.AnalysisApplication.QCResults
 
         /// <summary>
         /// Output paths are asked for once, for all extensions across the reports, then given back
-        /// to each report by extension. A path is matched when it contains the extension text, and
+        /// to each report by extension. A path is matched when it ends with the extension text, and
         /// the first match wins. Returns true with an empty path list for each report when no report
         /// has output extensions.
         /// </summary>
@@ -1047,7 +1047,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                 outputPaths[i] = new string[r.OutputExtensions.Length];
                 for (int j = 0; j < r.OutputExtensions.Length; j++)
                 {
-                    string foundPath = tempPaths.FirstOrDefault(f => f.Contains(r.OutputExtensions[j]));
+                    string foundPath = tempPaths.FirstOrDefault(f => f.EndsWith(r.OutputExtensions[j], StringComparison.Ordinal));
                     outputPaths[i][j] = foundPath;
                 }
             }
