@@ -95,6 +95,7 @@ namespace Zensaro.AnalysisApplication.QCResults
         private BackgroundWorker _reportBackgroundWorker;
         private BackgroundWorker _addfilesBackgroundWorker;
         private BackgroundWorker _changeBackgroundWorker;
+        private bool _changePending;
         private ReportDataArgs _reportArgs;
 
         private double _weight;
@@ -232,7 +233,7 @@ namespace Zensaro.AnalysisApplication.QCResults
         /// <summary>
         /// This runs every time the QC config changes, and also once from the constructor, to
         /// rebuild the columns. The bar is shown only when there are more than 30 rows. A change
-        /// that arrives while the worker is still busy starts no new run.
+        /// that arrives while the worker is still busy starts a new run when it completes.
         /// </summary>
         private void OnQCConfigChanged()
         {
@@ -244,11 +245,15 @@ namespace Zensaro.AnalysisApplication.QCResults
             {
                 _progressBarManager.Show();
             }
-            // If the worker is already busy, this change is dropped rather than queued, and the
-            // columns then reflect whatever config the running pass read.
+            // If the worker is already busy, this change is queued, and Change_Completed runs
+            // the worker again for the current config.
             if (!_changeBackgroundWorker.IsBusy)
             {
                 _changeBackgroundWorker.RunWorkerAsync();
+            }
+            else
+            {
+                _changePending = true;
             }
         }
 
@@ -743,8 +748,8 @@ namespace Zensaro.AnalysisApplication.QCResults
                 }
 
                 // Output paths come from the parameter dialog if it supplied them. Otherwise the
-                // user is asked for them from the reports' output extensions. Both can remain null
-                // when no report has outputs.
+                // user is asked for them from the reports' output extensions. When no report has
+                // outputs, each report gets an empty path list.
                 if (outputPaths == null && !CheckOutputExtensions(reports, messageService, out outputPaths))
                 {
                     return;
@@ -984,8 +989,8 @@ namespace Zensaro.AnalysisApplication.QCResults
                         }
                     }
                 }
-                // Each special parameter name is handled once per report. paramValues.Add throws
-                // if an earlier report already added the same name.
+                // Each special parameter name is handled once per report. A later report with the
+                // same name sets the same threshold results again.
                 if (!string.IsNullOrWhiteSpace(paramValue) && paramValue.StartsWith("#") && !resolvedValues.ContainsKey(r.ReportParameter.Name))
                 {
                     resolvedValues[r.ReportParameter.Name] = paramValue.TrimStart(new char[] { '#' }).ToLower();
@@ -993,7 +998,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                     {
                         List<KeyValuePair<string, string>> qcs = new List<KeyValuePair<string, string>>();
                         GetQCThresholdTestResults(ref qcs);
-                        paramValues.Add(r.ReportParameter.Name, qcs);
+                        paramValues[r.ReportParameter.Name] = qcs;
                     }
                     else
                     {
@@ -1008,9 +1013,9 @@ namespace Zensaro.AnalysisApplication.QCResults
 
         /// <summary>
         /// Output paths are asked for once, for all extensions across the reports, then given back
-        /// to each report by extension. A path is matched when it contains the extension text, and
-        /// the first match wins. Returns true with outputPaths left null when no report has output
-        /// extensions.
+        /// to each report by extension. A path is matched when it ends with the extension text, and
+        /// the first match wins. Returns true with an empty path list for each report when no report
+        /// has output extensions.
         /// </summary>
         private bool CheckOutputExtensions(Report[] reports, IMessageBoxService messageService, out string[][] outputPaths)
         {
@@ -1019,6 +1024,7 @@ namespace Zensaro.AnalysisApplication.QCResults
 
             if (!allExts.Any())
             {
+                outputPaths = reports.Select(r => new string[0]).ToArray();
                 return true;
             }
             string[] paths = null;
@@ -1041,7 +1047,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                 outputPaths[i] = new string[r.OutputExtensions.Length];
                 for (int j = 0; j < r.OutputExtensions.Length; j++)
                 {
-                    string foundPath = tempPaths.FirstOrDefault(f => f.Contains(r.OutputExtensions[j]));
+                    string foundPath = tempPaths.FirstOrDefault(f => f.EndsWith(r.OutputExtensions[j], StringComparison.Ordinal));
                     outputPaths[i][j] = foundPath;
                 }
             }
@@ -1068,7 +1074,8 @@ namespace Zensaro.AnalysisApplication.QCResults
             IEnumerable<string> files = e.Argument as IEnumerable<string>;
             // The worker thread is set to en-US so that numbers read from the files parse with '.'
             // as the decimal separator, whatever the user's locale.
-            System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture("en-US");
+            System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CreateSpecificCulture("en-US");
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
             _progressBarManager.Progress = 0;
             List<string> exceptionMsgs = new List<string>();
             List<string> duplicateFiles = new List<string>();
@@ -1100,8 +1107,14 @@ namespace Zensaro.AnalysisApplication.QCResults
                             // file reached by a different path form is not caught.
                             if (!Rows.Any(r => r.FilePath.Equals(file, StringComparison.OrdinalIgnoreCase)))
                             {
-                                if (QCResultRowViewModel.ReadFile(file,
-                                    _currentQCConfig.Value.FileFormat, out row, out message))
+                                // ReadFile runs here on the UI thread, so it is given the worker's
+                                // en-US culture, and the UI thread gets its own back after it.
+                                System.Globalization.CultureInfo uiCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                                bool read = QCResultRowViewModel.ReadFile(file,
+                                    _currentQCConfig.Value.FileFormat, out row, out message);
+                                System.Threading.Thread.CurrentThread.CurrentCulture = uiCulture;
+                                if (read)
                                 {
                                     // The derived headers have to be added before the row is kept,
                                     // so that threshold columns keyed on them can find their
@@ -1233,7 +1246,9 @@ namespace Zensaro.AnalysisApplication.QCResults
                 if (_currentQCConfig.Value != null)
                 {
                     //Clear cached row values
-                    foreach (QCResultRowViewModel row in Rows)
+                    // Rows is copied on the UI thread, where rows are added and removed, so that a
+                    // change meanwhile does not break this loop or the one below.
+                    foreach (QCResultRowViewModel row in System.Windows.Application.Current.Dispatcher.Invoke(() => Rows.ToArray()))
                     {
                         // Cached row values are cleared so that rows recompute their metrics
                         // against the new threshold set.
@@ -1265,7 +1280,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                     Columns = columns;
                 });
 
-                foreach (var row in Rows)
+                foreach (var row in System.Windows.Application.Current.Dispatcher.Invoke(() => Rows.ToArray()))
                 {
                     System.Windows.Application.Current.Dispatcher.Invoke(() => 
                     {
@@ -1298,6 +1313,11 @@ namespace Zensaro.AnalysisApplication.QCResults
             if (!string.IsNullOrEmpty(message))
             {
                 _messageBox.New().ShowError(message);
+            }
+            if (_changePending && _changeBackgroundWorker != null)
+            {
+                _changePending = false;
+                OnQCConfigChanged();
             }
         }
 
@@ -1332,8 +1352,7 @@ namespace Zensaro.AnalysisApplication.QCResults
 
                 string errorMessage;
                 List<string> warningMessages;
-                // OutputPaths[i] assumes the output paths were set. A null array throws here, and
-                // Report_Completed receives that as e.Error.
+                // OutputPaths holds one path list per report, empty for a report without outputs.
                 if (!_reportArgs.ReportGenerater.GenerateReport(_reportArgs.Files,
                         report.SubReportType, _reportArgs.OutputPaths[i],
                         report.ReportParameter, OnReportProgressUpdated,
@@ -1514,6 +1533,12 @@ namespace Zensaro.AnalysisApplication.QCResults
             {
                 _currentQCConfig.PropertyChanged -= OnQCConfigChanged;
                 _currentQCConfig = null;
+            }
+
+            if (_reportScriptCollection != null)
+            {
+                _reportScriptCollection.PropertyChanged -= OnReportScriptCollectionChanged;
+                _reportScriptCollection = null;
             }
 
             if (Rows != null)
