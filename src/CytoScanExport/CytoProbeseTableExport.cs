@@ -156,6 +156,9 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                 {
                     TableDetails data = new TableDetails();
                     data = kvp.Value;
+                    // An optional table absent from the file leaves its columns at "---".
+                    if (data.notRequiredColumnNames != null)
+                        continue;
                     DataSet dataSet = dataGroup.DataSets[kvp.Key];
                     uint rowCount = processor.GetDataSetRowCount(dataGroup.Name, dataSet.Name);
                     int rowCountThreshold = -1;

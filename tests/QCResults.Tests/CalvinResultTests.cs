@@ -70,6 +70,13 @@ namespace QCResults.Tests
             }, lines.Skip(1).OrderBy(l => l));
             // The export has closed its inputs, so nothing holds them open.
             File.Open(a, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+
+            // A column of an optional table that the file lacks stays empty.
+            string script = Path.Combine(dir, "optional.ReportScript");
+            File.WriteAllText(script, File.ReadAllText(TestFiles.Library("ArrayA.ProbesetTable.ReportScript")).Replace("</TableColumns>",
+                "<TableColumn tableName=\"AllelicData\" columnName=\"BAF\" required=\"false\"/></TableColumns>"));
+            Assert.True(ScriptRunner.Run(script, "ProbesetTable", new[] { a }, new[] { output }, null, out error, out _), error);
+            Assert.Contains("P1\t1\t100\t0.5\t0,1,-1\t---", File.ReadAllLines(output));
         }
 
         [Fact]
