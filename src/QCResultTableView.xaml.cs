@@ -108,7 +108,7 @@ namespace Zensaro.AnalysisApplication.QCResults
             public FileNameSort(ListSortDirection sortDirection)
             {
                 _sortDirection = sortDirection;
-                // Passing true on ascending puts empty names last, because _null1 = 1 ranks an
+                // Passing true on ascending puts empty names last, because _firstMissingResult = 1 ranks an
                 // empty x after y. In the descending branch the arguments are swapped, so empty
                 // names end up last there too.
                 _stringComparer = new AlphaNumericComparer(_sortDirection == ListSortDirection.Ascending);
@@ -134,8 +134,8 @@ namespace Zensaro.AnalysisApplication.QCResults
         {
             private readonly ListSortDirection _sortDirection;
             private readonly IEnumerable<QCThreshold> _thresholds;
-            private readonly int _null1 = -1;
-            private readonly int _null2 = 1;
+            private readonly int _firstMissingResult = -1;
+            private readonly int _secondMissingResult = 1;
 
             public ThresholdTestSort(ListSortDirection sortDirection, IEnumerable<QCThreshold> thresholds)
             {
@@ -145,8 +145,8 @@ namespace Zensaro.AnalysisApplication.QCResults
                 // are swapped. Ascending flips them so that missing rows still come out last.
                 if (_sortDirection == ListSortDirection.Ascending)
                 {
-                    _null1 = 1;
-                    _null2 = -1;
+                    _firstMissingResult = 1;
+                    _secondMissingResult = -1;
                 }
             }
 
@@ -162,12 +162,12 @@ namespace Zensaro.AnalysisApplication.QCResults
                 {
                     if (!x.Exist)
                     {
-                        return y.Exist ? _null1 : 0;
+                        return y.Exist ? _firstMissingResult : 0;
                     }
                     
                     if (!y.Exist)
                     {
-                        return _null2;
+                        return _secondMissingResult;
                     }
 
                     // AllPass is evaluated against every threshold currently defined on the
@@ -178,12 +178,12 @@ namespace Zensaro.AnalysisApplication.QCResults
 
                 if (!y.Exist)
                 {
-                    return x.Exist ? _null1 : 0;
+                    return x.Exist ? _firstMissingResult : 0;
                 }
 
                 if (!x.Exist)
                 {
-                    return _null2;
+                    return _secondMissingResult;
                 }
 
                 return y.AllPass(_thresholds).CompareTo(x.AllPass(_thresholds));
@@ -256,20 +256,20 @@ namespace Zensaro.AnalysisApplication.QCResults
 
         private class AlphaNumericComparer : IComparer<string>
         {
-            private readonly int _null1;
-            private readonly int _null2;
+            private readonly int _firstMissingResult;
+            private readonly int _secondMissingResult;
 
-            public AlphaNumericComparer(bool nullOrEmptyValueOnTop)
+            public AlphaNumericComparer(bool nullOrEmptyValueLast)
             {
-                if (nullOrEmptyValueOnTop)
+                if (nullOrEmptyValueLast)
                 {
-                    _null1 = 1;
-                    _null2 = -1;
+                    _firstMissingResult = 1;
+                    _secondMissingResult = -1;
                 }
                 else
                 {
-                    _null1 = -1;
-                    _null2 = 1;
+                    _firstMissingResult = -1;
+                    _secondMissingResult = 1;
                 }
             }
 
@@ -279,12 +279,12 @@ namespace Zensaro.AnalysisApplication.QCResults
                 // real values depends on the constructor flag, not on the sort direction.
                 if (string.IsNullOrEmpty(s1))
                 {
-                    return string.IsNullOrEmpty(s2) ? 0 : _null1;
+                    return string.IsNullOrEmpty(s2) ? 0 : _firstMissingResult;
                 }
 
                 if (string.IsNullOrEmpty(s2))
                 {
-                    return _null2;
+                    return _secondMissingResult;
                 }
 
                 var len1 = s1.Length;
