@@ -172,8 +172,7 @@ namespace Zensaro.AnalysisApplication.QCResults
 
                     // AllPass is evaluated against every threshold currently defined on the
                     // table's columns, not against this column alone.
-                    var p1 = x.AllPass(_thresholds);
-                    return p1.CompareTo(y.AllPass(_thresholds));
+                    return x.AllPass(_thresholds).CompareTo(y.AllPass(_thresholds));
                 }
 
                 if (!y.Exist)
