@@ -50,12 +50,12 @@ namespace Zensaro.AnalysisApplication.QCResults
     public static string Convert(object value)
     {
       string doubleString = value as string;
-      double dummy;
-      if (doubleString != null && Double.TryParse(doubleString, _numberStyles, _culture, out dummy))
+      double number;
+      if (doubleString != null && Double.TryParse(doubleString, _numberStyles, _culture, out number))
       {
         // For example "1.5E3" becomes "1500". Strings that cannot be parsed, and any value that is
         // not a string, come back unchanged, or as null when not a string.
-        return dummy.ToString();
+        return number.ToString();
       }
       return doubleString;
     }
