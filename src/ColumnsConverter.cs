@@ -79,12 +79,12 @@ namespace Zensaro.AnalysisApplication.QCResults
             case ColumnType.QCMetric:
               // An indexer path, so each row is looked up by the threshold key; sorting goes by
               // the raw value, not by the formatted text.
-              String columnName = ".[" + current.QC.Key + "]";
+              String valuePath = ".[" + current.QC.Key + "]";
             Style cellStyle = new Style(typeof(DataGridCell), derivedStyle);
               cellStyle.Setters.Add(new Setter(DataGridCell.BackgroundProperty, new Binding() {Mode = BindingMode.OneTime, Converter = new QCColorConverter(current.QC, redBrush) }));
               Style textAlignStyle = new Style(typeof(TextBlock), dataGridTextStyle);
               textAlignStyle.Setters.Add(new Setter(TextBlock.TextAlignmentProperty,TextAlignment.Right));
-              Binding binding = new Binding(columnName) { Mode = BindingMode.OneTime};
+              Binding binding = new Binding(valuePath) { Mode = BindingMode.OneTime};
               if (current.QC.Type == ThresholdType.Numeric)
 	              binding.Converter = new DoubleToStringConverter();
               columns.Add(new DataGridTextColumn()
@@ -94,7 +94,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                 Binding = binding,
                 ElementStyle = textAlignStyle,
                 CanUserSort = true,
-                SortMemberPath = columnName,
+                SortMemberPath = valuePath,
                 CellStyle = cellStyle
               });
               break;
