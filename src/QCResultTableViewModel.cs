@@ -115,7 +115,7 @@ namespace Zensaro.AnalysisApplication.QCResults
             IMessageBoxService messageBox,
             IIxmelorAnalysisOpenFileServiceAddSourceDialog openFileDialog,
             IIxmelorSaveFileDialogService saveFileDialog,
-            IIxmelorAnalysisSelectLocationService openFolderDialog,
+            IIxmelorAnalysisSelectLocationService saveFolderDialog,
             ISystemConfigurationInfo systemConfiguration,
             IProgressBarManager progressBarManager,
             ILogger logger,
@@ -134,8 +134,7 @@ namespace Zensaro.AnalysisApplication.QCResults
             _messageBox = messageBox;
             _openFileDialog = openFileDialog;
             _saveFileDialog = saveFileDialog;
-            _openFileDialog = openFileDialog;
-            _saveFolderDialog = openFolderDialog;
+            _saveFolderDialog = saveFolderDialog;
             _systemConfiguration = systemConfiguration;
             _progressBarManager = progressBarManager;
             _logger = logger;
