@@ -351,7 +351,6 @@ namespace Zensaro.AnalysisApplication.QCResults
                 favourites.Add(_systemConfiguration.OutputResultsPath);
             }
             if (dialog.ShowModalDialog(favourites) == true
-                && dialog.FileNames != null && dialog.FileNames.Length > 0
                 && dialog.FileNames != null && dialog.FileNames.Length > 0)
             {
                 AddFiles(dialog.FileNames);
