@@ -403,9 +403,9 @@ namespace Zensaro.AnalysisApplication.QCResults
             if (Rows.Count > 0)
             {
                 IIxmelorSaveFileDialogService dialog = _saveFileDialog.New();
-                string text = "Tab Delimited File(s)";
-                dialog.AddExtension(text, new string[] { "txt" });
-                dialog.DefaultFilter = text;
+                string txtFilter = "Tab Delimited File(s)";
+                dialog.AddExtension(txtFilter, new string[] { "txt" });
+                dialog.DefaultFilter = txtFilter;
                 dialog.DefaultFileName = "QCMetricTable.txt";
                 dialog.CurrentSelectedFilter = dialog.DefaultFilter;
                 dialog.AddExtension("All files (*.*)", new string[] { "." });
