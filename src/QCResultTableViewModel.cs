@@ -607,19 +607,19 @@ namespace Zensaro.AnalysisApplication.QCResults
                 message = ConstResource.FileNotSelect;
                 return false;
             }
-            bool fNotFound = true;
+            bool allFound = true;
             foreach (var f in dxchpfiles)
             {
                 if (!File.Exists(f))
                 {
                     message = message + "\n" + f;
-                    fNotFound = false;
+                    allFound = false;
                 }
             }
             if (!string.IsNullOrEmpty(message.Trim(new[] { '\n' })))
                 message = string.Format(ConstResource.ResultsNotFound, message);
 
-            return fNotFound;
+            return allFound;
         }
 
         /// <summary>
