@@ -956,12 +956,12 @@ namespace Zensaro.AnalysisApplication.QCResults
                 if (!string.IsNullOrWhiteSpace(paramValue) && paramValue.StartsWith("%"))
                 {
                     string targetFileName = string.Empty;
-                    GenomeFileUtils _genomeFile = new GenomeFileUtils();
+                    GenomeFileUtils genomeFile = new GenomeFileUtils();
 
                     //read highest priority genome-file and bed-file from CDH file
                     if (r.ReportParameter.Name == "genome-file")
                     {
-                        if (_genomeFile.GetGenomeFile(ref targetFileName, firstRow._headerDictionary, messageService, r.SubReportName, _systemConfiguration.LibraryFilePath, _openFileDialog))
+                        if (genomeFile.GetGenomeFile(ref targetFileName, firstRow._headerDictionary, messageService, r.SubReportName, _systemConfiguration.LibraryFilePath, _openFileDialog))
                             r.ReportParameter.SetValue(targetFileName);
                         else
                         {
@@ -970,7 +970,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                     }
                     else if (r.ReportParameter.Name == "bed-file")
                     {
-                        if (_genomeFile.GetBedFile(ref targetFileName, firstRow._headerDictionary, messageService, r.SubReportName, _systemConfiguration.LibraryFilePath, _openFileDialog))
+                        if (genomeFile.GetBedFile(ref targetFileName, firstRow._headerDictionary, messageService, r.SubReportName, _systemConfiguration.LibraryFilePath, _openFileDialog))
                             r.ReportParameter.SetValue(targetFileName);
                         else
                         {
@@ -979,7 +979,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                     }
                     else if (r.ReportParameter.Name == "aed-file")
                     {
-                        if (_genomeFile.GetAEDFile(ref targetFileName, firstRow._headerDictionary, messageService, r.SubReportName, _systemConfiguration.LibraryFilePath, _openFileDialog))
+                        if (genomeFile.GetAEDFile(ref targetFileName, firstRow._headerDictionary, messageService, r.SubReportName, _systemConfiguration.LibraryFilePath, _openFileDialog))
                             r.ReportParameter.SetValue(targetFileName);
                         else
                         {
