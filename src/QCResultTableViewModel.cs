@@ -853,7 +853,6 @@ namespace Zensaro.AnalysisApplication.QCResults
         private bool GetQCThresholdTestResults(ref List<KeyValuePair<string, string>> qcresults)
         {
             IEnumerable<ColumnViewModel> columns = Columns.OrderBy(cvm => cvm.ColumnIndex);
-            var rows = CollectionViewSource.GetDefaultView(Rows);
             IEnumerable<QCThreshold> qcs = columns.Where(cvm => cvm.QC != null).Select(cvm => cvm.QC);
             foreach (QCResultRowViewModel row in Rows)
             {
@@ -871,7 +870,6 @@ namespace Zensaro.AnalysisApplication.QCResults
         private bool CheckAndProcessParameters(IEnumerable<QCResultRowViewModel> rows, Report[] reports, IMessageBoxService messageService, ref Dictionary<string, List<KeyValuePair<string, string>>> paramValues, out string[][] outputPaths)
         {
             outputPaths = null;
-            var firstRow = rows.FirstOrDefault();
             foreach (var report in reports)
             {
                 if (report.ReportParameter.HasAttributes)   // all of the parameters
