@@ -62,9 +62,9 @@ namespace Zensaro.AnalysisApplication.QCResults
         if (invalidChars.Count > 0)
         {
           var invalidCharMessage = string.Join(", ", invalidChars);
-          var sOutOfBounds = String.Format("The following output file name(s) contain characters that are not valid for this operating system.  Please select different file names.\n\r {0}. \n\r Please see {1}", invalidCharMessage, "http://www.arrayvendor.example/developer/invalid_characters.html");
+          var invalidCharError = String.Format("The following output file name(s) contain characters that are not valid for this operating system.  Please select different file names.\n\r {0}. \n\r Please see {1}", invalidCharMessage, "http://www.arrayvendor.example/developer/invalid_characters.html");
 
-          messageService.ShowError(sOutOfBounds);
+          messageService.ShowError(invalidCharError);
         }
         else if (!UtilitiesHelper.AddUserDirectoryReadWriteOnlyAccess(outputFolder))
         {
