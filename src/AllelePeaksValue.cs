@@ -67,10 +67,9 @@ namespace Zensaro.AnalysisApplication.QCResults
             string ret = string.Empty;
             foreach (float val in allelePeaks)
             {
-                float num = (float)val;
                 // The invariant culture keeps the decimal separator a point, apart from the list
                 // separator.
-                ret += (num).ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
+                ret += val.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
             }
             return ret.TrimEnd(',');
         }
