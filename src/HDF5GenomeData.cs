@@ -167,7 +167,6 @@ namespace Zensaro.AnalysisApplication.QCResults
                                 // of values.
                                 if (col.Index > -1)
                                 {
-                                    string dataColumn = fileTable.Columns[col.Index];
                                     stateValues.Add(ConvertToString(rowValues[col.Index]));
                                     if (!genomeData.propertyDetail.ContainsKey(col.Column.ColumnName))
                                         genomeData.propertyDetail.Add(col.Column.ColumnName,
