@@ -68,12 +68,12 @@ namespace Utilities
 
         protected void Add(GenomeData data, int line, string chr, string start, string end, int offset, string desc, List<string> values)
         {
-            if (!int.TryParse(start, NumberStyles.Integer, CultureInfo.InvariantCulture, out int s)
-                || !int.TryParse(end, NumberStyles.Integer, CultureInfo.InvariantCulture, out int e))
+            if (!int.TryParse(start, NumberStyles.Integer, CultureInfo.InvariantCulture, out int startPosition)
+                || !int.TryParse(end, NumberStyles.Integer, CultureInfo.InvariantCulture, out int endPosition))
                 throw Invalid(string.Format("line {0} has a start or end position that is not an integer", line));
-            if (s + offset > e || chr.Length == 0)
+            if (startPosition + offset > endPosition || chr.Length == 0)
                 throw Invalid(string.Format("line {0} has no chromosome or an end before its start", line));
-            data.AddRegion(chr, s + offset, e, desc, values);
+            data.AddRegion(chr, startPosition + offset, endPosition, desc, values);
         }
     }
 
@@ -88,10 +88,10 @@ namespace Utilities
             var data = new GenomeData(new List<GenomeProperty>());
             foreach (var (number, text) in lines)
             {
-                string[] f = text.Contains('\t') ? text.Split('\t') : text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                if (f.Length < 3)
+                string[] fields = text.Contains('\t') ? text.Split('\t') : text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length < 3)
                     throw Invalid(string.Format("line {0} has fewer than the 3 columns chrom, start, end", number));
-                Add(data, number, f[0].Trim(), f[1].Trim(), f[2].Trim(), 1, f.Length > 3 ? f[3].Trim() : string.Empty, new List<string>());
+                Add(data, number, fields[0].Trim(), fields[1].Trim(), fields[2].Trim(), 1, fields.Length > 3 ? fields[3].Trim() : string.Empty, new List<string>());
             }
             if (data.GenomeList.Count == 0)
                 throw Invalid("it contains no regions");
