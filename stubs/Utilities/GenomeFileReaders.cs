@@ -113,14 +113,14 @@ namespace Utilities
                 int index = Array.FindIndex(tokens, t => t.StartsWith(name + "("));
                 return index >= 0 ? index : throw Invalid(string.Format("the column {0} is missing from the header row", name));
             }
-            int chr = Column("bio:sequence"), start = Column("bio:start"), end = Column("bio:end"), name = Column("aed:name");
-            List<int> others = Enumerable.Range(0, tokens.Length).Except(new[] { chr, start, end, name }).ToList();
+            int chrIndex = Column("bio:sequence"), startIndex = Column("bio:start"), endIndex = Column("bio:end"), nameIndex = Column("aed:name");
+            List<int> others = Enumerable.Range(0, tokens.Length).Except(new[] { chrIndex, startIndex, endIndex, nameIndex }).ToList();
             var data = new GenomeData(others.Select((c, i) => new GenomeProperty(tokens[c], tokens[c], string.Empty, i)).ToList());
             foreach (var (number, text) in lines.Skip(1))
             {
                 string[] cells = text.Split('\t');
                 string Cell(int i) => i < cells.Length ? cells[i].Trim() : string.Empty;
-                Add(data, number, Cell(chr), Cell(start), Cell(end), 0, Cell(name), others.Select(Cell).ToList());
+                Add(data, number, Cell(chrIndex), Cell(startIndex), Cell(endIndex), 0, Cell(nameIndex), others.Select(Cell).ToList());
             }
             return data;
         }
