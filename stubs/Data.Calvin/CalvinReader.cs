@@ -201,37 +201,37 @@ namespace Zensaro.Data.Calvin
         }
 
         // Every integer parameter is stored as a 4-byte big-endian integer and narrowed to its MIME type's width.
-        private static string DecodeValue(byte[] v, string mimeType)
+        private static string DecodeValue(byte[] bytes, string mimeType)
         {
             object value;
             switch (mimeType)
             {
                 case "text/x-calvin-float":
-                    value = BinaryPrimitives.ReadSingleBigEndian(v);
+                    value = BinaryPrimitives.ReadSingleBigEndian(bytes);
                     break;
                 case "text/x-calvin-integer-8":
-                    value = (sbyte)BinaryPrimitives.ReadInt32BigEndian(v);
+                    value = (sbyte)BinaryPrimitives.ReadInt32BigEndian(bytes);
                     break;
                 case "text/x-calvin-unsigned-integer-8":
-                    value = (byte)BinaryPrimitives.ReadUInt32BigEndian(v);
+                    value = (byte)BinaryPrimitives.ReadUInt32BigEndian(bytes);
                     break;
                 case "text/x-calvin-integer-16":
-                    value = (short)BinaryPrimitives.ReadInt32BigEndian(v);
+                    value = (short)BinaryPrimitives.ReadInt32BigEndian(bytes);
                     break;
                 case "text/x-calvin-unsigned-integer-16":
-                    value = (ushort)BinaryPrimitives.ReadUInt32BigEndian(v);
+                    value = (ushort)BinaryPrimitives.ReadUInt32BigEndian(bytes);
                     break;
                 case "text/x-calvin-integer-32":
-                    value = BinaryPrimitives.ReadInt32BigEndian(v);
+                    value = BinaryPrimitives.ReadInt32BigEndian(bytes);
                     break;
                 case "text/x-calvin-unsigned-integer-32":
-                    value = BinaryPrimitives.ReadUInt32BigEndian(v);
+                    value = BinaryPrimitives.ReadUInt32BigEndian(bytes);
                     break;
                 case "text/plain":
-                    value = Encoding.BigEndianUnicode.GetString(v).TrimEnd('\0');
+                    value = Encoding.BigEndianUnicode.GetString(bytes).TrimEnd('\0');
                     break;
                 default:
-                    value = Encoding.Latin1.GetString(v).TrimEnd('\0');
+                    value = Encoding.Latin1.GetString(bytes).TrimEnd('\0');
                     break;
             }
             return Convert.ToString(value, CultureInfo.InvariantCulture);
