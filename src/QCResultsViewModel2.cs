@@ -695,7 +695,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                         {
                             if (node.Attributes["File"] != null)
                             {
-                                qcMetricFile = (String)node.Attributes["File"].Value;
+                                qcMetricFile = node.Attributes["File"].Value;
                             }
                             if (node.Attributes["IsInLibrary"] != null)
                             {
