@@ -592,9 +592,9 @@ namespace Zensaro.AnalysisApplication.QCResults
             {
                 CustomQCConfigViewModel viewModel = new CustomQCConfigViewModel(
                     QCMetrics, CurrentQCMetric, _container.Resolve<IMessageBoxService>(), _container.Resolve<IIxmelorTransmiss>());
-                CustomQCConfigView message = new CustomQCConfigView(viewModel);
-                message.Title = "New QC Setting";
-                bool? result = message.ShowDialog();
+                CustomQCConfigView dialog = new CustomQCConfigView(viewModel);
+                dialog.Title = "New QC Setting";
+                bool? result = dialog.ShowDialog();
 
                 if (result == true)
                 {
