@@ -134,10 +134,10 @@ namespace Zensaro.AnalysisApplication.QCResults
 
         private void SetVisibilityOfControls()
         {
-            string _isVisible = UtilitiesHelper.GetConfigValueByKey(_transmiss.SystemConfigurationFullName, IxmelorResource.ConfigCreateQCConfig);
+            string configValue = UtilitiesHelper.GetConfigValueByKey(_transmiss.SystemConfigurationFullName, IxmelorResource.ConfigCreateQCConfig);
             // Only the exact text "false" hides the button. A missing key, an empty value or any
             // other text, including "False", leaves it visible.
-            if (!string.IsNullOrEmpty(_isVisible) && _isVisible == "false")
+            if (!string.IsNullOrEmpty(configValue) && configValue == "false")
             {
                 _view.BtnCreateQCSettings.Visibility = System.Windows.Visibility.Hidden;
             }
@@ -146,8 +146,8 @@ namespace Zensaro.AnalysisApplication.QCResults
                 _view.BtnCreateQCSettings.Visibility = System.Windows.Visibility.Visible;
             }
 
-            _isVisible = UtilitiesHelper.GetConfigValueByKey(_transmiss.SystemConfigurationFullName, IxmelorResource.ConfigShowGenerateReports);
-            if (!string.IsNullOrEmpty(_isVisible) && _isVisible == "false")
+            configValue = UtilitiesHelper.GetConfigValueByKey(_transmiss.SystemConfigurationFullName, IxmelorResource.ConfigShowGenerateReports);
+            if (!string.IsNullOrEmpty(configValue) && configValue == "false")
             {
                 _generateReportsIsVisible = false;
             }
@@ -156,8 +156,8 @@ namespace Zensaro.AnalysisApplication.QCResults
                 _generateReportsIsVisible = true;
             }
 
-            _isVisible = UtilitiesHelper.GetConfigValueByKey(_transmiss.SystemConfigurationFullName, IxmelorResource.ConfigShowViewInBrowser);
-            if (!string.IsNullOrEmpty(_isVisible) && _isVisible == "false")
+            configValue = UtilitiesHelper.GetConfigValueByKey(_transmiss.SystemConfigurationFullName, IxmelorResource.ConfigShowViewInBrowser);
+            if (!string.IsNullOrEmpty(configValue) && configValue == "false")
             {
                 _viewInBrowserIsVisible = false;
             }
