@@ -36,15 +36,13 @@ namespace Zensaro.AnalysisApplication.QCResults
                 switch (fileFormat.ToLower()) {
                     case "hdf5":
                         string arrayType;
-                        Dictionary<string, string> headerDictionary = LoadHDF5HeaderInformation(filePath, out arrayType);
-                        rowVM._headerDictionary = headerDictionary;
+                        rowVM._headerDictionary = LoadHDF5HeaderInformation(filePath, out arrayType);
                         rowVM.ArrayType = arrayType;
                         message = null;
                         return true;
                     case "calvin":
                         string arrType;
-                        Dictionary<string, string> headerDict = LoadCalvinHeaderInformation(filePath, out arrType);
-                        rowVM._headerDictionary = headerDict;
+                        rowVM._headerDictionary = LoadCalvinHeaderInformation(filePath, out arrType);
                         rowVM.ArrayType = arrType;
                         message = null;
                         return true;
