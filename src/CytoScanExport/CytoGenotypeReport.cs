@@ -312,7 +312,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
         /// <returns></returns>
         private bool WriteChpOutput(Dictionary<string, List<GenotypeTableData>> genotypeData, string outputFile, out string errorMessage)
         {
-            StreamWriter outputFile1 = null;
+            StreamWriter writer = null;
             errorMessage = null;
 
             int currentPsChromosome = -1;
@@ -340,8 +340,8 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                         // allow the file output to be aborted
                         if (IsCancelling)
                         {
-                            CloseOutputFile(outputFile1);
-                            CleanupAfterCancel(outputFile1);
+                            CloseOutputFile(writer);
+                            CleanupAfterCancel(writer);
                             errorMessage = "Cancelled";
                             return false;
                         }
@@ -365,7 +365,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                                 if (Convert.ToInt32(_chromosomes.GetValue(data[row].Index)) != currentPsChromosome)
                                 {
                                     if (currentPsChromosome != -1)
-                                        CloseOutputFile(outputFile1);
+                                        CloseOutputFile(writer);
 
                                     currentPsChromosome = Convert.ToInt32(_chromosomes.GetValue(data[row].Index));
                                     // Throws when the chromosome key is absent from _chrList (for
@@ -385,9 +385,9 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                             // every output file gets its own headers.
                             if (first)
                             {
-                                if (!OpenOutputFile(ref outputFile1, currentFile, ref errorMessage))
+                                if (!OpenOutputFile(ref writer, currentFile, ref errorMessage))
                                     return false;
-                                WriteHeaders(outputFile1, genotypeData.Keys.ToList(), _selectedChromosome, outputChromosome);
+                                WriteHeaders(writer, genotypeData.Keys.ToList(), _selectedChromosome, outputChromosome);
                                 first = false;
                             }
                         }
@@ -397,7 +397,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                     // Annotation columns go after all the per-file columns, and use the probeset
                     // index recorded from the first file.
                     GetAnnotationData(ref values, valuesIndex, row, probesetTableIndex, annotationData);
-                    outputFile1.WriteLine(string.Join("\t", values));
+                    writer.WriteLine(string.Join("\t", values));
                 }
 
                 return true;
@@ -406,9 +406,9 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
             {
                 // On failure, only the file being written at that moment is deleted. Files
                 // finished earlier in this run stay.
-                if (outputFile1 != null)
+                if (writer != null)
                 {
-                    CloseOutputFile(outputFile1);
+                    CloseOutputFile(writer);
                     try
                     {
                         File.Delete(currentFile);
@@ -422,7 +422,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
             {
                 // This also runs after the cancel path and the catch block. Closing a StreamWriter
                 // that is already closed does not throw.
-                CloseOutputFile(outputFile1);
+                CloseOutputFile(writer);
             }
         }
 
