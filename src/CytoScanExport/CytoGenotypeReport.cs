@@ -134,7 +134,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
             // Each file gives two ticks: one halfway through its genotype rows and one after it is
             // read. The remaining four ticks are fixed steps: the SNP list, the annotation rows,
             // the annotation file as a whole and writing the output.
-            progressSteps = (int)(2 * files.Length + 4);
+            progressSteps = 2 * files.Length + 4;
 
             if (!string.IsNullOrEmpty(_selectedSNPList))
             {
@@ -599,8 +599,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
         /// </summary>
         private Dictionary<char, char> GetReverseStrandMap()
         {
-            Dictionary<char, char> reverseStrandMap = new Dictionary<char, char>() { { 'A', 'T' }, { 'T', 'A' }, { 'C', 'G' }, { 'G', 'C' } };
-            return reverseStrandMap;
+            return new Dictionary<char, char>() { { 'A', 'T' }, { 'T', 'A' }, { 'C', 'G' }, { 'G', 'C' } };
         }
 
         /// <summary>
