@@ -74,7 +74,6 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                 // The array is reused for every row. PostValues resets each cell to "-" first, so
                 // no value carries over from the previous row.
                 string[] values = new string[totalOutputFields];
-                Dictionary<string, string[]> parameters = new Dictionary<string, string[]>();
 
                 foreach (string file in files)
                 {

@@ -79,7 +79,6 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                 resultsWriter.WriteLine(ReportColumnHeaders());
 
                 string[] values = new string[totalOutputFields];
-                Dictionary<string, string[]> parameters = new Dictionary<string, string[]>();
 
                 for (int i = 0; i < files.Count(); i++)
                 {

@@ -951,15 +951,12 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                 {
                     case "ProbeSetName":
                         valueCols[0] = copySet.Columns[outCols.columns[i].Index];
-                        int psColProbesetName =  outCols.columns[i].Index;
                         break;
                     case "Position":
                         valueCols[1] = copySet.Columns[outCols.columns[i].Index];
-                        int psColPosition = outCols.columns[i].Index;
                         break;
                     case "Chromosome":
                         valueCols[2] = copySet.Columns[outCols.columns[i].Index];
-                        int psColChromosome = outCols.columns[i].Index;
                         break;
                 }
             }
@@ -1053,7 +1050,6 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                 int alleleAIndex = -1;
                 int alleleBIndex = -1;
                 int strandIndex = -1;
-                string chr = string.Empty;
 
                 for (int i = 0; i < annotReader.Columns.Length; i++)
                 {
