@@ -831,18 +831,15 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                                 callCode = Convert.ToInt32(cursor.GetColumnValueObject(colToRead).ToString());
                                 break;
                             case "Confidence":
-                                double confid = Convert.ToDouble(cursor.GetColumnValueObject(colToRead));
-                                confidence = confid.ToString();
+                                confidence = Convert.ToDouble(cursor.GetColumnValueObject(colToRead)).ToString();
                                 break;
                             case "ASignal":
                                 // Signals are rounded to 4 decimal places. Confidence is written
                                 // unrounded.
-                                double sigA = Math.Round(Convert.ToDouble(cursor.GetColumnValueObject(colToRead)), 4);
-                                signalA = sigA.ToString();
+                                signalA = Math.Round(Convert.ToDouble(cursor.GetColumnValueObject(colToRead)), 4).ToString();
                                 break;
                             case "BSignal":
-                                double sigB = Math.Round(Convert.ToDouble(cursor.GetColumnValueObject(colToRead)), 4);
-                                signalB = sigB.ToString();
+                                signalB = Math.Round(Convert.ToDouble(cursor.GetColumnValueObject(colToRead)), 4).ToString();
                                 break;
                         }
                     }
