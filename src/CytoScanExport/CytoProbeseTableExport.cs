@@ -144,15 +144,15 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                 DataGroup dataGroup = cdata.DataGroups[exportParams.DataGroupNames[0]];
                 CalvinDataColumns calvinDataColumns = new CalvinDataColumns();
                 //  Create the datastructures to hold the indexes of the columns in the dataset
-                List<KeyValuePair<string, TableDetails>> dict = new List<KeyValuePair<string, TableDetails>>(exportParams.DataTableNames.Count);
-                if (!calvinDataColumns.GetCalvinDataColumns(dataGroup, ref dict, file, exportParams, out errorMessage, false))
+                List<KeyValuePair<string, TableDetails>> tableDetails = new List<KeyValuePair<string, TableDetails>>(exportParams.DataTableNames.Count);
+                if (!calvinDataColumns.GetCalvinDataColumns(dataGroup, ref tableDetails, file, exportParams, out errorMessage, false))
                     return false;
 
                 // Offset of this file's column group past the common columns, which
                 // GetOutputColIndicies already accounts for.
                 int outputColIndex = ((fileIndex) * exportParams.TableColumns.Count);
                 // Loop over the data output
-                foreach (KeyValuePair<string, TableDetails> kvp in dict)
+                foreach (KeyValuePair<string, TableDetails> kvp in tableDetails)
                 {
                     TableDetails data = new TableDetails();
                     data = kvp.Value;
