@@ -134,7 +134,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
             // Each file gives two ticks: one halfway through its genotype rows and one after it is
             // read. The remaining four ticks are fixed steps: the SNP list, the annotation rows,
             // the annotation file as a whole and writing the output.
-            progressSteps = (int)(2 * files.Length + 4);
+            progressSteps = 2 * files.Length + 4;
 
             if (!string.IsNullOrEmpty(_selectedSNPList))
             {
@@ -312,7 +312,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
         /// <returns></returns>
         private bool WriteChpOutput(Dictionary<string, List<GenotypeTableData>> genotypeData, string outputFile, out string errorMessage)
         {
-            StreamWriter outputFile1 = null;
+            StreamWriter writer = null;
             errorMessage = null;
 
             int currentPsChromosome = -1;
@@ -340,8 +340,8 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                         // allow the file output to be aborted
                         if (IsCancelling)
                         {
-                            CloseOutputFile(outputFile1);
-                            CleanupAfterCancel(outputFile1);
+                            CloseOutputFile(writer);
+                            CleanupAfterCancel(writer);
                             errorMessage = "Cancelled";
                             return false;
                         }
@@ -365,7 +365,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                                 if (Convert.ToInt32(_chromosomes.GetValue(data[row].Index)) != currentPsChromosome)
                                 {
                                     if (currentPsChromosome != -1)
-                                        CloseOutputFile(outputFile1);
+                                        CloseOutputFile(writer);
 
                                     currentPsChromosome = Convert.ToInt32(_chromosomes.GetValue(data[row].Index));
                                     // Throws when the chromosome key is absent from _chrList (for
@@ -385,9 +385,9 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                             // every output file gets its own headers.
                             if (first)
                             {
-                                if (!OpenOutputFile(ref outputFile1, currentFile, ref errorMessage))
+                                if (!OpenOutputFile(ref writer, currentFile, ref errorMessage))
                                     return false;
-                                WriteHeaders(outputFile1, genotypeData.Keys.ToList(), _selectedChromosome, outputChromosome);
+                                WriteHeaders(writer, genotypeData.Keys.ToList(), _selectedChromosome, outputChromosome);
                                 first = false;
                             }
                         }
@@ -397,7 +397,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                     // Annotation columns go after all the per-file columns, and use the probeset
                     // index recorded from the first file.
                     GetAnnotationData(ref values, valuesIndex, row, probesetTableIndex, annotationData);
-                    outputFile1.WriteLine(string.Join("\t", values));
+                    writer.WriteLine(string.Join("\t", values));
                 }
 
                 return true;
@@ -406,9 +406,9 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
             {
                 // On failure, only the file being written at that moment is deleted. Files
                 // finished earlier in this run stay.
-                if (outputFile1 != null)
+                if (writer != null)
                 {
-                    CloseOutputFile(outputFile1);
+                    CloseOutputFile(writer);
                     try
                     {
                         File.Delete(currentFile);
@@ -422,7 +422,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
             {
                 // This also runs after the cancel path and the catch block. Closing a StreamWriter
                 // that is already closed does not throw.
-                CloseOutputFile(outputFile1);
+                CloseOutputFile(writer);
             }
         }
 
@@ -599,8 +599,7 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
         /// </summary>
         private Dictionary<char, char> GetReverseStrandMap()
         {
-            Dictionary<char, char> reverseStrandMap = new Dictionary<char, char>() { { 'A', 'T' }, { 'T', 'A' }, { 'C', 'G' }, { 'G', 'C' } };
-            return reverseStrandMap;
+            return new Dictionary<char, char>() { { 'A', 'T' }, { 'T', 'A' }, { 'C', 'G' }, { 'G', 'C' } };
         }
 
         /// <summary>
@@ -832,18 +831,15 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                                 callCode = Convert.ToInt32(cursor.GetColumnValueObject(colToRead).ToString());
                                 break;
                             case "Confidence":
-                                double confid = Convert.ToDouble(cursor.GetColumnValueObject(colToRead));
-                                confidence = confid.ToString();
+                                confidence = Convert.ToDouble(cursor.GetColumnValueObject(colToRead)).ToString();
                                 break;
                             case "ASignal":
                                 // Signals are rounded to 4 decimal places. Confidence is written
                                 // unrounded.
-                                double sigA = Math.Round(Convert.ToDouble(cursor.GetColumnValueObject(colToRead)), 4);
-                                signalA = sigA.ToString();
+                                signalA = Math.Round(Convert.ToDouble(cursor.GetColumnValueObject(colToRead)), 4).ToString();
                                 break;
                             case "BSignal":
-                                double sigB = Math.Round(Convert.ToDouble(cursor.GetColumnValueObject(colToRead)), 4);
-                                signalB = sigB.ToString();
+                                signalB = Math.Round(Convert.ToDouble(cursor.GetColumnValueObject(colToRead)), 4).ToString();
                                 break;
                         }
                     }
@@ -952,15 +948,12 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                 {
                     case "ProbeSetName":
                         valueCols[0] = copySet.Columns[outCols.columns[i].Index];
-                        int psColProbesetName =  outCols.columns[i].Index;
                         break;
                     case "Position":
                         valueCols[1] = copySet.Columns[outCols.columns[i].Index];
-                        int psColPosition = outCols.columns[i].Index;
                         break;
                     case "Chromosome":
                         valueCols[2] = copySet.Columns[outCols.columns[i].Index];
-                        int psColChromosome = outCols.columns[i].Index;
                         break;
                 }
             }
@@ -1054,7 +1047,6 @@ namespace Zensaro.AnalysisApplication.QCResults.CytoScanExport
                 int alleleAIndex = -1;
                 int alleleBIndex = -1;
                 int strandIndex = -1;
-                string chr = string.Empty;
 
                 for (int i = 0; i < annotReader.Columns.Length; i++)
                 {
