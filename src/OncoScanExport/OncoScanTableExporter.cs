@@ -953,7 +953,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                 writer.WriteLine(string.Format("{0}\t{1}", "ProbeSetName", string.Join("\t", indexedColumns.Select((c) => c.Item2))));
 
                 // The starting count of probesets, used as the denominator for progress.
-                int tribool = probesetNames.Count;
+                int totalProbesets = probesetNames.Count;
 
                 while (annotReader.MoveNext())
                 {
@@ -978,7 +978,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                         {
                             // Example: 100 probesets with 40 written gives 0.7 + 0.4 * 0.3 = 0.82.
                             // The sum reaches 1.0 only if every probeset is found.
-                            onProgressUpdated(0.7d + ((double)tribool - probesetNames.Count) / (double)tribool * 0.3d);
+                            onProgressUpdated(0.7d + ((double)totalProbesets - probesetNames.Count) / (double)totalProbesets * 0.3d);
                         }
                     }
                 }
