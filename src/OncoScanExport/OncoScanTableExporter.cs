@@ -445,7 +445,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                         // The header values are read once per file and repeated on every row of
                         // that file.
                         GetHeaderColumnValues(reader, headerParams);
-                        List<int> headerColidx = new List<int>();
+                        List<int> tableColIdx = new List<int>();
                         bool isInitalized = true;
                         bool perChromFile = true;
 
@@ -476,7 +476,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                             {
                                 foreach (TableColumn tc in tableColumns)
                                 {
-                                    headerColidx.Add(table.Columns.IndexOf(tc.ColumnName));
+                                    tableColIdx.Add(table.Columns.IndexOf(tc.ColumnName));
                                 }
                                 isInitalized = false;
                             }
@@ -509,7 +509,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                                 }
                                 cols[idx++] = stateColumn.TypeName;
                                 cols[idx++] = ConvertToString(values[stateIdx]);
-                                foreach (int val in headerColidx)
+                                foreach (int val in tableColIdx)
                                 {
                                     if (perChromFile)
                                     {
