@@ -446,7 +446,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                         // that file.
                         GetHeaderColumnValues(reader, headerParams);
                         List<int> tableColIdx = new List<int>();
-                        bool isInitalized = true;
+                        bool isFirstTable = true;
                         bool perChromFile = true;
 
                         foreach (StateColumn stateColumn in stateColumns)
@@ -472,13 +472,13 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                             // Table-column positions are resolved only against the first state
                             // table of each file and reused for the other state tables. A missing
                             // column gives -1, which is written as "-".
-                            if (isInitalized)
+                            if (isFirstTable)
                             {
                                 foreach (TableColumn tc in tableColumns)
                                 {
                                     tableColIdx.Add(table.Columns.IndexOf(tc.ColumnName));
                                 }
-                                isInitalized = false;
+                                isFirstTable = false;
                             }
 
                             List<int> commonIdx = new List<int>(commonColumns.Count);
