@@ -482,12 +482,12 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                             }
 
                             List<int> commonIdx = new List<int>(commonColumns.Count);
-                            foreach (string rec in commonColumns)
+                            foreach (string commonColumn in commonColumns)
                             {
-                                int idx = table.Columns.IndexOf(rec);
+                                int idx = table.Columns.IndexOf(commonColumn);
                                 if (idx < 0)
                                 {
-                                    errorMessage = this.FormatColumnNotFoundMessage(rec, stateColumn.TableName, files[fileIdx]);
+                                    errorMessage = this.FormatColumnNotFoundMessage(commonColumn, stateColumn.TableName, files[fileIdx]);
                                     return false;
                                 }
                                 commonIdx.Add(idx);
