@@ -567,11 +567,11 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
         /// </summary>
         public void GetHeaderColumnValues(Hdf5ResultFileReader reader, List<HeaderParamColumn> headerParams)
         {
-            List<KeyValuePair<string, string>> ret = reader.GetAllParameters(String.Empty);
+            List<KeyValuePair<string, string>> parameters = reader.GetAllParameters(String.Empty);
             foreach (HeaderParamColumn hpc in headerParams)
             {
                 hpc.HeaderValue = String.Empty;
-                foreach (KeyValuePair<string, string> kv in ret)
+                foreach (KeyValuePair<string, string> kv in parameters)
                 {
                     if (hpc.ParameterName == kv.Key)
                     {
