@@ -55,8 +55,6 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
             // PostValues writes 21 fixed columns and one per header parameter.
             int numderOfColumns = exportParams.HeaderParamColumns.Count() + 21;
 
-            List<KeyValuePair<string, TableDetails>> valueColumns = new List<KeyValuePair<string, TableDetails>>(exportParams.DataTableNames.Count);
-
             StreamWriter streamWriter = null;
             errorMessage = string.Empty;
             int fileNumber = 0;
