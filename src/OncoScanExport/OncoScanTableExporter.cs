@@ -445,8 +445,8 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                         // The header values are read once per file and repeated on every row of
                         // that file.
                         GetHeaderColumnValues(reader, headerParams);
-                        List<int> headerColidx = new List<int>();
-                        bool isInitalized = true;
+                        List<int> tableColIdx = new List<int>();
+                        bool isFirstTable = true;
                         bool perChromFile = true;
 
                         foreach (StateColumn stateColumn in stateColumns)
@@ -472,22 +472,22 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                             // Table-column positions are resolved only against the first state
                             // table of each file and reused for the other state tables. A missing
                             // column gives -1, which is written as "-".
-                            if (isInitalized)
+                            if (isFirstTable)
                             {
                                 foreach (TableColumn tc in tableColumns)
                                 {
-                                    headerColidx.Add(table.Columns.IndexOf(tc.ColumnName));
+                                    tableColIdx.Add(table.Columns.IndexOf(tc.ColumnName));
                                 }
-                                isInitalized = false;
+                                isFirstTable = false;
                             }
 
                             List<int> commonIdx = new List<int>(commonColumns.Count);
-                            foreach (string rec in commonColumns)
+                            foreach (string commonColumn in commonColumns)
                             {
-                                int idx = table.Columns.IndexOf(rec);
+                                int idx = table.Columns.IndexOf(commonColumn);
                                 if (idx < 0)
                                 {
-                                    errorMessage = this.FormatColumnNotFoundMessage(rec, stateColumn.TableName, files[fileIdx]);
+                                    errorMessage = this.FormatColumnNotFoundMessage(commonColumn, stateColumn.TableName, files[fileIdx]);
                                     return false;
                                 }
                                 commonIdx.Add(idx);
@@ -509,7 +509,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                                 }
                                 cols[idx++] = stateColumn.TypeName;
                                 cols[idx++] = ConvertToString(values[stateIdx]);
-                                foreach (int val in headerColidx)
+                                foreach (int val in tableColIdx)
                                 {
                                     if (perChromFile)
                                     {
@@ -567,11 +567,11 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
         /// </summary>
         public void GetHeaderColumnValues(Hdf5ResultFileReader reader, List<HeaderParamColumn> headerParams)
         {
-            List<KeyValuePair<string, string>> ret = reader.GetAllParameters(String.Empty);
+            List<KeyValuePair<string, string>> parameters = reader.GetAllParameters(String.Empty);
             foreach (HeaderParamColumn hpc in headerParams)
             {
                 hpc.HeaderValue = String.Empty;
-                foreach (KeyValuePair<string, string> kv in ret)
+                foreach (KeyValuePair<string, string> kv in parameters)
                 {
                     if (hpc.ParameterName == kv.Key)
                     {
@@ -953,7 +953,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                 writer.WriteLine(string.Format("{0}\t{1}", "ProbeSetName", string.Join("\t", indexedColumns.Select((c) => c.Item2))));
 
                 // The starting count of probesets, used as the denominator for progress.
-                int tribool = probesetNames.Count;
+                int totalProbesets = probesetNames.Count;
 
                 while (annotReader.MoveNext())
                 {
@@ -978,7 +978,7 @@ namespace Zensaro.AnalysisApplication.QCResults.OncoScanExport
                         {
                             // Example: 100 probesets with 40 written gives 0.7 + 0.4 * 0.3 = 0.82.
                             // The sum reaches 1.0 only if every probeset is found.
-                            onProgressUpdated(0.7d + ((double)tribool - probesetNames.Count) / (double)tribool * 0.3d);
+                            onProgressUpdated(0.7d + ((double)totalProbesets - probesetNames.Count) / (double)totalProbesets * 0.3d);
                         }
                     }
                 }
