@@ -140,9 +140,6 @@ namespace Zensaro.AnalysisApplication.QCResults
                 genomeDataList.Add(genomeData);
                 var dataSet = dataGroup.DataSets[xTable.Key];
                 uint rowCount = calvinReader.GetDataSetRowCount(dataGroup.Name, dataSet.Name);
-                //Get the column names
-                var columnNames = dataSet.Columns.Select(q => q.Name).ToList();
-
                 using (var dataSetCursor = calvinReader.OpenDataSet(dataGroup.Name, dataSet.Name, rowCount))
                 {
                     while (dataSetCursor.HasNextRow())

@@ -370,7 +370,7 @@ namespace Zensaro.AnalysisApplication.QCResults
 
             InvalidOperators = new List<string>();
             List<QCThreshold> thresholds = new List<QCThreshold>();
-            string columnName = string.Empty, key = string.Empty;
+            string key = string.Empty;
             foreach (XPathNavigator thresholdNavigator in configNavigator.Select("thresholds/Expression"))
             {
                 // An empty ixmelorTag makes the QCThreshold constructor throw, which stops the

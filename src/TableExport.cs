@@ -122,7 +122,7 @@ namespace Zensaro.AnalysisApplication.QCResults
                 if (!string.IsNullOrWhiteSpace(tableName))
                 {
                     // A table without a dataGroup of its own belongs to the first data group.
-                    string dataGroup = nav.GetAttribute("dataGroup", string.Empty); ;
+                    string dataGroup = nav.GetAttribute("dataGroup", string.Empty);
                     if (String.IsNullOrEmpty(dataGroup))
                     {
                         dataGroup = exportParams.DataGroupNames[0];
